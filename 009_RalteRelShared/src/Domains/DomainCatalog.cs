@@ -24,7 +24,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "أدوية", "مكملات غذائية", "فيتامينات", "مستحضرات تجميل", "مستلزمات طبية", "رضّاعات وأطفال" },
                 new[]
                 {
-                    new DomainField("expiry_date",           "تاريخ الصلاحية",   DomainFieldKind.Date,   Required: true),
+                    new DomainField("expiry_date",           "تاريخ الصلاحية",   DomainFieldKind.Date,   Important: true),
                     new DomainField("batch_number",          "رقم التشغيلة",     DomainFieldKind.Text),
                     new DomainField("manufacturer",          "الشركة المصنّعة",  DomainFieldKind.Text),
                     new DomainField("requires_prescription", "يحتاج روشتة",      DomainFieldKind.YesNo),
@@ -34,7 +34,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "مأكولات", "مشروبات", "منظفات", "خضار وفاكهة", "ألبان وأجبان", "حلويات وشوكولاتة" },
                 new[]
                 {
-                    new DomainField("expiry_date", "تاريخ الصلاحية", DomainFieldKind.Date, Required: true),
+                    new DomainField("expiry_date", "تاريخ الصلاحية", DomainFieldKind.Date, Important: true),
                     new DomainField("brand",       "العلامة التجارية", DomainFieldKind.Text),
                     new DomainField("weight_g",    "الوزن (جم)",       DomainFieldKind.Number),
                 }),
@@ -43,7 +43,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "موبايلات", "شاشات", "إكسسوارات", "شواحن وكابلات", "سماعات", "أجهزة منزلية" },
                 new[]
                 {
-                    new DomainField("brand",           "العلامة التجارية", DomainFieldKind.Text, Required: true),
+                    new DomainField("brand",           "العلامة التجارية", DomainFieldKind.Text, Important: true),
                     new DomainField("model",           "الموديل",           DomainFieldKind.Text),
                     new DomainField("imei",            "IMEI / Serial",     DomainFieldKind.Text),
                     new DomainField("warranty_months", "الضمان (شهر)",      DomainFieldKind.Number),
@@ -54,8 +54,8 @@ namespace RalteRel.Shared.Domains
                 new[] { "رجالي", "حريمي", "أطفال", "ملابس داخلية", "أقمشة", "إكسسوارات" },
                 new[]
                 {
-                    new DomainField("size",     "المقاس",  DomainFieldKind.Text, Required: true),
-                    new DomainField("color",    "اللون",   DomainFieldKind.Text, Required: true),
+                    new DomainField("size",     "المقاس",  DomainFieldKind.Text, Important: true),
+                    new DomainField("color",    "اللون",   DomainFieldKind.Text, Important: true),
                     new DomainField("season",   "الموسم",  DomainFieldKind.Text),
                     new DomainField("material", "الخامة",  DomainFieldKind.Text),
                 }),
@@ -64,8 +64,8 @@ namespace RalteRel.Shared.Domains
                 new[] { "رجالي", "حريمي", "أطفال", "شنط", "إكسسوارات" },
                 new[]
                 {
-                    new DomainField("size",     "المقاس",  DomainFieldKind.Text, Required: true),
-                    new DomainField("color",    "اللون",   DomainFieldKind.Text, Required: true),
+                    new DomainField("size",     "المقاس",  DomainFieldKind.Text, Important: true),
+                    new DomainField("color",    "اللون",   DomainFieldKind.Text, Important: true),
                     new DomainField("material", "الخامة",  DomainFieldKind.Text),
                     new DomainField("brand",    "العلامة التجارية", DomainFieldKind.Text),
                 }),
@@ -74,7 +74,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "عطور", "مكياج", "عناية بالشعر", "عناية بالبشرة", "أدوات تجميل" },
                 new[]
                 {
-                    new DomainField("brand",      "العلامة التجارية", DomainFieldKind.Text, Required: true),
+                    new DomainField("brand",      "العلامة التجارية", DomainFieldKind.Text, Important: true),
                     new DomainField("volume_ml",  "الحجم (مل)",       DomainFieldKind.Number),
                     new DomainField("expiry_date","تاريخ الصلاحية",  DomainFieldKind.Date),
                     new DomainField("origin",     "بلد المنشأ",        DomainFieldKind.Text),
@@ -84,8 +84,8 @@ namespace RalteRel.Shared.Domains
                 new[] { "ذهب عيار ٢١", "ذهب عيار ١٨", "فضة", "ألماظ", "إكسسوارات" },
                 new[]
                 {
-                    new DomainField("karat",       "العيار",       DomainFieldKind.Text,   Required: true),
-                    new DomainField("weight_g",    "الوزن (جم)",   DomainFieldKind.Number, Required: true),
+                    new DomainField("karat",       "العيار",       DomainFieldKind.Text,   Important: true),
+                    new DomainField("weight_g",    "الوزن (جم)",   DomainFieldKind.Number, Important: true),
                     new DomainField("workmanship", "المصنعية",     DomainFieldKind.Number),
                     new DomainField("stone",       "الحجر / الفص",  DomainFieldKind.Text),
                 }),
@@ -94,7 +94,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "مخبوزات", "حلويات شرقية", "حلويات غربية", "تورتات", "شوكولاتة" },
                 new[]
                 {
-                    new DomainField("expiry_date",  "تاريخ الصلاحية", DomainFieldKind.Date, Required: true),
+                    new DomainField("expiry_date",  "تاريخ الصلاحية", DomainFieldKind.Date, Important: true),
                     new DomainField("weight_g",     "الوزن (جم)",      DomainFieldKind.Number),
                     new DomainField("contains_nuts","يحتوي مكسرات",    DomainFieldKind.YesNo),
                 }),
@@ -112,8 +112,8 @@ namespace RalteRel.Shared.Domains
                 new[] { "قطع محرك", "قطع كهرباء", "فلاتر", "زيوت", "إطارات وعجلات" },
                 new[]
                 {
-                    new DomainField("part_number",       "رقم القطعة",     DomainFieldKind.Text, Required: true),
-                    new DomainField("compatible_models", "موديلات متوافقة", DomainFieldKind.Text, Required: true),
+                    new DomainField("part_number",       "رقم القطعة",     DomainFieldKind.Text, Important: true),
+                    new DomainField("compatible_models", "موديلات متوافقة", DomainFieldKind.Text, Important: true),
                     new DomainField("brand",             "العلامة التجارية", DomainFieldKind.Text),
                 }),
 
@@ -130,7 +130,7 @@ namespace RalteRel.Shared.Domains
                 new[] { "ألعاب", "رضّاعات", "عربيات", "ملابس أطفال", "حفّاضات" },
                 new[]
                 {
-                    new DomainField("age_range", "الفئة العمرية", DomainFieldKind.Text, Required: true),
+                    new DomainField("age_range", "الفئة العمرية", DomainFieldKind.Text, Important: true),
                     new DomainField("brand",     "العلامة التجارية", DomainFieldKind.Text),
                     new DomainField("material",  "الخامة",           DomainFieldKind.Text),
                 }),
