@@ -7,7 +7,6 @@ using RalteRel.Core.Abstractions;
 using RalteRel.Core.Common;
 using RalteRel.Core.Entities.Parties;
 using RalteRel.Core.Entities.Purchasing;
-using RalteRel.Core.Entities.Settings;
 using RalteRel.Core.Entities.Treasury;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Data;

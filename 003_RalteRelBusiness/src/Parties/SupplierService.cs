@@ -1,6 +1,4 @@
 using RalteRel.Data;
-using RalteRel.Core.Entities.System;
-using RalteRel.Core.Enumerations;
 using RalteRel.Core.ValueObjects;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

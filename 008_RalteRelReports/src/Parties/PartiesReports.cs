@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using RalteRel.Core.Entities.Customers;
 using RalteRel.Core.Entities.Sales;
-using RalteRel.Core.Entities.Suppliers;
 using RalteRel.Core.ValueObjects;
-using RalteRel.Data.Contexts;
 
 namespace RalteRel.Reports.Parties;
 

@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using RalteRel.Core.Entities;
-using RalteRel.Core.Enums;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Data;
 using RalteRel.Shared;

@@ -1,4 +1,3 @@
-using RalteRel.Core.Exceptions;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Shared.Enums;
 

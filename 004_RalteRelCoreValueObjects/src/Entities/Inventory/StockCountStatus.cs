@@ -1,0 +1,8 @@
+namespace RalteRel.Core.Entities.Inventory;
+
+public enum StockCountStatus
+{
+    Draft,
+    Completed,
+    Cancelled
+}

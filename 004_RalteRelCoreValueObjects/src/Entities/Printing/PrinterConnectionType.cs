@@ -1,0 +1,9 @@
+namespace RalteRel.Core.Entities.Printing;
+
+public enum PrinterConnectionType
+{
+    Windows,
+    Network,
+    Usb,
+    Serial
+}
