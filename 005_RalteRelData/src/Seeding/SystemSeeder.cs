@@ -349,7 +349,7 @@ public sealed class SystemSeeder
         _db.Settings.Add(new Settings
         {
             ShopName = "محل جديد",
-            ShopType = ShopType.Hypermarket,
+            ShopType = ShopType.General,
             EnabledModules = "{\"loyalty\":false,\"multiBranch\":false,\"discounts\":true}",
             CurrencyCode = "EGP",
             TaxRate = PercentageRate.FromPercent(14m),
