@@ -35,7 +35,7 @@ public sealed class AccountService : IAccountService
             .ToListAsync(ct);
 
         var balances = await _db.JournalLines.AsNoTracking()
-            .Where(l => l.JournalEntry.Status == RalteRel.Core.Entities.Accounting.JournalStatus.Posted)
+            .Where(l => l.JournalEntry.Status == RalteRel.Shared.Enums.JournalStatus.Posted)
             .GroupBy(l => l.AccountId)
             .Select(g => new { AccountId = g.Key, Debit = g.Sum(x => (double)x.Debit.Amount), Credit = g.Sum(x => (double)x.Credit.Amount) })
             .ToListAsync(ct);
@@ -99,7 +99,7 @@ public sealed class AccountService : IAccountService
         // The end of the asOf day is used so entries dated any time that day are included.
         var asOfDt = asOf.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         var sums = await _db.JournalLines.AsNoTracking()
-            .Where(l => l.AccountId == accountId && l.JournalEntry.Status == RalteRel.Core.Entities.Accounting.JournalStatus.Posted && l.JournalEntry.EntryDate <= asOfDt)
+            .Where(l => l.AccountId == accountId && l.JournalEntry.Status == RalteRel.Shared.Enums.JournalStatus.Posted && l.JournalEntry.EntryDate <= asOfDt)
             .GroupBy(_ => 1)
             .Select(g => new { Debit = g.Sum(l => (double)l.Debit.Amount), Credit = g.Sum(l => (double)l.Credit.Amount) })
             .FirstOrDefaultAsync(ct);
@@ -120,7 +120,7 @@ public sealed class AccountService : IAccountService
         var startDt = range.Start.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
         var endDt = range.End.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         var rows = await _db.JournalLines.AsNoTracking()
-            .Where(l => l.AccountId == accountId && l.JournalEntry.Status == RalteRel.Core.Entities.Accounting.JournalStatus.Posted && l.JournalEntry.EntryDate >= startDt && l.JournalEntry.EntryDate <= endDt)
+            .Where(l => l.AccountId == accountId && l.JournalEntry.Status == RalteRel.Shared.Enums.JournalStatus.Posted && l.JournalEntry.EntryDate >= startDt && l.JournalEntry.EntryDate <= endDt)
             .OrderBy(l => l.JournalEntry.EntryDate)
             .Select(l => new { l.JournalEntry.EntryDate, l.JournalEntry.EntryNumber, Desc = l.Description ?? l.JournalEntry.Description, l.JournalEntry.Reference, l.Debit.Amount, Credit = l.Credit.Amount })
             .ToListAsync(ct);

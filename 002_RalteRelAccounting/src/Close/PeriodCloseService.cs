@@ -63,7 +63,7 @@ public sealed class PeriodCloseService : IPeriodCloseService
         var endDt = period.EndDate.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         // Only draft entries block closing; entries in any other status do not.
         var hasUnposted = await _db.JournalEntries.AnyAsync(e =>
-            e.EntryDate >= startDt && e.EntryDate <= endDt && e.Status == EntryStatus.Draft, ct);
+            e.EntryDate >= startDt && e.EntryDate <= endDt && e.Status == JournalStatus.Draft, ct);
         if (hasUnposted) return Result.Fail("توجد قيود غير مرحّلة في الفترة. رحّلها أولاً.");
 
         period.Status = FiscalPeriodStatus.Closed;

@@ -95,8 +95,7 @@ public sealed class PostingService : IPostingService
                 AccountId: account.Id,
                 Debit:     new Money(amount, currency),
                 Credit:    Money.Zero(currency),
-                Memo:      $"{invoice.InvoiceNumber} — {memo}",
-                CostCenterId: null));
+                Description: $"{invoice.InvoiceNumber} — {memo}"));
         }
 
         // --- Sales revenue ---
@@ -118,8 +117,7 @@ public sealed class PostingService : IPostingService
                 AccountId:    salesAccount.Id,
                 Debit:        Money.Zero(currency),
                 Credit:       new Money(salesAmount, currency),
-                Memo:         $"إيراد بيع {invoice.InvoiceNumber}",
-                CostCenterId: null));
+                Description:  $"إيراد بيع {invoice.InvoiceNumber}"));
         }
 
         // --- Tax collected ---
@@ -132,8 +130,7 @@ public sealed class PostingService : IPostingService
                 AccountId:    taxAccount.Id,
                 Debit:        Money.Zero(currency),
                 Credit:       new Money(taxAmount, currency),
-                Memo:         $"ضريبة بيع {invoice.InvoiceNumber}",
-                CostCenterId: null));
+                Description:  $"ضريبة بيع {invoice.InvoiceNumber}"));
         }
 
         // --- COGS (only if items have an inventory cost) ---
@@ -149,18 +146,18 @@ public sealed class PostingService : IPostingService
 
             lines.Add(new JournalLineDraft(cogsAccount.Id,
                 new Money(cogsTotal, currency), Money.Zero(currency),
-                $"تكلفة بضاعة بيع {invoice.InvoiceNumber}", null));
+                $"تكلفة بضاعة بيع {invoice.InvoiceNumber}"));
 
             lines.Add(new JournalLineDraft(inventoryAccount.Id,
                 Money.Zero(currency), new Money(cogsTotal, currency),
-                $"خروج مخزون {invoice.InvoiceNumber}", null));
+                $"خروج مخزون {invoice.InvoiceNumber}"));
         }
 
         var draft = new JournalEntryDraft(
             EntryDate:        invoice.InvoiceDate,
             Description:      $"بيع {invoice.InvoiceNumber}",
             Reference:        invoice.InvoiceNumber,
-            Source:           JournalSource.Sales,
+            SourceModule:     JournalSource.Sales,
             SourceDocumentId: invoice.Id,
             Lines:            lines);
 
@@ -203,7 +200,7 @@ public sealed class PostingService : IPostingService
         // reversed, so the tax credited on the original sale stays in place.
         lines.Add(new JournalLineDraft(returnsAccount.Id,
             refundAmount, Money.Zero(currency),
-            $"إرجاع {referenceNumber}", null));
+            $"إرجاع {referenceNumber}"));
 
         // --- Customer-side leg ---
         var fundingCode = method == Shared.Enums.RefundMethod.Cash ? Codes.Cash : Codes.AR;
@@ -212,7 +209,7 @@ public sealed class PostingService : IPostingService
 
         lines.Add(new JournalLineDraft(funding.Id,
             Money.Zero(currency), refundAmount,
-            method == Shared.Enums.RefundMethod.Cash ? "نقدي مردود" : "إضافة لرصيد العميل", null));
+            method == Shared.Enums.RefundMethod.Cash ? "نقدي مردود" : "إضافة لرصيد العميل"));
 
         // --- Restock leg (if physical) ---
         if (cogsRestored.Amount > 0m)
@@ -225,11 +222,11 @@ public sealed class PostingService : IPostingService
 
             lines.Add(new JournalLineDraft(inventory.Id,
                 cogsRestored, Money.Zero(currency),
-                $"إعادة مخزون من {referenceNumber}", null));
+                $"إعادة مخزون من {referenceNumber}"));
 
             lines.Add(new JournalLineDraft(cogs.Id,
                 Money.Zero(currency), cogsRestored,
-                $"عكس تكلفة من {referenceNumber}", null));
+                $"عكس تكلفة من {referenceNumber}"));
         }
 
         // The return is dated with the current UTC time, not the original invoice date. The entry
@@ -238,7 +235,7 @@ public sealed class PostingService : IPostingService
             EntryDate:        DateTime.UtcNow,
             Description:      $"إرجاع {referenceNumber} على {originalInvoice.InvoiceNumber}",
             Reference:        referenceNumber,
-            Source:           JournalSource.SaleReturn,
+            SourceModule:     JournalSource.Refund,
             SourceDocumentId: originalInvoice.Id,
             Lines:            lines);
 
@@ -275,16 +272,16 @@ public sealed class PostingService : IPostingService
         var lines = new List<JournalLineDraft>
         {
             new(funding.Id, payment.Amount, Money.Zero(currency),
-                Memo: $"تحصيل {payment.PaymentNumber}"),
+                Description: $"تحصيل {payment.PaymentNumber}"),
             new(ar.Id, Money.Zero(currency), payment.Amount,
-                Memo: $"تخفيض رصيد عميل {payment.PaymentNumber}"),
+                Description: $"تخفيض رصيد عميل {payment.PaymentNumber}"),
         };
 
         var draft = new JournalEntryDraft(
             EntryDate:        payment.PaymentDate,
             Description:      $"تحصيل عميل {payment.PaymentNumber}",
             Reference:        payment.PaymentNumber,
-            Source:           JournalSource.Payment,
+            SourceModule:     JournalSource.Payments,
             SourceDocumentId: payment.Id,
             Lines:            lines);
 
@@ -320,16 +317,16 @@ public sealed class PostingService : IPostingService
         var lines = new List<JournalLineDraft>
         {
             new(ap.Id, payment.Amount, Money.Zero(currency),
-                Memo: $"تخفيض رصيد مورد {payment.PaymentNumber}"),
+                Description: $"تخفيض رصيد مورد {payment.PaymentNumber}"),
             new(funding.Id, Money.Zero(currency), payment.Amount,
-                Memo: $"دفع {payment.PaymentNumber}"),
+                Description: $"دفع {payment.PaymentNumber}"),
         };
 
         var draft = new JournalEntryDraft(
             EntryDate:        payment.PaymentDate,
             Description:      $"دفع مورد {payment.PaymentNumber}",
             Reference:        payment.PaymentNumber,
-            Source:           JournalSource.Payment,
+            SourceModule:     JournalSource.Payments,
             SourceDocumentId: payment.Id,
             Lines:            lines);
 
@@ -376,7 +373,7 @@ public sealed class PostingService : IPostingService
             EntryDate:        expense.ExpenseDate,
             Description:      $"مصروف — {expense.CategoryName}",
             Reference:        null,
-            Source:           JournalSource.Expense,
+            SourceModule:     JournalSource.Expenses,
             SourceDocumentId: expense.Id,
             Lines:            lines);
 
@@ -391,7 +388,7 @@ public sealed class PostingService : IPostingService
         // Find the original journal entry and reverse it
         var original = await _db.JournalEntries
             .Include(e => e.Lines)
-            .Where(e => e.SourceModule == JournalSource.Expense
+            .Where(e => e.SourceModule == JournalSource.Expenses
                         && e.SourceDocumentId == expense.Id
                         && !e.Reversed)
             .FirstOrDefaultAsync(ct);
