@@ -189,7 +189,7 @@ public readonly partial record struct PhoneNumber
 
         if (string.IsNullOrEmpty(national)) return false;
         foreach (var ch in national)
-            if (!char.IsDigit(ch)) return false;
+            if (!char.IsAsciiDigit(ch)) return false;
 
         var (min, max) = CountryDialing.NationalLength(country);
         // Egypt, for example, needs exactly 10 digits ("1001234567"), while Lebanon accepts 7 or

@@ -33,6 +33,7 @@ public class PhoneNumberTests
     [InlineData("- ()", Country.Egypt)]
     [InlineData("", Country.Egypt)]
     [InlineData("0501234567", Country.Egypt)]
+    [InlineData("+2010١٢٣٤٥٦٧٨", null)]
     public void Bad_input_is_refused(string input, Country? hint)
     {
         Assert.False(PhoneNumber.TryParse(input, hint, out _));
