@@ -14,7 +14,7 @@ public sealed class HardwareFingerprint : IHardwareFingerprint
             .AddMachineName()
             .AddUserName()
             .AddOsVersion()
-            .AddMacAddress(excludeWireless: false, excludeVirtual: false)
+            .AddMacAddress(excludeWireless: false, excludeDockerBridge: false)
             .ToString();
 
         var hashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(raw ?? "ralterel-no-id"));

@@ -1,6 +1,7 @@
 using RalteRel.Core;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Data;
+using RalteRel.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace RalteRel.Reports.Parties;
@@ -17,7 +18,7 @@ public sealed class PartyReports(RalteRelDbContext db) : IPartyReports
         var currency = settings?.CurrencyCode ?? "EGP";
 
         var rows = await db.SaleInvoices.AsNoTracking()
-            .Where(i => i.Status == InvoiceStatus.Posted && i.CustomerId != null
+            .Where(i => i.Status == InvoiceStatus.Confirmed && i.CustomerId != null
                 && i.InvoiceDate >= startDt && i.InvoiceDate <= endDt)
             .GroupBy(i => new { i.CustomerId, Code = i.Customer!.Code, NameAr = i.Customer!.NameAr })
             .Select(g => new
@@ -54,7 +55,7 @@ public sealed class PartyReports(RalteRelDbContext db) : IPartyReports
                 c.NameAr,
                 Balance = c.CurrentBalance.Amount,
                 LastInvoice = (DateTime?)db.SaleInvoices
-                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Posted)
+                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed)
                     .Max(i => (DateTime?)i.InvoiceDate)
             })
             .ToListAsync(ct);
@@ -126,11 +127,12 @@ public sealed class PartyReports(RalteRelDbContext db) : IPartyReports
 
     private static string BucketFor(int days)
     {
-        // Scans from the highest threshold down, so the first bracket whose Min the days reach
-        // wins. For example, 45 days passes 90 and 60, then matches Min 30, the second bracket.
+        // Scans from the highest threshold down, so the first bracket whose Min the days exceed
+        // wins. For example, 45 days passes 90 and 60, then exceeds Min 30, the second bracket;
+        // exactly 30 days stays in the first, as its label says.
         // The thresholds must stay in ascending order for this to work.
         for (var i = AgingBuckets.Length - 1; i >= 0; i--)
-            if (days >= AgingBuckets[i].Min)
+            if (days > AgingBuckets[i].Min)
                 return AgingBuckets[i].Label;
         // Only negative day counts get here, for example an invoice dated after the current UTC
         // time; they fall into the first bracket.

@@ -54,7 +54,7 @@ public sealed class SalesReports : ISalesReports
 
         // Payment method per referenced invoice (sale receipts only).
         var payments = await _db.Payments.AsNoTracking()
-            .Where(p => (int)p.PaymentType == (int)PaymentType.SaleReceipt
+            .Where(p => (int)p.PaymentType == (int)PaymentType.CustomerPayment
                         && p.ReferenceInvoiceId != null
                         && invoiceIds.Contains(p.ReferenceInvoiceId!.Value))
             .Select(p => new { p.ReferenceInvoiceId, p.PaymentMethod, Amount = p.Amount.Amount })
@@ -86,15 +86,15 @@ public sealed class SalesReports : ISalesReports
         return new DailySalesSummary(
             date,
             InvoiceCount: invoices.Count,
-            Subtotal: new Money(invoices.Sum(i => i.Subtotal + i.Discount), currency),
-            Discount: new Money(invoices.Sum(i => i.Discount), currency),
+            GrossSales: new Money(invoices.Sum(i => i.Subtotal + i.Discount), currency),
+            Discounts: new Money(invoices.Sum(i => i.Discount), currency),
             Tax: new Money(invoices.Sum(i => i.Tax), currency),
-            Total: new Money(invoices.Sum(i => i.Total), currency),
-            Cash: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Cash), currency),
-            Card: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Card), currency),
-            Transfer: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Transfer), currency),
-            Credit: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Credit), currency),
-            Lines: lines);
+            NetSales: new Money(invoices.Sum(i => i.Total), currency),
+            CashTotal: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Cash), currency),
+            CardTotal: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Card), currency),
+            BankTotal: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.BankTransfer), currency),
+            CreditTotal: new Money(totalsByMethod.GetValueOrDefault(PaymentMethod.Credit), currency),
+            Invoices: lines);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class SalesReports : ISalesReports
     {
         PaymentMethod.Cash => "نقدي",
         PaymentMethod.Card => "بطاقة",
-        PaymentMethod.Transfer => "تحويل",
+        PaymentMethod.BankTransfer => "تحويل",
         PaymentMethod.Credit => "آجل",
         _ => m.ToString(),
     };
@@ -197,7 +197,7 @@ public sealed class SalesReports : ISalesReports
         // One payments query to attribute cash amounts per cashier
         var invoiceIds = invoices.Select(i => i.Id).ToList();
         var payments = await _db.Payments.AsNoTracking()
-            .Where(p => (int)p.PaymentType == (int)PaymentType.SaleReceipt
+            .Where(p => (int)p.PaymentType == (int)PaymentType.CustomerPayment
                         && p.ReferenceInvoiceId != null
                         && invoiceIds.Contains(p.ReferenceInvoiceId!.Value))
             .Select(p => new { p.ReferenceInvoiceId, p.PaymentMethod, Amount = p.Amount.Amount })

@@ -1,4 +1,3 @@
-using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Data;

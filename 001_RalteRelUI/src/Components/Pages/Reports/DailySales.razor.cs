@@ -278,10 +278,10 @@ public class DailySales : ComponentBase
         };
 
         var xlsx = Excel.BuildTable(
-            workbookTitle: "سحاب برو",
-            sheetName: "يومية المبيعات",
-            headerTitle: $"تاريخ {_date:yyyy-MM-dd}",
-            columnHeaders: headers,
+            branding: "سحاب برو",
+            title: "يومية المبيعات",
+            subtitle: $"تاريخ {_date:yyyy-MM-dd}",
+            headers: headers,
             rows: rows,
             totals: totalsRow);
 
