@@ -56,11 +56,11 @@ public sealed class DomainSeeder : IDomainSeeder
             }
             var req = new CreateCategoryRequest(
                 NameAr: nameAr,
-                NameEn: nameAr,
+                Name: nameAr,
                 ParentId: null,
-                IconGlyph: null,
-                Color: null,
-                SortOrder: order);
+                Icon: null,
+                ColorHex: null,
+                DisplayOrder: order);
             var result = await _categories.CreateAsync(req, ct);
             // A failed create is logged and the loop continues, so one bad name does not stop the
             // rest from being seeded.

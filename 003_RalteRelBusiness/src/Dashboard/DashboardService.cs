@@ -200,25 +200,25 @@ public sealed class DashboardService : IDashboardService
         int? shiftHours = shift.HasValue ? (int)(now - shift.Value).TotalHours : null;
 
         return new DashboardSnapshot(
-            CurrencyCode: currency,
-            AsOfUtc: now,
-            Today: BuildKpi((todayCount, todayCustomers, todayTotal), (ydCount, ydCustomers, ydTotal), currency),
-            ThisWeek: BuildKpi((weekCount, weekCustomers, weekTotal), (lwCount, lwCustomers, lwTotal), currency),
-            ThisMonth: BuildKpi((monthCount, monthCustomers, monthTotal), (lmCount, lmCustomers, lmTotal), currency),
-            CashBalance: treasuryBalance,
+            Currency: currency,
+            ComputedAt: now,
+            TodaySales: BuildKpi((todayCount, todayCustomers, todayTotal), (ydCount, ydCustomers, ydTotal), currency),
+            WeekSales: BuildKpi((weekCount, weekCustomers, weekTotal), (lwCount, lwCustomers, lwTotal), currency),
+            MonthSales: BuildKpi((monthCount, monthCustomers, monthTotal), (lmCount, lmCustomers, lmTotal), currency),
+            CashOnHand: treasuryBalance,
             LowStockCount: lowStockCount,
-            InventoryValuation: inventoryValuation,
+            InventoryValue: inventoryValuation,
             OverdueReceivables: overdueTotal,
-            OverdueCount: overdue.Count,
-            PayablesDue: payablesDue,
-            PayablesCount: payablesCount,
+            OverdueReceivablesCount: overdue.Count,
+            OverduePayables: payablesDue,
+            OverduePayablesCount: payablesCount,
             OpenShiftHours: shiftHours,
-            HourlyRevenueToday: hourlyRevenue,
-            WeeklyRevenue: weeklyRevenue,
-            PaymentMethodTotalsToday: paymentMethodTotals,
-            TopProductsThisWeek: topProducts,
+            SalesByHourToday: hourlyRevenue,
+            SalesByDayThisWeek: weeklyRevenue,
+            SalesByMethodToday: paymentMethodTotals,
+            TopProducts: topProducts,
             LowStockTop: lowStock,
-            OverdueTop5: overdueTop5);
+            OverdueCustomers: overdueTop5);
     }
 
     public async Task<List<DashboardAlert>> GetAlertsAsync(CancellationToken ct = default)

@@ -169,7 +169,7 @@ public sealed class StockCountService : IStockCountService
                 {
                     ProductId = line.ProductId,
                     WarehouseId = count.WarehouseId,
-                    MovementType = MovementType.StockCount,
+                    MovementType = MovementType.Adjustment,
                     Quantity = delta,                 // +ve overage, -ve shortage
                     CostAtMovement = line.Product?.CostPrice ?? Money.Zero("EGP"),
                     ReferenceType = "StockCount",

@@ -77,10 +77,10 @@ public sealed class CustomerService : ICustomerService
                 c.LoyaltyPoints,
                 c.IsActive,
                 LastInvoiceAt = db.SaleInvoices
-                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Active)
+                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed)
                     .Max(i => (DateTime?)i.InvoiceDate),
                 TotalPurchasesAmount = db.SaleInvoices
-                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Active)
+                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed)
                     .Sum(i => (double?)i.Total.Amount) ?? 0d,
             })
             .ToListAsync(ct);
@@ -99,7 +99,7 @@ public sealed class CustomerService : ICustomerService
         var c = await db.Customers.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
         if (c is null) return null;
 
-        var invoices = db.SaleInvoices.AsNoTracking().Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Active);
+        var invoices = db.SaleInvoices.AsNoTracking().Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed);
         double? totalSum = await invoices.SumAsync(i => (double?)i.Total.Amount, ct);
         decimal totalPurchases = (decimal)totalSum.GetValueOrDefault();
         int invoiceCount = await invoices.CountAsync(ct);
@@ -214,7 +214,7 @@ public sealed class CustomerService : ICustomerService
         var endUtc = range.End.AddDays(1).ToDateTime(TimeOnly.MinValue);
 
         var rawInvoices = await db.SaleInvoices.AsNoTracking()
-            .Where(i => i.CustomerId == id && i.Status == InvoiceStatus.Active
+            .Where(i => i.CustomerId == id && i.Status == InvoiceStatus.Confirmed
                 && i.InvoiceDate >= startUtc && i.InvoiceDate < endUtc)
             .Select(i => new { i.InvoiceDate, i.InvoiceNumber, i.Total })
             .ToListAsync(ct);
@@ -234,9 +234,9 @@ public sealed class CustomerService : ICustomerService
             // A refund is shown as a debit, the same side as an invoice, because paying money back
             // to the customer raises what they owe by the same amount.
             if (r.PaymentType == PaymentType.Refund)
-                entries.Add((r.PaymentDate, StatementEntryKind.Return, r.PaymentNumber, r.Notes ?? "إرجاع", r.Amount.Amount, 0m));
+                entries.Add((r.PaymentDate, StatementEntryKind.Refund, r.PaymentNumber, r.Notes ?? "إرجاع", r.Amount.Amount, 0m));
             else
-                entries.Add((r.PaymentDate, StatementEntryKind.Receipt, r.PaymentNumber, r.Notes ?? "تحصيل", 0m, r.Amount.Amount));
+                entries.Add((r.PaymentDate, StatementEntryKind.CustomerPayment, r.PaymentNumber, r.Notes ?? "تحصيل", 0m, r.Amount.Amount));
         }
 
         // The sort is on the full DateTime value, so an invoice and a payment on the same day
@@ -272,7 +272,7 @@ public sealed class CustomerService : ICustomerService
         {
             PaymentNumber = await NextPaymentNumberAsync(ct),
             PaymentDate = clock.UtcNow,
-            PaymentType = PaymentType.Receipt,
+            PaymentType = PaymentType.CustomerPayment,
             PaymentMethod = req.Method,
             CustomerId = customer.Id,
             Amount = req.Amount,
@@ -291,7 +291,7 @@ public sealed class CustomerService : ICustomerService
         {
             treasury.StageRecord(
                 CashDirection.In,
-                CashSource.Payment,
+                CashSource.Customer,
                 req.Amount,
                 "Payment",
                 pay.Id,

@@ -51,10 +51,10 @@ public sealed class SupplierService : ISupplierService
                 s.Id, s.Code, s.NameAr, s.Phone,
                 s.CurrentBalance, s.IsActive,
                 LastInvoiceAt = _db.PurchaseInvoices
-                    .Where(i => i.SupplierId == s.Id && i.Status == PurchaseInvoiceStatus.Posted)
+                    .Where(i => i.SupplierId == s.Id && i.Status == InvoiceStatus.Confirmed)
                     .Max(i => (DateTime?)i.InvoiceDate),
                 TotalPurchasesAmount = _db.PurchaseInvoices
-                    .Where(i => i.SupplierId == s.Id && i.Status == PurchaseInvoiceStatus.Posted)
+                    .Where(i => i.SupplierId == s.Id && i.Status == InvoiceStatus.Confirmed)
                     .Sum(i => (double?)i.Total.Amount) ?? 0
             })
             .ToListAsync(ct);
@@ -76,11 +76,11 @@ public sealed class SupplierService : ISupplierService
         // Only posted invoices count toward the total, the invoice count and the last invoice
         // date.
         var totalPurchases = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.SupplierId == s.Id && i.Status == PurchaseInvoiceStatus.Posted)
+            .Where(i => i.SupplierId == s.Id && i.Status == InvoiceStatus.Confirmed)
             .SumAsync(i => (double?)i.Total.Amount, ct) ?? 0;
-        var invoiceCount = await _db.PurchaseInvoices.AsNoTracking().CountAsync(i => i.SupplierId == s.Id && i.Status == PurchaseInvoiceStatus.Posted, ct);
+        var invoiceCount = await _db.PurchaseInvoices.AsNoTracking().CountAsync(i => i.SupplierId == s.Id && i.Status == InvoiceStatus.Confirmed, ct);
         var lastAt = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.SupplierId == s.Id && i.Status == PurchaseInvoiceStatus.Posted)
+            .Where(i => i.SupplierId == s.Id && i.Status == InvoiceStatus.Confirmed)
             .MaxAsync(i => (DateTime?)i.InvoiceDate, ct);
         return new SupplierDetail(
             s.Id, s.Code, s.NameAr,
@@ -191,7 +191,7 @@ public sealed class SupplierService : ISupplierService
 
         // purchase invoices (increase supplier balance)
         var invs = await _db.PurchaseInvoices.AsNoTracking()
-            .Where(i => i.SupplierId == id && i.Status == PurchaseInvoiceStatus.Posted
+            .Where(i => i.SupplierId == id && i.Status == InvoiceStatus.Confirmed
                         && i.InvoiceDate >= startUtc && i.InvoiceDate < endUtc)
             .Select(i => new { i.InvoiceDate, i.InvoiceNumber, i.Total })
             .ToListAsync(ct);
@@ -208,7 +208,7 @@ public sealed class SupplierService : ISupplierService
         foreach (var inv in invs)
             entries.Add((inv.InvoiceDate, StatementEntryKind.PurchaseInvoice, inv.InvoiceNumber, "فاتورة شراء", 0m, inv.Total.Amount));
         foreach (var p in pmts)
-            entries.Add((p.PaymentDate, StatementEntryKind.Payment, p.PaymentNumber, p.Notes ?? "سداد", p.Amount.Amount, 0m));
+            entries.Add((p.PaymentDate, StatementEntryKind.SupplierPayment, p.PaymentNumber, p.Notes ?? "سداد", p.Amount.Amount, 0m));
         // List.Sort is not stable, so an invoice and a payment with the same timestamp may come
         // out in either order.
         entries.Sort((a, b) => a.At.CompareTo(b.At));
@@ -242,7 +242,7 @@ public sealed class SupplierService : ISupplierService
         {
             PaymentNumber = await NextPaymentNumberAsync(ct),
             PaymentDate = _clock.UtcNow,
-            PaymentType = PaymentType.ToSupplier,
+            PaymentType = PaymentType.SupplierPayment,
             PaymentMethod = req.Method,
             SupplierId = supplier.Id,
             Amount = req.Amount,
@@ -262,11 +262,12 @@ public sealed class SupplierService : ISupplierService
         {
             _treasury.StageRecord(
                 direction: CashDirection.Out,
-                source: CashSource.Payment,
+                source: CashSource.Supplier,
                 amount: req.Amount,
-                sourceType: "Payment",
-                sourceId: pay.Id,
-                description: $"دفعة لـ {supplier.NameAr} ({supplier.Code})");
+                referenceType: "Payment",
+                referenceId: pay.Id,
+                shiftId: null,
+                notes: $"دفعة لـ {supplier.NameAr} ({supplier.Code})");
         }
 
         // Posting runs before SaveChangesAsync, so the payment, balance change, staged cash and

@@ -145,7 +145,7 @@ public sealed class PurchaseService : IPurchaseService
             DiscountAmount = Money.Zero(subtotal.CurrencyCode),
             Total = total,
             Status = InvoiceStatus.Draft,
-            PaymentStatus = PaymentStatus.Unpaid,
+            PaymentStatus = PaymentStatus.Credit,
             Lines = lines.ToList()
         };
 

@@ -53,9 +53,9 @@ public static class PromotionEngine
             // value never matches.
             var targeted = p.AppliesTo switch
             {
-                DiscountAppliesTo.Product => p.TargetId is { } tProd && tProd == productId,
+                DiscountAppliesTo.Item => p.TargetId is { } tProd && tProd == productId,
                 DiscountAppliesTo.Category => categoryId is { } cid && p.TargetId is { } tCat && tCat == cid,
-                DiscountAppliesTo.WholeInvoice => true,
+                DiscountAppliesTo.AllProducts => true,
                 _ => false,
             };
             if (!targeted) continue;
@@ -64,8 +64,8 @@ public static class PromotionEngine
             // is capped at the line gross; an unknown type yields zero.
             var amount = p.DiscountType switch
             {
-                DiscountType.Percentage => Math.Round((lineGross.Amount * (p.Value / 100m)), 2, MidpointRounding.AwayFromZero),
-                DiscountType.FixedAmount => Math.Min(p.Value, lineGross.Amount),
+                DiscountType.PercentOff => Math.Round((lineGross.Amount * (p.Value / 100m)), 2, MidpointRounding.AwayFromZero),
+                DiscountType.AmountOff => Math.Min(p.Value, lineGross.Amount),
                 _ => 0m,
             };
             // On equal amounts the earlier promotion in the list is kept, and negative amounts

@@ -324,7 +324,7 @@ public sealed class SalesService : ISalesService
                 {
                     ProductId = line.ProductId,
                     WarehouseId = inv.WarehouseId,
-                    MovementType = MovementType.Out,
+                    MovementType = MovementType.Sale,
                     Quantity = -line.Quantity,
                     CostAtMovement = cost,
                     ReferenceType = "SaleInvoice",
@@ -345,7 +345,7 @@ public sealed class SalesService : ISalesService
                 {
                     PaymentNumber = $"PAY-{_clock.UtcNow.Year}-{++seq:D6}",
                     PaymentDate = _clock.UtcNow,
-                    PaymentType = PaymentType.Receipt,
+                    PaymentType = PaymentType.CustomerPayment,
                     PaymentMethod = p.Method,
                     CustomerId = inv.CustomerId,
                     SupplierId = null,
@@ -373,7 +373,7 @@ public sealed class SalesService : ISalesService
             // 3) Payment status: any credit portion makes it at least partial.
             inv.PaymentStatus = !hasCredit
                 ? PaymentStatus.Paid
-                : (paid.Amount >= inv.Total.Amount ? PaymentStatus.Paid : PaymentStatus.Partial);
+                : (paid.Amount >= inv.Total.Amount ? PaymentStatus.Paid : PaymentStatus.PartiallyPaid);
 
             // 3b) Credit sale → the unpaid balance becomes a receivable on the customer's account.
             if (inv.Customer is { } custForBalance && hasCredit)
@@ -400,7 +400,7 @@ public sealed class SalesService : ISalesService
                     _db.LoyaltyPointsTransactions.Add(new LoyaltyPointsTransaction
                     {
                         CustomerId = customer.Id,
-                        TransactionType = LoyaltyTransactionType.Earned,
+                        TransactionType = LoyaltyTransactionType.Earn,
                         Points = pointsEarned,
                         ReferenceInvoiceId = inv.Id,
                         Description = $"شراء فاتورة {inv.InvoiceNumber}"
@@ -619,8 +619,8 @@ public sealed class SalesService : ISalesService
             Status: inv.Status,
             PaymentStatus: inv.PaymentStatus,
             Subtotal: inv.Subtotal,
-            Discount: inv.DiscountAmount,
-            Tax: inv.TaxAmount,
+            DiscountAmount: inv.DiscountAmount,
+            TaxAmount: inv.TaxAmount,
             Total: inv.Total,
             Notes: inv.Notes,
             Lines: inv.Lines

@@ -12,7 +12,8 @@ namespace RalteRel.Shared.Enums
         /// </summary>
         Draft,
         Confirmed,
-        Returned
+        Returned,
+        Cancelled
     }
 
     /// <summary>
@@ -37,7 +38,8 @@ namespace RalteRel.Shared.Enums
         /// </summary>
         Paid,
         PartiallyPaid,
-        Credit
+        Credit,
+        Pending
     }
 
     /// <summary>

@@ -121,7 +121,7 @@ public sealed class ReturnService : IReturnService
             .ToDictionaryAsync(x => x.ProductId, x => (decimal)x.Qty, ct);
 
         // Validate refund target.
-        if (req.RefundMethod == RefundMethod.CreditToAccount && inv.CustomerId is null)
+        if (req.RefundMethod == RefundMethod.CreditToCustomer && inv.CustomerId is null)
             return Result<RefundReceipt>.Fail("الإرجاع لرصيد العميل يتطلب فاتورة مرتبطة بعميل.");
 
         // Build the per-line computation: for each selected line, find the original
@@ -202,7 +202,7 @@ public sealed class ReturnService : IReturnService
                 PaymentNumber = paymentNo,
                 PaymentDate = _clock.UtcNow,
                 PaymentType = PaymentType.Refund,
-                PaymentMethod = req.RefundMethod == RefundMethod.Cash ? PaymentMethod.Cash : PaymentMethod.CustomerBalance,
+                PaymentMethod = req.RefundMethod == RefundMethod.Cash ? PaymentMethod.Cash : PaymentMethod.Credit,
                 CustomerId = inv.CustomerId,
                 Amount = refundTotal,
                 ReferenceInvoiceId = inv.Id,
@@ -212,10 +212,10 @@ public sealed class ReturnService : IReturnService
             // 3) Treasury effect — only real cash goes through the cashier drawer.
             if (req.RefundMethod == RefundMethod.Cash)
             {
-                _treasury.StageRecord(CashDirection.Outbound, CashSource.Payment,
+                _treasury.StageRecord(CashDirection.Out, CashSource.Refund,
                     refundTotal, "SaleInvoice", inv.Id, null, $"إرجاع #{paymentNo} على فاتورة {inv.InvoiceNumber}");
             }
-            if (req.RefundMethod == RefundMethod.CreditToAccount && inv.Customer is not null)
+            if (req.RefundMethod == RefundMethod.CreditToCustomer && inv.Customer is not null)
             {
                 // Credit back to the customer's account — only the account balance moves.
                 // If currencies differ, the balance is only set when it is still zero.

@@ -4,15 +4,14 @@ using RalteRel.Shared.Enums;
 namespace RalteRel.Business.Sales.Returns;
 
 /// <summary>
-/// CustomerId is nullable, so an invoice may have no linked customer while CustomerName is still a
-/// non-nullable string.
+/// CustomerId and CustomerName are null when the invoice has no linked customer.
 /// </summary>
 public sealed record ReturnableInvoice(
     Guid InvoiceId,
     string InvoiceNumber,
     DateTime InvoiceDate,
     Guid? CustomerId,
-    string CustomerName,
+    string? CustomerName,
     Money OriginalTotal,
     InvoiceStatus Status,
     IReadOnlyList<ReturnableLine> Lines);
