@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -185,8 +186,11 @@ public class RalteRelDbContext : DbContext
                 values[c.Metadata.Name] = c.Properties.ToDictionary(
                     ip => ip.Metadata.Name, ip => original ? ip.OriginalValue : ip.CurrentValue);
         }
-        return JsonSerializer.Serialize(values);
+        return JsonSerializer.Serialize(values, AuditJson);
     }
+
+    // Arabic text stays readable on the Audit page instead of \uXXXX escapes.
+    private static readonly JsonSerializerOptions AuditJson = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private sealed class PhoneNumberConverter() : ValueConverter<PhoneNumber, string>(
         v => v.E164, s => PhoneNumber.Parse(s, null));
