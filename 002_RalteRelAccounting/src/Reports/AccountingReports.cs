@@ -75,7 +75,7 @@ public sealed class AccountingReports : IAccountingReports
         var cogs = accounts
             .Where(a => !a.IsHeader && a.AccountType == AccountType.Revenue &&
                         (a.Code.StartsWith("42") || a.Code.StartsWith("43")))
-            .Select(a => new IncomeLine(a.Code, a.NameAr, new Money(a.Balance, currency)))
+            .Select(a => new IncomeLine(a.Code, a.NameAr, new Money(-a.Balance, currency)))
             .ToList();
 
         // Operating expenses: expense accounts other than 51x
