@@ -67,7 +67,7 @@ public sealed class ArabicTextProcessor : IArabicTextProcessor
             var iso = Isolated(c);
             sb.Append((joinsBefore, joinsAfter) switch
             {
-                (true, true) => Pick(printable, c, (char)(iso + 3), (char)(iso + 2)),
+                (true, true) => Pick(printable, c, (char)(iso + 3), (char)(iso + 2), iso),
                 (true, false) => Pick(printable, c, (char)(iso + 1), iso),
                 (false, true) => Pick(printable, c, (char)(iso + 2), iso),
                 _ => Pick(printable, c, iso),
