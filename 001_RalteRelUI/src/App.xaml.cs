@@ -22,7 +22,7 @@ public partial class App : System.Windows.Application
 
         // The static logger is set before the host is built so startup and host-building failures
         // are still logged; UseSerilog then routes host logging through it.
-        Log.Logger = BuildLogger();
+        Log.Logger = ServiceConfiguration.BuildLogger();
         Log.Information("RalteRel starting. AppData={AppData}", AppPaths.AppDataRoot);
 
         AppHost = Host.CreateDefaultBuilder()
@@ -87,33 +87,6 @@ public partial class App : System.Windows.Application
         }
 
         base.OnExit(e);
-    }
-
-    private static Serilog.ILogger BuildLogger()
-    {
-        return new LoggerConfiguration()
-            .MinimumLevel.Information()
-            .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
-            .Enrich.FromLogContext()
-            .WriteTo.File(
-                AppPaths.LogFile,
-                rollingInterval: Serilog.RollingInterval.Day,
-                rollOnFileSizeLimit: false,
-                fileSizeLimitBytes: 1_073_741_824,  // 1 GB per day
-                shared: false,                      // not shared — only this process writes
-                flushToDiskInterval: default,
-                outputTemplate: "[{Timestamp:HH:mm:ss.fff} {Level:u3}] {SourceContext} :: {Message:lj}{NewLine}{Exception}",
-                retainedFileCountLimit: 30)
-            .WriteTo.SQLite(
-                AppPaths.LogDb,
-                tableName: "Events",
-                restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Information,
-                storeTimestampInUtc: true,
-                retentionPeriod: TimeSpan.FromDays(60),
-                batchSize: 100,
-                maxDatabaseSize: 10,
-                rollOver: true)
-            .CreateLogger();
     }
 
     /// <summary>

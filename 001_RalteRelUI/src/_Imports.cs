@@ -14,3 +14,5 @@ global using Microsoft.Extensions.Logging;
 global using MudBlazor;
 global using RalteRel.UI.Components;
 global using RalteRel.UI.Components.Layout;
+// MudBlazor has a DateRange too; the pages mean the value object.
+global using DateRange = RalteRel.Core.ValueObjects.DateRange;

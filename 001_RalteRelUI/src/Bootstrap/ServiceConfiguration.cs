@@ -28,6 +28,7 @@ using RalteRel.Core.Abstractions;
 using RalteRel.Data;
 using RalteRel.Licensing;
 using RalteRel.Printing.Arabic;
+using RalteRel.Printing.Renderers;
 using RalteRel.Reports.Excel;
 using RalteRel.Reports.Inventory;
 using RalteRel.Reports.Parties;
@@ -140,5 +141,32 @@ public static class ServiceConfiguration
     public static IServiceCollection AddRalteRelLogging(this IServiceCollection services, Microsoft.Extensions.Configuration.IConfiguration configuration)
     {
         return services;
+    }
+
+    public static Serilog.ILogger BuildLogger()
+    {
+        return new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
+            .Enrich.FromLogContext()
+            .WriteTo.File(
+                AppPaths.LogFile,
+                rollingInterval: Serilog.RollingInterval.Day,
+                rollOnFileSizeLimit: false,
+                fileSizeLimitBytes: 1_073_741_824,  // 1 GB per day
+                shared: false,                      // not shared — only this process writes
+                flushToDiskInterval: default,
+                outputTemplate: "[{Timestamp:HH:mm:ss.fff} {Level:u3}] {SourceContext} :: {Message:lj}{NewLine}{Exception}",
+                retainedFileCountLimit: 30)
+            .WriteTo.SQLite(
+                AppPaths.LogDb,
+                tableName: "Events",
+                restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Information,
+                storeTimestampInUtc: true,
+                retentionPeriod: TimeSpan.FromDays(60),
+                batchSize: 100,
+                maxDatabaseSize: 10,
+                rollOver: true)
+            .CreateLogger();
     }
 }

@@ -10,7 +10,8 @@ public sealed record CustomerSearchQuery(
     bool CreditorsOnly = false,
     bool IncludeInactive = false,
     int Page = 1,
-    int PageSize = 50);
+    int PageSize = 50,
+    bool InactiveOnly = false);
 
 /// <summary>
 /// List row for customer search results; TotalPurchases and LastInvoiceAt sit beside the balance so

@@ -45,7 +45,8 @@ public sealed class CustomerService : ICustomerService
         int pageSize = Math.Clamp(query.PageSize, 1, 200);
 
         var q = db.Customers.AsNoTracking();
-        if (!query.IncludeInactive) q = q.Where(c => c.IsActive);
+        if (!query.IncludeInactive && !query.InactiveOnly) q = q.Where(c => c.IsActive);
+        if (query.InactiveOnly) q = q.Where(c => !c.IsActive);
         // A positive balance means the customer owes money and a negative one means credit held
         // for them. The two filters exclude each other, so turning both on gives an empty page.
         if (query.DebtorsOnly) q = q.Where(c => c.CurrentBalance.Amount > 0);

@@ -35,7 +35,8 @@ public sealed class SupplierService : ISupplierService
         var page = Math.Max(1, query.Page);
         var pageSize = Math.Clamp(query.PageSize, 1, 200);
         var q = _db.Suppliers.AsNoTracking();
-        if (!query.IncludeInactive) q = q.Where(s => s.IsActive);
+        if (!query.IncludeInactive && !query.InactiveOnly) q = q.Where(s => s.IsActive);
+        if (query.InactiveOnly) q = q.Where(s => !s.IsActive);
         // Creditors means a balance above zero, which is money owed to the supplier.
         if (query.CreditorsOnly) q = q.Where(s => s.CurrentBalance.Amount > 0);
         if (!string.IsNullOrWhiteSpace(query.Text))

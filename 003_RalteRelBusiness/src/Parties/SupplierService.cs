@@ -13,7 +13,8 @@ public sealed record SupplierSearchQuery(
     bool CreditorsOnly = false,
     bool IncludeInactive = false,
     int Page = 1,
-    int PageSize = 50);
+    int PageSize = 50,
+    bool InactiveOnly = false);
 /// <summary>
 /// LastInvoiceAt is null for a supplier with no recorded invoice.
 /// </summary>

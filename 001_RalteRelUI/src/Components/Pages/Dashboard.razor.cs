@@ -525,7 +525,7 @@ public class Dashboard : ComponentBase
     private static (string color, string bg) AlertColor(AlertSeverity s) => s switch
     {
         AlertSeverity.Warning  => ("var(--mx-warning)", "rgba(212,175,55,0.1)"),
-        AlertSeverity.Critical => ("var(--mx-danger)",  "rgba(176,42,55,0.1)"),
+        AlertSeverity.Danger => ("var(--mx-danger)",  "rgba(176,42,55,0.1)"),
         _                      => ("#87CEEB",            "rgba(70,130,180,0.1)")
     };
 }

@@ -399,7 +399,7 @@ public class Detail : ComponentBase
         b.CloseElement();
         b.AddMarkupContent(182, "\n                        ");
         b.OpenElement(183, "option");
-        b.AddAttribute(184, "value", (object)PaymentMethod.Transfer);
+        b.AddAttribute(184, "value", (object)PaymentMethod.BankTransfer);
         b.AddMarkupContent(185, "تحويل");
         b.CloseElement();
         b.CloseElement();

@@ -224,9 +224,9 @@ public class Index : ComponentBase
         // of the three flags is true because they all come from the single _activeFilter key;
         // "all" leaves every flag false.
         var q = new CustomerSearchQuery(
-            SearchText:   string.IsNullOrWhiteSpace(_search) ? null : _search,
-            OnlyDebtors:  _activeFilter == "debtors",
-            OnlyCreditors:_activeFilter == "creditors",
+            Text:         string.IsNullOrWhiteSpace(_search) ? null : _search,
+            DebtorsOnly:  _activeFilter == "debtors",
+            CreditorsOnly:_activeFilter == "creditors",
             InactiveOnly: _activeFilter == "inactive",
             Page: 1, PageSize: 200);
 

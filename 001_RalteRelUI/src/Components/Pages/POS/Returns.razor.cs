@@ -372,7 +372,7 @@ public class Returns : ComponentBase
         AddOption(builder, 36, RefundMethod.Cash, "نقدي", false);
         builder.AddMarkupContent(37, "\n                            ");
         builder.OpenElement(38, "option");
-        builder.AddAttribute(39, "value", (object)RefundMethod.RefundToAccount);
+        builder.AddAttribute(39, "value", (object)RefundMethod.CreditToCustomer);
         // The account option stays visible for walk-ins but cannot be chosen, because there is no
         // customer balance to credit.
         builder.AddAttribute(40, "disabled", isWalkIn);
@@ -479,7 +479,7 @@ public class Returns : ComponentBase
         // invoices that are not Posted.
         var cannotConfirm = _processing
                             || EstimatedRefund <= 0m
-                            || invoice.Status != InvoiceStatus.Posted;
+                            || invoice.Status != InvoiceStatus.Confirmed;
 
         builder.OpenElement(17, "button");
         builder.AddAttribute(18, "type", "button");
@@ -524,7 +524,7 @@ public class Returns : ComponentBase
             {
                 _lookupError = "لم يتم العثور على فاتورة بهذا الرقم.";
             }
-            else if (!_invoice.CustomerId.HasValue && _refundMethod == RefundMethod.RefundToAccount)
+            else if (!_invoice.CustomerId.HasValue && _refundMethod == RefundMethod.CreditToCustomer)
             {
                 // A walk-in invoice has no customer account, and its account option is rendered
                 // disabled. A RefundToAccount choice carried over from an earlier invoice would be
@@ -599,7 +599,7 @@ public class Returns : ComponentBase
                 OriginalInvoiceId: _invoice.InvoiceId,
                 Lines: lines,
                 Reason: _reason,
-                OtherReasonText: _reason == ReturnReason.Other ? _otherReason : null,
+                OtherReason: _reason == ReturnReason.Other ? _otherReason : null,
                 RefundMethod: _refundMethod);
 
             var result = await ReturnSvc.ProcessAsync(request);

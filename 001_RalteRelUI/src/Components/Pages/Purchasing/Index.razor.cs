@@ -182,7 +182,7 @@ public class Index : ComponentBase
     {
         _loading = true;
         // Only the first page of 100 matches is fetched; later matches are never listed here.
-        var result = await Purchases.SearchAsync(new PurchaseSearchQuery(Page: 1, PageSize: 100, Search: _search));
+        var result = await Purchases.SearchAsync(new PurchaseSearchQuery(Page: 1, PageSize: 100, Text: _search));
         _rows = result.Items.ToList();
         _loading = false;
     }

@@ -395,11 +395,10 @@ public class Audit : ComponentBase
         _loading = true;
         AuditActionType? act = Enum.TryParse<AuditActionType>(_actionFilter, out var parsed) ? parsed : null;
         var query = new AuditSearchQuery(
-            EntityId: null,
             Action: act,
             EntityName: string.IsNullOrWhiteSpace(_entityName) ? null : _entityName.Trim(),
-            From: _fromDate,
-            To: _toDate,
+            FromDate: _fromDate,
+            ToDate: _toDate,
             SearchText: string.IsNullOrWhiteSpace(_search) ? null : _search.Trim(),
             Page: _page,
             PageSize: PageSize);

@@ -234,9 +234,9 @@ public class Index : ComponentBase
         // Each keystroke and filter click starts a new search without cancelling the previous one,
         // so whichever call finishes last decides _rows, even if it is for older input.
         var page = await Suppliers.SearchAsync(new SupplierSearchQuery(
-            Search:     string.IsNullOrWhiteSpace(_search) ? null : _search,
-            OnlyCreditors: _activeFilter == FilterCreditors,
-            OnlyInactive:  _activeFilter == FilterInactive,
+            Text:       string.IsNullOrWhiteSpace(_search) ? null : _search,
+            CreditorsOnly: _activeFilter == FilterCreditors,
+            InactiveOnly:  _activeFilter == FilterInactive,
             Page: 1, PageSize: 200));
         _rows = page.Items.ToList();
         _loading = false;

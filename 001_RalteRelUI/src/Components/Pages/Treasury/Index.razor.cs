@@ -575,9 +575,9 @@ public class Index : ComponentBase
     private static string SourceLabel(CashSource s) => s switch
     {
         CashSource.Sale => "مبيعات",
-        CashSource.SaleReturn => "مرتجعات",
-        CashSource.CustomerPayment => "تحصيل عملاء",
-        CashSource.SupplierPayment => "دفع موردين",
+        CashSource.Refund => "مرتجعات",
+        CashSource.Customer => "تحصيل عملاء",
+        CashSource.Supplier => "دفع موردين",
         CashSource.Expense => "مصروفات",
         CashSource.Manual => "يدوي",
         CashSource.OpeningBalance => "رصيد افتتاحي",
