@@ -1,10 +1,9 @@
 using System.Runtime.CompilerServices;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using RalteRel.Business.Authentication;
 using RalteRel.Core.Abstractions;
 using RalteRel.Data;
+using RalteRel.UI.Bootstrap;
 
 namespace RalteRel.Tests;
 
@@ -74,58 +73,9 @@ public sealed class TestHost : IAsyncDisposable
         Assert.True(result.Success, string.Join(", ", result.Errors));
     }
 
-    /// <summary>Until the program's project builds, the registrations of its ServiceConfiguration.</summary>
-    private static void Register(IServiceCollection services, IConfiguration configuration)
-    {
-        services.AddSingleton<IClock, RalteRel.Business.SystemClock>();
-        services.AddSingleton<IPasswordHasher, RalteRel.Business.Identity.PasswordHasher>();
-        services.AddDbContext<RalteRelDbContext>(o => o.UseSqlite(configuration.GetConnectionString("Default")));
-        services.AddScoped<DbInitializer>();
-        services.AddScoped<RalteRel.Data.Seeding.SystemSeeder>();
-        services.AddScoped<RalteRel.Data.Seeding.AccountingSeeder>();
-        services.AddScoped<RalteRel.Data.Seeding.SampleDataSeeder>();
-
-        services.AddSingleton<CurrentUserService>();
-        services.AddSingleton<ICurrentUser>(sp => sp.GetRequiredService<CurrentUserService>());
-        services.AddSingleton<IPermissionService, PermissionService>();
-        services.AddSingleton<ISessionService, SessionService>();
-        services.AddSingleton<LoginAttemptTracker>();
-        services.AddScoped<IAuthenticationService, AuthenticationService>();
-        services.AddScoped<RalteRel.Business.Users.IUserManagementService, RalteRel.Business.Users.UserManagementService>();
-        services.AddScoped<RalteRel.Business.Products.IProductService, RalteRel.Business.Products.ProductService>();
-        services.AddScoped<RalteRel.Business.Products.ICategoryService, RalteRel.Business.Products.CategoryService>();
-        services.AddScoped<RalteRel.Business.Products.IUnitOfMeasureService, RalteRel.Business.Products.UnitOfMeasureService>();
-        services.AddScoped<RalteRel.Business.Purchasing.IPurchaseService, RalteRel.Business.Purchasing.PurchaseService>();
-        services.AddScoped<RalteRel.Business.Inventory.IStockCountService, RalteRel.Business.Inventory.StockCountService>();
-        services.AddScoped<RalteRel.Business.Sales.ISalesService, RalteRel.Business.Sales.SalesService>();
-        services.AddScoped<RalteRel.Business.Sales.Returns.IReturnService, RalteRel.Business.Sales.Returns.ReturnService>();
-        services.AddScoped<RalteRel.Business.Treasury.Shifts.IShiftService, RalteRel.Business.Treasury.Shifts.ShiftService>();
-        services.AddScoped<RalteRel.Business.Treasury.ITreasuryService, RalteRel.Business.Treasury.TreasuryService>();
-        services.AddScoped<RalteRel.Business.Expenses.IExpenseService, RalteRel.Business.Expenses.ExpenseService>();
-        services.AddScoped<RalteRel.Accounting.IAccountService, RalteRel.Accounting.AccountService>();
-        services.AddScoped<RalteRel.Accounting.IJournalingService, RalteRel.Accounting.JournalingService>();
-        services.AddScoped<RalteRel.Accounting.Posting.IPostingService, RalteRel.Accounting.Posting.PostingService>();
-        services.AddScoped<RalteRel.Accounting.Reports.IAccountingReports, RalteRel.Accounting.Reports.AccountingReports>();
-        services.AddScoped<RalteRel.Accounting.Close.IPeriodCloseService, RalteRel.Accounting.Close.PeriodCloseService>();
-        services.AddScoped<RalteRel.Reports.Sales.ISalesReports, RalteRel.Reports.Sales.SalesReports>();
-        services.AddScoped<RalteRel.Reports.Inventory.IInventoryReports, RalteRel.Reports.Inventory.InventoryReports>();
-        services.AddScoped<RalteRel.Reports.Parties.IPartyReports, RalteRel.Reports.Parties.PartyReports>();
-        services.AddScoped<RalteRel.Reports.Treasury.ITreasuryReports, RalteRel.Reports.Treasury.TreasuryReports>();
-        services.AddSingleton<RalteRel.Reports.Excel.IExcelExporter, RalteRel.Reports.Excel.ExcelExporter>();
-        services.AddScoped<RalteRel.Business.Dashboard.IDashboardService, RalteRel.Business.Dashboard.DashboardService>();
-        services.AddScoped<RalteRel.Business.Backup.IBackupService, RalteRel.Business.Backup.BackupService>();
-        services.AddScoped<RalteRel.Business.Audit.IAuditLogService, RalteRel.Business.Audit.AuditLogService>();
-        services.AddScoped<RalteRel.Business.Configuration.ISettingsService, RalteRel.Business.Configuration.SettingsService>();
-        services.AddScoped<RalteRel.Business.Configuration.IDomainSeeder, RalteRel.Business.Configuration.DomainSeeder>();
-        services.AddScoped<RalteRel.Business.Updates.IUpdateService, RalteRel.Business.Updates.UpdateService>();
-        services.AddSingleton<RalteRel.Licensing.IHardwareFingerprint, RalteRel.Licensing.HardwareFingerprint>();
-        services.AddScoped<RalteRel.Licensing.ILicenseService, RalteRel.Licensing.LicenseService>();
-        services.AddSingleton<RalteRel.Printing.Arabic.IArabicTextProcessor, RalteRel.Printing.Arabic.ArabicTextProcessor>();
-        services.AddScoped<RalteRel.Business.Printing.IPrinterService, RalteRel.Business.Printing.PrinterService>();
-        services.AddScoped<RalteRel.Printing.Renderers.ReceiptRenderer>();
-        services.AddScoped<RalteRel.Business.Parties.ICustomerService, RalteRel.Business.Parties.CustomerService>();
-        services.AddScoped<RalteRel.Business.Parties.ISupplierService, RalteRel.Business.Parties.SupplierService>();
-    }
+    /// <summary>The program's own registrations (Bootstrap/ServiceConfiguration), less the window's.</summary>
+    private static void Register(IServiceCollection services, IConfiguration configuration) =>
+        services.AddRalteRelCore().AddRalteRelData(configuration).AddRalteRelBusiness();
 
     public async ValueTask DisposeAsync()
     {
