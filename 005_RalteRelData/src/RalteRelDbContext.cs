@@ -82,6 +82,10 @@ public class RalteRelDbContext : DbContext
         // Money's members are read-only, so each Money property is mapped by hand.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes().ToList())
         {
+            // Ids are set in BaseEntity, so a new row added through a tracked parent's collection
+            // must be inserted rather than taken for an existing row.
+            if (typeof(BaseEntity).IsAssignableFrom(entityType.ClrType))
+                modelBuilder.Entity(entityType.ClrType).Property(nameof(BaseEntity.Id)).ValueGeneratedNever();
             foreach (var property in entityType.ClrType.GetProperties().Where(p => p.PropertyType == typeof(Money)))
             {
                 modelBuilder.Entity(entityType.ClrType).ComplexProperty(typeof(Money), property.Name, money =>
