@@ -86,7 +86,7 @@ public sealed class SalesReports : ISalesReports
         return new DailySalesSummary(
             date,
             InvoiceCount: invoices.Count,
-            GrossSales: new Money(invoices.Sum(i => i.Subtotal + i.Discount), currency),
+            GrossSales: new Money(invoices.Sum(i => i.Subtotal), currency),
             Discounts: new Money(invoices.Sum(i => i.Discount), currency),
             Tax: new Money(invoices.Sum(i => i.Tax), currency),
             NetSales: new Money(invoices.Sum(i => i.Total), currency),
