@@ -219,8 +219,10 @@ public sealed class CustomerService : ICustomerService
             .Select(i => new { i.InvoiceDate, i.InvoiceNumber, i.Total })
             .ToListAsync(ct);
 
+        // A sale's credit part is recorded as a payment but no money came in: the invoice stays owed.
         var rawPayments = await db.Payments.AsNoTracking()
             .Where(p => p.CustomerId == id && p.PaymentDate >= startUtc && p.PaymentDate < endUtc)
+            .Where(p => p.PaymentType != PaymentType.CustomerPayment || p.PaymentMethod != PaymentMethod.Credit)
             .Select(p => new { p.PaymentDate, p.PaymentNumber, p.Amount, p.PaymentType, p.Notes })
             .ToListAsync(ct);
 

@@ -333,7 +333,15 @@ public sealed class SalesService : ISalesService
                 });
             }
 
-            // 2) Payments + treasury.
+            // 2) Payments + treasury. The change is handed back out of the cash tendered, so the
+            // cash payments, the drawer and the journal entry record the cash kept.
+            var changeDue = paid.Amount - inv.Total.Amount;
+            payments = payments.Select(p =>
+            {
+                var back = p.Method == PaymentMethod.Cash ? Math.Clamp(changeDue, 0m, Math.Max(0m, p.Amount.Amount)) : 0m;
+                changeDue -= back;
+                return back == 0m ? p : p with { Amount = new Money(p.Amount.Amount - back, currency) };
+            }).ToList();
             var seq = await NextPaymentSequenceAsync(_clock.UtcNow.Year, ct);
             foreach (var p in payments)
             {
@@ -718,11 +726,10 @@ public sealed class SalesService : ISalesService
             lineResults.Add(lt);
         }
 
-        // Header fields are overwritten with whatever ComputeInvoice returns, including the
-        // discount, so the stored discount always matches the computed one.
+        // The header discount is the invoice's own discount (line discounts stay on the lines); it
+        // is fed back on every recompute, so the line-plus-invoice figure is not stored over it.
         var totals = PricingEngine.ComputeInvoice(lineResults, inv.DiscountAmount);
         inv.Subtotal = totals.Subtotal;
-        inv.DiscountAmount = totals.Discount;
         inv.TaxAmount = totals.Tax;
         inv.Total = totals.Total;
     }
