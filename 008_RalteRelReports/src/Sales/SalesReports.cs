@@ -43,7 +43,8 @@ public sealed class SalesReports : ISalesReports
                 LineCount = i.Lines.Count,
                 Total = i.Total.Amount,
                 Tax = i.TaxAmount.Amount,
-                Discount = i.DiscountAmount.Amount,
+                // Line discounts stay on the lines; the invoice's own discount is on the header.
+                Discount = i.DiscountAmount.Amount + i.Lines.Sum(l => l.DiscountAmount.Amount),
                 Subtotal = i.Subtotal.Amount,
             })
             .ToListAsync(ct);
