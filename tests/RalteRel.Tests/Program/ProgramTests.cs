@@ -51,7 +51,8 @@ public class ProgramTests
         using var connection = new SqliteConnection($"Data Source={AppPaths.LogDb};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = $"SELECT COUNT(*) FROM Events WHERE RenderedMessage LIKE '%{marker}%'";
+        command.CommandText = "SELECT COUNT(*) FROM Events WHERE RenderedMessage LIKE '%' || $marker || '%'";
+        command.Parameters.AddWithValue("$marker", marker);
         Assert.Equal(1L, command.ExecuteScalar());
         Assert.Contains(Directory.GetFiles(AppPaths.LogsPath, "ralterel-*.log"), f => File.ReadAllText(f).Contains(marker));
     }

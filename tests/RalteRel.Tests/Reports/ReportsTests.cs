@@ -27,12 +27,14 @@ public class ReportsTests
 
     /// <summary>A confirmed sale paying the exact total as <paramref name="pay"/> splits it (all cash by default).</summary>
     private static async Task<InvoiceDto> SellAsync(TestHost host, string code, decimal qty, string? customer = null,
-        decimal discount = 0, Func<decimal, (PaymentMethod, decimal)[]>? pay = null)
+        decimal discount = 0, Func<decimal, (PaymentMethod, decimal)[]>? pay = null, decimal lineDiscount = 0)
     {
         var sales = host.Get<ISalesService>();
         Guid? customerId = customer is null ? null : (await host.Db.Customers.SingleAsync(c => c.Code == customer)).Id;
         var id = (await sales.CreateDraftAsync(new(customerId, (await host.Db.Warehouses.SingleAsync()).Id, null))).Value;
         var draft = (await sales.AddLineAsync(id, new(null, null, code, qty, null))).Value!;
+        if (lineDiscount > 0)
+            draft = (await sales.ApplyLineDiscountAsync(id, draft.Lines[0].LineId, new(DiscountKind.Amount, lineDiscount, null))).Value!;
         if (discount > 0) draft = (await sales.ApplyDiscountAsync(id, new(DiscountKind.Amount, discount, null))).Value!;
         var payments = (pay ?? (t => [(PaymentMethod.Cash, t)]))(draft.Total.Amount)
             .Select(p => new PaymentRequest(p.Item1, Money.EGP(p.Item2), null)).ToList();
@@ -55,7 +57,7 @@ public class ReportsTests
     {
         await using var host = await HostAsync();
         var a = await SellAsync(host, "SKU-9016", 2, discount: 80, pay: t => [(PaymentMethod.Cash, 500), (PaymentMethod.Card, t - 500)]);
-        var b = await SellAsync(host, "SKU-9017", 1, "CUS-001", pay: t => [(PaymentMethod.Credit, t)]);
+        var b = await SellAsync(host, "SKU-9017", 1, "CUS-001", pay: t => [(PaymentMethod.Credit, t)], lineDiscount: 20);
         var sales = host.Get<ISalesService>();
         var draft = (await sales.CreateDraftAsync(new(null, a.WarehouseId, null))).Value;
         await sales.AddLineAsync(draft, new(null, null, "SKU-9017", 1, null));
@@ -63,8 +65,8 @@ public class ReportsTests
         var day = await host.Get<ISalesReports>().GetDailySalesAsync(Today);
 
         Assert.Equal(2, day.InvoiceCount);
-        // Gross is before any discount: 2 × 390 + 260.
-        Assert.Equal((1040m, 80m, a.Total.Amount + b.Total.Amount), (day.GrossSales.Amount, day.Discounts.Amount, day.NetSales.Amount));
+        // Gross is before any discount: 2 × 390 + 260; discounts are 80 on one invoice and 20 on a line.
+        Assert.Equal((1040m, 100m, a.Total.Amount + b.Total.Amount), (day.GrossSales.Amount, day.Discounts.Amount, day.NetSales.Amount));
         Assert.Equal(day.NetSales.Amount, day.GrossSales.Amount - day.Discounts.Amount + day.Tax.Amount);
         Assert.Equal((500m, a.Total.Amount - 500, 0m, b.Total.Amount),
             (day.CashTotal.Amount, day.CardTotal.Amount, day.BankTotal.Amount, day.CreditTotal.Amount));
