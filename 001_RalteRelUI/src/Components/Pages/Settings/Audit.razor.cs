@@ -486,7 +486,7 @@ public class Audit : ComponentBase
         {
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             return System.Text.Json.JsonSerializer.Serialize(doc,
-                new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                new System.Text.Json.JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
         catch { return json; }
     }
