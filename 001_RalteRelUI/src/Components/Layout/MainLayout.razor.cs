@@ -52,8 +52,9 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Render nothing until OnInitializedAsync has finished and the user is signed in, so the
-        // shell never appears before the redirect to /login.
-        if (!_authChecked || !Session.IsAuthenticated) return;
+        // shell never appears before the redirect to /login. After an idle timeout the session is
+        // already cleared, but the shell is still drawn so the session-expired dialog shows.
+        if (!_authChecked || (!Session.IsAuthenticated && !_sessionExpired)) return;
 
         // Sequence numbers are fixed per source position so the diff can match elements between
         // renders. Give new elements numbers not already used here.

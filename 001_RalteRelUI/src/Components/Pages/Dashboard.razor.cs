@@ -520,7 +520,7 @@ public class Dashboard : ComponentBase
     };
 
     /// <summary>
-    /// Severities other than Warning and Critical all use the same blue styling.
+    /// Severities other than Warning and Danger all use the same blue styling.
     /// </summary>
     private static (string color, string bg) AlertColor(AlertSeverity s) => s switch
     {
