@@ -608,14 +608,14 @@ public class Returns : ComponentBase
                 _processErrors.AddRange(result.Errors);
                 return;
             }
+            // Refresh original to show updated already-returned + remaining.
+            await LookupAsync();
+
             // A successful result is assumed to carry a receipt.
             var receipt = result.Value!;
             _successMessage = $"تم الإرجاع #{receipt.PaymentNumber}. " +
                               $"مبلغ الاسترداد: {receipt.RefundAmount.Amount:N2} {receipt.RefundAmount.CurrencyCode}." +
                               (receipt.OriginalFullyReturned ? " (الفاتورة الأصلية مرتجَعة بالكامل)" : "");
-
-            // Refresh original to show updated already-returned + remaining.
-            await LookupAsync();
         }
         catch (Exception ex)
         {
