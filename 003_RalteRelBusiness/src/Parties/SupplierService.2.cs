@@ -85,7 +85,7 @@ public sealed class SupplierService : ISupplierService
             .MaxAsync(i => (DateTime?)i.InvoiceDate, ct);
         return new SupplierDetail(
             s.Id, s.Code, s.NameAr,
-            s.Phone?.Display(),
+            s.Phone?.E164,
             s.Address, s.BankInfo, s.Notes,
             s.CurrentBalance,
             new Money((decimal)totalPurchases, s.CurrentBalance.CurrencyCode),

@@ -31,7 +31,7 @@ public class DailySales : ComponentBase
     {
         builder.OpenComponent<PageTitle>(0);
         builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
-            title.AddMarkupContent(2, "يومية المبيعات — سحاب برو")));
+            title.AddMarkupContent(2, "يومية المبيعات — مدير إكس")));
         builder.CloseComponent();
         // The whole page body renders only for holders of Reports.View. The page title is set
         // outside that check.
@@ -278,7 +278,7 @@ public class DailySales : ComponentBase
         };
 
         var xlsx = Excel.BuildTable(
-            branding: "سحاب برو",
+            branding: "مدير إكس",
             title: "يومية المبيعات",
             subtitle: $"تاريخ {_date:yyyy-MM-dd}",
             headers: headers,
