@@ -10,6 +10,7 @@ using RalteRel.Reports.Parties;
 using RalteRel.Reports.Sales;
 using RalteRel.Reports.Treasury;
 using RalteRel.Shared.Enums;
+using RalteRel.Tests.Business;
 
 namespace RalteRel.Tests.Reports;
 
@@ -17,13 +18,6 @@ public class ReportsTests
 {
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.UtcNow);
     private static DateRange TodayRange => new(Today, Today);
-
-    private static async Task<TestHost> HostAsync()
-    {
-        var host = await TestHost.CreateAsync(seedSamples: true);
-        await host.SignInAsAdminAsync();
-        return host;
-    }
 
     /// <summary>A confirmed sale paying the exact total as <paramref name="pay"/> splits it (all cash by default).</summary>
     private static async Task<InvoiceDto> SellAsync(TestHost host, string code, decimal qty, string? customer = null,
@@ -55,7 +49,7 @@ public class ReportsTests
     [Fact]
     public async Task Daily_sales_sum_confirmed_invoices_and_payments_per_method()
     {
-        await using var host = await HostAsync();
+        await using var host = await SellKit.StartAsync();
         var a = await SellAsync(host, "SKU-9016", 2, discount: 80, pay: t => [(PaymentMethod.Cash, 500), (PaymentMethod.Card, t - 500)]);
         var b = await SellAsync(host, "SKU-9017", 1, "CUS-001", pay: t => [(PaymentMethod.Credit, t)], lineDiscount: 20);
         var sales = host.Get<ISalesService>();
@@ -79,7 +73,7 @@ public class ReportsTests
     [Fact]
     public async Task Top_products_carry_margin_and_cashiers_split_cash_from_the_rest()
     {
-        await using var host = await HostAsync();
+        await using var host = await SellKit.StartAsync();
         var a = await SellAsync(host, "SKU-9016", 2, pay: t => [(PaymentMethod.Cash, 500), (PaymentMethod.Card, t - 500)]);
         var b = await SellAsync(host, "SKU-9017", 1);
         var reports = host.Get<ISalesReports>();
@@ -98,7 +92,7 @@ public class ReportsTests
     [Fact]
     public async Task Stock_on_hand_values_bought_stock_and_low_stock_lists_what_sold_out()
     {
-        await using var host = await HostAsync();
+        await using var host = await SellKit.StartAsync();
         decimal OnHand(string code) => host.Db.InventoryQuantities.Where(q => q.Product!.Code == code).Sum(q => q.Quantity);
         var bought = OnHand("SKU-9021") + 10;
         await BuyAsync(host, "SUP-003", "SKU-9021", 10, 380, DateTime.UtcNow);
@@ -120,7 +114,7 @@ public class ReportsTests
     [Fact]
     public async Task Top_customers_rank_by_total_and_aging_keeps_exactly_30_days_in_the_first_bucket()
     {
-        await using var host = await HostAsync();
+        await using var host = await SellKit.StartAsync();
         var credit = await SellAsync(host, "SKU-9017", 3, "CUS-003", pay: t => [(PaymentMethod.Credit, t)]);
         var cash = await SellAsync(host, "SKU-9017", 1, "CUS-001");
         await SellAsync(host, "SKU-9017", 1, "CUS-001");
@@ -149,7 +143,7 @@ public class ReportsTests
     [Fact]
     public async Task Expenses_by_category_total_and_share_within_the_range()
     {
-        await using var host = await HostAsync();
+        await using var host = await SellKit.StartAsync();
         var expenses = host.Get<IExpenseService>();
         foreach (var (days, category, amount) in new[] { (0, "إيجار", 200m), (0, "كهرباء", 100m), (0, "إيجار", 100m), (-40, "كهرباء", 500m) })
         {
