@@ -70,7 +70,9 @@ public sealed class AuditLogService : IAuditLogService
         if (!string.IsNullOrWhiteSpace(query.SearchText))
         {
             var text = query.SearchText.Trim();
-            q = q.Where(a => (a.Username != null && a.Username.Contains(text)) || a.EntityName.Contains(text));
+            q = q.Where(a => (a.Username != null && a.Username.Contains(text)) || a.EntityName.Contains(text)
+                || (a.OldValuesJson != null && a.OldValuesJson.Contains(text))
+                || (a.NewValuesJson != null && a.NewValuesJson.Contains(text)));
         }
 
         var page = Math.Max(1, query.Page);

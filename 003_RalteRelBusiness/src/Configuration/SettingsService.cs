@@ -72,6 +72,15 @@ public sealed class SettingsService : ISettingsService
         var row = await _db.Settings.FirstOrDefaultAsync(ct);
         if (row is null) return Result.Fail("سجل الإعدادات غير موجود.");
 
+        // The phone is checked before any other field is assigned, so a refused edit leaves the
+        // tracked row as it was.
+        if (string.IsNullOrWhiteSpace(req.ShopPhone))
+            row.ShopPhone = null;
+        else if (PhoneNumber.TryParse(req.ShopPhone, out var phone))
+            row.ShopPhone = phone;
+        else
+            return Result.Fail("رقم الهاتف غير صحيح.");
+
         row.ShopName = req.ShopName.Trim();
         row.CurrencyCode = req.CurrencyCode.ToUpperInvariant();
         row.Locale = req.Locale;
@@ -80,15 +89,6 @@ public sealed class SettingsService : ISettingsService
         // A blank or whitespace address is stored as null, not as an empty string.
         row.ShopAddress = string.IsNullOrWhiteSpace(req.ShopAddress) ? null : req.ShopAddress.Trim();
         if (req.ShopType is { } type) row.ShopType = type;
-
-        // The phone is validated after the other fields are assigned, but returning here skips
-        // SaveChangesAsync, so the tracked changes are not persisted by this call.
-        if (string.IsNullOrWhiteSpace(req.ShopPhone))
-            row.ShopPhone = null;
-        else if (PhoneNumber.TryParse(req.ShopPhone, out var phone))
-            row.ShopPhone = phone;
-        else
-            return Result.Fail("رقم الهاتف غير صحيح.");
 
         // Locale and Timezone are stored as given, without validation.
         await _db.SaveChangesAsync(ct);

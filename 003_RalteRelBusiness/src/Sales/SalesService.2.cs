@@ -378,10 +378,12 @@ public sealed class SalesService : ISalesService
                 }
             }
 
-            // 3) Payment status: any credit portion makes it at least partial.
+            // 3) Payment status: any credit portion makes it at least partial. The amount settled
+            // leaves the credit part and the change out.
             inv.PaymentStatus = !hasCredit
                 ? PaymentStatus.Paid
-                : (paid.Amount >= inv.Total.Amount ? PaymentStatus.Paid : PaymentStatus.PartiallyPaid);
+                : (payments.Where(p => p.Method != PaymentMethod.Credit && p.Amount.Amount > 0).Sum(p => p.Amount.Amount) >= inv.Total.Amount
+                    ? PaymentStatus.Paid : PaymentStatus.PartiallyPaid);
 
             // 3b) Credit sale → the unpaid balance becomes a receivable on the customer's account.
             if (inv.Customer is { } custForBalance && hasCredit)

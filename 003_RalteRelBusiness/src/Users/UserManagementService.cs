@@ -233,8 +233,8 @@ public sealed class UserManagementService : IUserManagementService
     private Task<bool> UsernameExistsAsync(string username, Guid? excludingUserId, CancellationToken ct)
     {
         // The comparison runs in the database on the trimmed name, so case rules follow the
-        // database collation.
-        return db.Users.AsNoTracking().AnyAsync(u =>
+        // database collation. Deleted users count too, as sign-in looks names up among them.
+        return db.Users.IgnoreQueryFilters().AsNoTracking().AnyAsync(u =>
             u.Username == username.Trim() &&
             (excludingUserId == null || u.Id != excludingUserId), ct);
     }

@@ -222,6 +222,9 @@ public class IdentityTests
 
         Assert.Equal(["admin", "seller1"], (await users.GetAllAsync()).Select(u => u.Username).Order());
         Assert.False((await host.Get<IAuthenticationService>().LoginAsync("cashier1", "password1")).Success);
+        // The deleted user's name stays taken, as sign-in would find the deleted row first.
+        var again = await users.CreateAsync(new("Test", "cashier1", await RoleIdAsync(host, "Cashier"), "password1"));
+        Assert.Equal("اسم المستخدم مستخدم بالفعل.", Assert.Single(again.Errors));
     }
 
     [Fact]

@@ -81,6 +81,7 @@ public class SalesTests
 
         Assert.True(confirmed.Success, string.Join(", ", confirmed.Errors));
         Assert.Equal((2059.2m, 40.8m, 205), (confirmed.Value!.Invoice.Total.Amount, confirmed.Value.Change.Amount, confirmed.Value.LoyaltyPointsEarned));
+        Assert.Equal(PaymentStatus.PartiallyPaid, confirmed.Value.Invoice.PaymentStatus);
         Assert.Equal((jbl - 1, cable - 3), (await SellKit.StockAsync(host, "SKU-9010"), await SellKit.StockAsync(host, "SKU-9017")));
         // The change is handed back from the cash: the drawer, the payments and the journal hold 1159.20 of cash.
         Assert.Equal(1159.2m, await SellKit.DrawerAsync(host));

@@ -32,10 +32,12 @@ public class SettingsAuditBackupTests
             TaxRatePercent = 15m, ShopAddress = "شارع الملك", ShopPhone = "+966501234567",
         }, after);
 
-        // A refused request saves nothing, even fields checked before the bad one.
+        // A refused request saves nothing, even fields checked before the bad one, nor does a
+        // later save in the same scope.
         Assert.False((await settings.UpdateAsync(req with { ShopName = "x", ShopPhone = "123" })).Success);
         Assert.False((await settings.UpdateAsync(req with { TaxRatePercent = 101m })).Success);
         Assert.False((await settings.UpdateAsync(req with { CurrencyCode = "SR" })).Success);
+        await host.Db.SaveChangesAsync();
         Assert.Equal(after, await settings.GetAsync());
     }
 
@@ -68,6 +70,7 @@ public class SettingsAuditBackupTests
         var detail = await audit.GetByIdAsync(row.Id);
         Assert.Contains("\"ShopName\":\"محل جديد\"", detail!.OldValuesJson);
         Assert.Contains("\"ShopName\":\"متجر النور\"", detail.NewValuesJson);
+        Assert.Equal(row.Id, Assert.Single((await audit.SearchAsync(new(SearchText: "متجر النور"))).Items).Id);
 
         // The sign-in's update of the admin is the other update of the day; newest first, paged.
         var updates = await audit.SearchAsync(new(Action: AuditActionType.Update, PageSize: 1, Page: 2));

@@ -13,9 +13,9 @@ namespace RalteRel.Tests.Pages;
 
 public class SettingsPagesTests
 {
-    static async Task<(TestHost, BunitContext)> Open(IDictionary<string, string?>? settings = null)
+    static async Task<(TestHost, BunitContext)> Open(IDictionary<string, string?>? settings = null, bool seedSamples = false)
     {
-        var host = await TestHost.CreateAsync(settings: settings);
+        var host = await TestHost.CreateAsync(seedSamples, settings);
         await host.SignInAsAdminAsync();
         var ctx = new BunitContext();
         ctx.Services.AddFallbackServiceProvider(host.Services);
@@ -97,6 +97,26 @@ public class SettingsPagesTests
         var json = cut.WaitForElements(".mx-dialog pre");
         Assert.Contains("\"ShopName\": \"محل جديد\"", json[0].TextContent);
         Assert.Contains("\"ShopName\": \"متجر النور\"", json[1].TextContent);
+    }
+
+    [Fact]
+    public async Task Audit_filters_set_on_a_later_page_start_again_at_page_one()
+    {
+        var (host, ctx) = await Open(seedSamples: true);
+        await using var _ = host; await using var __ = ctx;
+        var cut = ctx.Render<P.Audit>();
+        foreach (var filter in new[] { "input[type=search]", "input[dir=ltr].mx-search" })
+        {
+            cut.WaitForElement("tbody tr");
+            cut.FindAll("button.mx-button-secondary")[^1].Click();
+            cut.WaitForAssertion(() => Assert.StartsWith("2 /", cut.Find("span[style='padding: 8px;']").TextContent));
+            cut.Find(filter).Input("Category");
+            cut.Find(filter).Change("Category");
+            cut.WaitForAssertion(() => Assert.Equal("1 / 1", cut.Find("span[style='padding: 8px;']").TextContent));
+            Assert.NotEmpty(cut.FindAll("tbody tr"));
+            cut.Find(filter).Input("");
+            cut.Find(filter).Change("");
+        }
     }
 
     [Fact]

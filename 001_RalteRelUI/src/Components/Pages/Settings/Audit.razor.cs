@@ -99,10 +99,9 @@ public class Audit : ComponentBase
         builder.AddAttribute(15, "class", "mx-search");
         builder.AddAttribute(16, "placeholder", "بحث في القيم…");
         // Text is copied into _search on every keystroke by oninput, but the query only runs on
-        // onchange, so typing alone never triggers a search. The text search and entity-name
-        // handlers do not reset _page, so a new filter is applied to the page number already in
-        // use.
-        builder.AddAttribute(17, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ReloadAsync));
+        // onchange, so typing alone never triggers a search. Every filter goes back to page 1, as
+        // the total can shrink.
+        builder.AddAttribute(17, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, async () => { _page = 1; await ReloadAsync(); }));
         builder.AddAttribute(18, "value", BindConverter.FormatValue(_search));
         builder.AddAttribute(19, "oninput", EventCallback.Factory.CreateBinder(this, value => _search = value, _search));
         builder.SetUpdatesAttributeName("value");
@@ -118,6 +117,7 @@ public class Audit : ComponentBase
         builder.AddAttribute(24, "onchange", EventCallback.Factory.CreateBinder(this, new Func<string, Task>(async value =>
         {
             _actionFilter = value;
+            _page = 1;
             await ReloadAsync();
         }), _actionFilter));
         builder.SetUpdatesAttributeName("value");
@@ -150,7 +150,7 @@ public class Audit : ComponentBase
         builder.AddAttribute(42, "type", "text");
         builder.AddAttribute(43, "class", "mx-search");
         builder.AddAttribute(44, "placeholder", "نوع الكيان (Product, SaleInvoice…)");
-        builder.AddAttribute(45, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ReloadAsync));
+        builder.AddAttribute(45, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, async () => { _page = 1; await ReloadAsync(); }));
         builder.AddAttribute(46, "dir", "ltr");
         builder.AddAttribute(47, "value", BindConverter.FormatValue(_entityName));
         builder.AddAttribute(48, "oninput", EventCallback.Factory.CreateBinder(this, value => _entityName = value, _entityName));
