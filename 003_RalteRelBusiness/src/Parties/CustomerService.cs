@@ -107,7 +107,7 @@ public sealed class CustomerService : ICustomerService
         DateTime? last = await invoices.MaxAsync(i => (DateTime?)i.InvoiceDate, ct);
 
         return new CustomerDetail(
-            c.Id, c.Code, c.NameAr, c.Phone?.Display(), c.Address, c.Notes,
+            c.Id, c.Code, c.NameAr, c.Phone?.E164, c.Address, c.Notes,
             c.CurrentBalance, c.LoyaltyPoints, new Money(totalPurchases, c.CurrentBalance.CurrencyCode),
             invoiceCount, last, c.IsActive);
     }
