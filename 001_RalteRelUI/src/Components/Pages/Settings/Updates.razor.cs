@@ -244,6 +244,8 @@ public class Updates : ComponentBase
 
             string path = await UpdateSvc.DownloadInstallerAsync(_info, progress);
             _status = "بدأ التثبيت — البرنامج هيقفل وتفتح نافذة التثبيت تلقائياً.";
+            // The handler renders only when it ends, so the message is drawn here, before the wait.
+            StateHasChanged();
 
             await Task.Delay(800); // let the user read the message
             // The launch happens only after the status message has been on screen for 800 ms.
