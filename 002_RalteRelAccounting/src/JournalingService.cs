@@ -219,7 +219,12 @@ public sealed class JournalingService : IJournalingService
             totalDebit += line.Debit.Amount;
             totalCredit += line.Credit.Amount;
 
-            currency ??= line.Debit.Amount > 0 ? line.Debit.CurrencyCode : line.Credit.CurrencyCode;
+            var lineCurrency = line.Debit.Amount > 0 ? line.Debit.CurrencyCode : line.Credit.CurrencyCode;
+            currency ??= lineCurrency;
+            if (lineCurrency != currency)
+            {
+                return Result.Fail("لا يمكن الجمع بين عملات مختلفة في قيد واحد.");
+            }
         }
 
         if (Math.Abs(totalDebit - totalCredit) > BalanceTolerance)
@@ -237,7 +242,9 @@ public sealed class JournalingService : IJournalingService
         var year = entryDate.Year;
         var month = entryDate.Month;
 
-        var period = await db.FiscalPeriods.FirstOrDefaultAsync(p => p.Year == year && p.Month == month, ct);
+        // A period staged by an earlier entry of the same unit of work is not in the database yet.
+        var period = db.FiscalPeriods.Local.FirstOrDefault(p => p.Year == year && p.Month == month)
+            ?? await db.FiscalPeriods.FirstOrDefaultAsync(p => p.Year == year && p.Month == month, ct);
         if (period is null)
         {
             // Auto-create an open period the first time it is used.
@@ -261,8 +268,10 @@ public sealed class JournalingService : IJournalingService
     private async Task<string> NextEntryNumberAsync(int year, CancellationToken ct)
     {
         var prefix = $"JE-{year}-";
+        // Entries staged but not saved yet hold numbers too.
         var count = await db.JournalEntries.IgnoreQueryFilters()
-            .CountAsync(e => e.EntryNumber.StartsWith(prefix), ct);
+            .CountAsync(e => e.EntryNumber.StartsWith(prefix), ct)
+            + db.JournalEntries.Local.Count(e => e.EntryNumber.StartsWith(prefix) && db.Entry(e).State == EntityState.Added);
         return $"{prefix}{(count + 1):D6}";
     }
 }

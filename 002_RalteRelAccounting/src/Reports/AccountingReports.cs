@@ -71,7 +71,7 @@ public sealed class AccountingReports : IAccountingReports
             .Select(a => new IncomeLine(a.Code, a.NameAr, new Money(a.Balance, currency)))
             .ToList();
 
-        // COGS: accounts 42x and 43x
+        // Contra revenues: sales returns 42x and discounts 43x, debit-side, shown as positive amounts
         var cogs = accounts
             .Where(a => !a.IsHeader && a.AccountType == AccountType.Revenue &&
                         (a.Code.StartsWith("42") || a.Code.StartsWith("43")))
@@ -85,7 +85,7 @@ public sealed class AccountingReports : IAccountingReports
             .Select(a => new IncomeLine(a.Code, a.NameAr, new Money(a.Balance, currency)))
             .ToList();
 
-        // Financial expenses: 51x
+        // Cost of goods sold: 51x
         var financialExpenses = accounts
             .Where(a => !a.IsHeader && a.AccountType == AccountType.Expense && a.Code.StartsWith("51"))
             .Sum(a => a.Balance);
@@ -97,6 +97,8 @@ public sealed class AccountingReports : IAccountingReports
         var operatingProfit = grossProfit - financialExpenses;
         var netIncome = operatingProfit - totalExpenses;
 
+        // In the statement's terms: grossProfit is net sales, financialExpenses the cost of goods
+        // sold and operatingProfit the gross profit.
         return new IncomeStatement(range, currency,
             revenue, cogs, new Money(grossProfit, currency),
             expenses, new Money(financialExpenses, currency),

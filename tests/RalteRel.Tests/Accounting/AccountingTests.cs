@@ -58,6 +58,20 @@ public class AccountingTests
     }
 
     [Fact]
+    public async Task Entries_staged_before_one_save_get_their_own_numbers_and_one_period()
+    {
+        await using var host = await TestHost.CreateAsync();
+        var journal = host.Get<IJournalingService>();
+        var (cash, capital) = (await Id(host, "1101"), await Id(host, "31"));
+        Assert.True((await journal.StagePostAsync(Draft(May10, Dr(cash, 100), Cr(capital, 100)))).Success);
+        Assert.True((await journal.StagePostAsync(Draft(May10, Dr(cash, 50), Cr(capital, 50)))).Success);
+        await host.Db.SaveChangesAsync();
+
+        Assert.Equal(["JE-2024-000001", "JE-2024-000002"], await host.Db.JournalEntries.Select(e => e.EntryNumber).OrderBy(n => n).ToListAsync());
+        Assert.Equal(1, await host.Db.FiscalPeriods.CountAsync(p => p.Year == 2024 && p.Month == 5));
+    }
+
+    [Fact]
     public async Task Unbalanced_one_line_and_closed_period_entries_are_refused()
     {
         await using var host = await TestHost.CreateAsync();
