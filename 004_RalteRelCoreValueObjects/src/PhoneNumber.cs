@@ -89,14 +89,16 @@ public readonly partial record struct PhoneNumber
         // bare-international style that real users type).
         bool intlForm = hasPlus || hasDoubleZero || HasKnownCountryCode(stripped);
         // A bare digit string that starts with any known calling code takes the international
-        // path, and the hint is then ignored.
+        // path first; only when it is no valid number there is it read as national for the hint
+        // (Kuwaiti mobiles such as 96xxxxxx or 97xxxxxx start like a calling code).
         if (intlForm)
         {
             // On the international path the country comes from the calling code alone; the hint
             // plays no part.
-            if (!TryMatchCountryCode(stripped, out var matched, out var national))
+            if (TryMatchCountryCode(stripped, out var matched, out var national) && TryBuild(matched, national, out result))
+                return true;
+            if (hasPlus || hasDoubleZero)
                 return false;
-            return TryBuild(matched, national, out result);
         }
 
         // National-form input (no leading +, 00, or country code). Strip

@@ -16,6 +16,7 @@ public class PhoneNumberTests
     [InlineData("01001234567", Country.Egypt, Country.Egypt, "+201001234567")]
     [InlineData("0791234567", Country.Jordan, Country.Jordan, "+962791234567")]
     [InlineData("3123456", Country.Lebanon, Country.Lebanon, "+9613123456")]
+    [InlineData("96612345", Country.Kuwait, Country.Kuwait, "+96596612345")]
     public void Parse_normalises_to_e164(string input, Country? hint, Country country, string e164)
     {
         var p = PhoneNumber.Parse(input, hint);
