@@ -256,21 +256,24 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // Runs after every render, not just the first. The first render happens while
-        // OnInitializedAsync is still awaiting the database, before _authChecked is set. A failed
-        // start leaves _idleStarted false, so the next render tries again.
+        // OnInitializedAsync is still awaiting the database, before _authChecked is set.
+        // _idleStarted is set before the awaits, so a render arriving meanwhile starts no second
+        // tracker; a failed start clears it, so the next render tries again with the same module
+        // and reference.
         if (!_authChecked || _idleStarted) return;
+        _idleStarted = true;
 
         try
         {
-            _idleModule = await JS.InvokeAsync<IJSObjectReference>("import", "./js/idle-tracker.js");
+            _idleModule ??= await JS.InvokeAsync<IJSObjectReference>("import", "./js/idle-tracker.js");
             // Lets the JS tracker call OnActivity. Released in DisposeAsync.
-            _selfRef    = DotNetObjectReference.Create(this);
+            _selfRef    ??= DotNetObjectReference.Create(this);
             await _idleModule.InvokeVoidAsync("start", _selfRef);
-            _idleStarted = true;
         }
         catch
         {
             // Idle tracking is best-effort.
+            _idleStarted = false;
         }
     }
 

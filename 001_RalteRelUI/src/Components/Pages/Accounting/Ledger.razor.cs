@@ -29,6 +29,7 @@ public class Ledger : ComponentBase
     [Parameter] public System.Guid Id { get; set; }
 
     private Account? _account;
+    private bool _loading = true;
     private List<AccountLedgerLine> _lines = new();
     private Money _currentBalance;
 
@@ -51,9 +52,14 @@ public class Ledger : ComponentBase
     private void RenderContent(RenderTreeBuilder b)
     {
         // This covers the render before the account arrives.
-        if (_account is null)
+        if (_loading)
         {
             b.AddMarkupContent(10, "<div class=\"mx-empty\">جاري التحميل…</div>");
+            return;
+        }
+        if (_account is null)
+        {
+            b.AddMarkupContent(9, "<div class=\"mx-error-card\">الحساب غير موجود.</div>");
             return;
         }
 
@@ -216,6 +222,7 @@ public class Ledger : ComponentBase
         _account = await Accounts.GetByIdAsync(Id);
         // Must come after _account is assigned, since ReloadAsync does nothing while it is null.
         await ReloadAsync();
+        _loading = false;
     }
 
     private async Task ReloadAsync()

@@ -325,6 +325,8 @@ public class RolePermissionsMatrix : ComponentBase
         catch (Exception ex)
         {
             Logger.LogError(ex, "Saving role permissions failed.");
+            // Drops the failed adds and removes so that a retry diffs against the database afresh.
+            Db.ChangeTracker.Clear();
             // The user gets a generic message. The exception detail goes only to the log.
             _errors.Add("تعذّر حفظ الصلاحيات.");
         }

@@ -70,8 +70,8 @@ public class Users : ComponentBase
             this,
             new Func<string, Task>(async value =>
             {
-                // Each keystroke reloads from the service. Overlapping loads are not cancelled, so
-                // if an earlier call finishes last, its result replaces _rows.
+                // Each keystroke reloads from the service. Overlapping loads are not cancelled, but
+                // only the latest one writes _rows.
                 _search = value;
                 await LoadAsync();
             }),
@@ -407,6 +407,7 @@ public class Users : ComponentBase
 
     protected override Task OnInitializedAsync() => LoadAsync();
 
+    private int _loadVersion;
     /// <summary>
     /// Sets _loading and clears page-level errors first, so a new search or reload never shows
     /// errors left from an earlier action. On failure, _rows keeps its previous contents, but the
@@ -414,6 +415,7 @@ public class Users : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         _errors.Clear();
         try
@@ -421,16 +423,18 @@ public class Users : ComponentBase
             // _search is passed through as typed, including an empty string. How empty or partial
             // text is matched is up to the service.
             IReadOnlyList<UserListItem> all = await UsersSvc.GetAllAsync(_search);
+            if (version != _loadVersion) return;   // a newer load is under way
             _rows = all.ToList();
         }
         catch (Exception ex)
         {
             Logger.LogError(ex, "Loading users failed.");
+            if (version != _loadVersion) return;
             _errors.Add("تعذّر تحميل قائمة المستخدمين.");
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -455,9 +455,10 @@ public class Detail : ComponentBase
     }
 
     /// <summary>
-    /// The customer and the statement load once, on first initialization.
+    /// The customer and the statement load whenever the Id parameter is set, so moving from one
+    /// customer's page to another's reloads the reused page.
     /// </summary>
-    protected override async Task OnInitializedAsync() => await LoadAsync();
+    protected override async Task OnParametersSetAsync() => await LoadAsync();
 
     private async Task LoadAsync()
     {
@@ -471,14 +472,18 @@ public class Detail : ComponentBase
         _loading = false;
     }
 
+    private int _loadVersion;
     private async Task ReloadStatementAsync()
     {
         if (_detail == null) return;
+        var version = ++_loadVersion;
         // Any key other than "year" falls back to the current month.
         DateRange range = _rangeKey == "year"
             ? DateRange.ThisYear()
             : DateRange.ThisMonth();
-        _statement = await Customers.GetStatementAsync(_detail.Id, range);
+        var statement = await Customers.GetStatementAsync(_detail.Id, range);
+        if (version != _loadVersion) return;   // a newer load is under way
+        _statement = statement;
     }
 
     private void OpenCollect()

@@ -57,8 +57,8 @@ public class Index : ComponentBase
         b.AddAttribute(14, "class", "mx-search");
         b.AddAttribute(15, "placeholder", "بحث بالاسم أو الكود");
         b.AddAttribute(16, "value", BindConverter.FormatValue(_search));
-        // Every keystroke runs a full search; there is no debounce, and results from an earlier,
-        // slower call can land after a later one and overwrite it.
+        // Every keystroke runs a full search; there is no debounce, but only the latest call's
+        // results are kept.
         b.AddAttribute(17, "oninput", EventCallback.Factory.CreateBinder(this, async (string value) =>
         {
             _search = value;
@@ -117,9 +117,10 @@ public class Index : ComponentBase
         {
             b.OpenElement(37, "div");
             b.AddAttribute(38, "class", "mx-card mx-empty");
-            // The empty message depends on _search rather than on the active filter, so "inactive"
-            // with no text and no matches still reads as if no customers exist.
-            b.AddContent(39, string.IsNullOrEmpty(_search) ? "لا يوجد عملاء بعد." : "لا نتائج لـ \"" + _search + "\".");
+            // The empty message depends on _search and the active filter, so "inactive" with no text
+            // and no matches does not read as if no customers exist.
+            b.AddContent(39, !string.IsNullOrEmpty(_search) ? "لا نتائج لـ \"" + _search + "\"."
+                : _activeFilter == "all" ? "لا يوجد عملاء بعد." : "لا يوجد عملاء مطابقون.");
             b.CloseElement();
             return;
         }
@@ -213,12 +214,14 @@ public class Index : ComponentBase
         await LoadAsync();
     }
 
+    private int _loadVersion;
     /// <summary>
     /// Sets _loading before the query, so the loading message replaces the table until SearchAsync
     /// returns. If the call throws, _loading stays true and the old rows stay in _rows.
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         // Blank or whitespace-only search text becomes null, meaning no text filter. At most one
         // of the three flags is true because they all come from the single _activeFilter key;
@@ -231,6 +234,7 @@ public class Index : ComponentBase
             Page: 1, PageSize: 200);
 
         var result = await Customers.SearchAsync(q);
+        if (version != _loadVersion) return;   // a newer load is under way
         _rows = result.Items.ToList();
         _loading = false;
     }

@@ -58,10 +58,10 @@ public class New : ComponentBase
 
     private readonly List<LineFormState> _lines = new();
     /// <summary>
-    /// Example: rows of 2 × 12.50 and 0.5 × 40 give 45.00. Rows with no product still count here,
-    /// although HandleSave drops them, so the shown total can exceed what is saved.
+    /// Example: rows of 2 × 12.50 and 0.5 × 40 give 45.00. Rows with no product are left out, as
+    /// HandleSave drops them, so the shown total is what is saved.
     /// </summary>
-    private decimal Total => _lines.Sum(l => l.Quantity * l.UnitCostAmount);
+    private decimal Total => _lines.Where(l => l.ProductId != Guid.Empty).Sum(l => l.Quantity * l.UnitCostAmount);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

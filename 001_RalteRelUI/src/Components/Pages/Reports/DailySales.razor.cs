@@ -192,11 +192,15 @@ public class DailySales : ComponentBase
         await ReloadAsync();
     }
 
+    private int _loadVersion;
     private async Task ReloadAsync()
     {
+        var version = ++_loadVersion;
         // _summary is replaced only when the service call returns. Until the first load finishes
         // it stays null and the page shows the loading message.
-        _summary = await SalesReportSvc.GetDailySalesAsync(_date);
+        var summary = await SalesReportSvc.GetDailySalesAsync(_date);
+        if (version != _loadVersion) return;   // a newer load is under way
+        _summary = summary;
         // Requests a render once the new summary has arrived, so the figures update right after
         // the awaited call.
         StateHasChanged();
@@ -280,12 +284,12 @@ public class DailySales : ComponentBase
         var xlsx = Excel.BuildTable(
             branding: "مدير إكس",
             title: "يومية المبيعات",
-            subtitle: $"تاريخ {_date:yyyy-MM-dd}",
+            subtitle: $"تاريخ {_date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}",
             headers: headers,
             rows: rows,
             totals: totalsRow);
 
-        await DownloadFileAsync($"daily-sales-{_date:yyyy-MM-dd}.xlsx", xlsx);
+        await DownloadFileAsync($"daily-sales-{_date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}.xlsx", xlsx);
     }
 
     private async Task Print()

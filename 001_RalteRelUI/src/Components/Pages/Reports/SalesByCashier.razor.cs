@@ -19,6 +19,7 @@ public class SalesByCashier : ComponentBase
 
     private string _rangeKey = "month";
     private List<CashierRow>? _rows;
+    private DateRange _range;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -157,12 +158,17 @@ public class SalesByCashier : ComponentBase
 
     protected override async Task OnInitializedAsync() => await ReloadAsync();
 
+    private int _loadVersion;
     private async Task ReloadAsync()
     {
+        var version = ++_loadVersion;
         // The range is recomputed from the current clock on every reload, so "month" and "year"
         // always mean the period containing today, never a fixed past period.
         var range = _rangeKey == "year" ? DateRange.ThisYear() : DateRange.ThisMonth();
-        _rows = await SalesReportSvc.GetSalesByCashierAsync(range);
+        var rows = await SalesReportSvc.GetSalesByCashierAsync(range);
+        if (version != _loadVersion) return;   // a newer load is under way
+        _rows = rows;
+        _range = range;
     }
 
     private async Task DownloadExcel()
@@ -175,16 +181,15 @@ public class SalesByCashier : ComponentBase
         {
             r.CashierName, r.InvoiceCount, r.Total.Amount, r.Cash.Amount, r.NonCash.Amount
         }).ToList();
-        // The range is recomputed here rather than reused from the last load, so an export made
-        // after a month or year boundary can carry a period and file name that differ from the
-        // rows on screen.
-        var range = _rangeKey == "year" ? DateRange.ThisYear() : DateRange.ThisMonth();
+        // The range is the one the rows on screen were loaded for, so an export made after a
+        // month or year boundary still carries their period and file name.
+        var range = _range;
         var bytes = Excel.BuildTable(
             "مدير إكس", "المبيعات بحسب الكاشير",
             $"الفترة {range}", headers, rows);
         // The file name uses the range start, so all exports within the same month, or the same
         // year, share one name.
-        await Download($"sales-by-cashier-{range.Start:yyyy-MM-dd}.xlsx", bytes);
+        await Download($"sales-by-cashier-{range.Start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}.xlsx", bytes);
     }
 
     /// <summary>

@@ -196,8 +196,9 @@ public class Backup : ComponentBase
             {
                 content.OpenElement(88, "div");
                 content.AddAttribute(89, "class", "mx-overlay");
-                // Clicking the dim overlay cancels the restore, like the cancel button.
-                content.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _restoreCandidate = null; }));
+                // Clicking the dim overlay cancels the restore, like the cancel button, and like it
+                // does nothing while a restore runs.
+                content.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (!_restoring) _restoreCandidate = null; }));
                 content.OpenElement(91, "div");
                 content.AddAttribute(92, "class", "mx-dialog");
                 content.AddAttribute(93, "style", "max-width: 520px;");
