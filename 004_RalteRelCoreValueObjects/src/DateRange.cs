@@ -88,5 +88,5 @@ public readonly record struct DateRange
     public static DateRange Custom(DateOnly start, DateOnly end) => new(start, end);
 
     /// <inheritdoc/>
-    public override string ToString() => $"{Start:yyyy-MM-dd}..{End:yyyy-MM-dd}";
+    public override string ToString() => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{Start:yyyy-MM-dd}..{End:yyyy-MM-dd}");
 }
