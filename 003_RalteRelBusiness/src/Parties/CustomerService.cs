@@ -270,6 +270,9 @@ public sealed class CustomerService : ICustomerService
 
         var customer = await db.Customers.FirstOrDefaultAsync(c => c.Id == req.CustomerId, ct);
         if (customer is null) return Result<Guid>.Fail("العميل غير موجود.");
+        // A balance held in another currency cannot take this payment, so nothing is recorded.
+        if (!customer.CurrentBalance.IsZero && !string.Equals(customer.CurrentBalance.CurrencyCode, req.Amount.CurrencyCode, StringComparison.Ordinal))
+            return Result<Guid>.Fail("عملة الدفعة تختلف عن عملة رصيد العميل.");
 
         var pay = new Payment
         {
@@ -314,11 +317,12 @@ public sealed class CustomerService : ICustomerService
 
     private async Task<string> NextCustomerCodeAsync(CancellationToken ct)
     {
-        // The count includes rows hidden by query filters, so entries that are filtered out still
-        // push the number up. With 41 customers in total, the next code is "CUS-0042". Padding to
-        // four digits only sets a minimum width.
-        int count = await db.Customers.IgnoreQueryFilters().CountAsync(ct);
-        return $"CUS-{count + 1:D4}";
+        // The highest number among "CUS-" codes, including rows hidden by query filters, plus one,
+        // so a code typed by hand in that form is never handed out again. With "CUS-0041" the
+        // highest, the next code is "CUS-0042". Padding to four digits only sets a minimum width.
+        var codes = await db.Customers.IgnoreQueryFilters().Where(c => c.Code.StartsWith("CUS-")).Select(c => c.Code).ToListAsync(ct);
+        int last = codes.Select(c => int.TryParse(c[4..], out var n) ? n : 0).DefaultIfEmpty().Max();
+        return $"CUS-{last + 1:D4}";
     }
 
     private async Task<string> NextPaymentNumberAsync(CancellationToken ct)
@@ -327,9 +331,9 @@ public sealed class CustomerService : ICustomerService
         // in local time can be numbered under the following year.
         int year = clock.UtcNow.Year;
         string prefix = $"PAY-{year}-";
-        // Numbering restarts each UTC year because the count is limited to the current year's
-        // prefix. The 15th payment of a year gets sequence 000015 under that prefix.
-        int count = await db.Payments.IgnoreQueryFilters().CountAsync(p => p.PaymentNumber.StartsWith(prefix), ct);
-        return $"{prefix}{count + 1:D6}";
+        // Numbering restarts each UTC year because only the current year's prefix is looked at.
+        // The payment after PAY-{year}-000014 gets sequence 000015 under that prefix.
+        var last = await db.Payments.IgnoreQueryFilters().Where(p => p.PaymentNumber.StartsWith(prefix)).MaxAsync(p => (string?)p.PaymentNumber, ct);
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D6}";
     }
 }

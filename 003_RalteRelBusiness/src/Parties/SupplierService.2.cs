@@ -230,7 +230,8 @@ public sealed class SupplierService : ISupplierService
     /// <summary>
     /// Records a payment to a supplier, adjusts the supplier balance, stages a cash movement for
     /// cash payments and posts the accounting entry, all committed by one SaveChangesAsync at the
-    /// end. Nothing is written when the amount is zero or negative or the supplier is not found.
+    /// end. Nothing is written when the amount is zero or negative, the supplier is not found, or
+    /// the supplier holds a nonzero balance in another currency.
     /// </summary>
     public async Task<Result<Guid>> PaySupplierAsync(PaySupplierRequest req, CancellationToken ct = default)
     {
@@ -238,6 +239,9 @@ public sealed class SupplierService : ISupplierService
 
         var supplier = await _db.Suppliers.FirstOrDefaultAsync(s => s.Id == req.SupplierId, ct);
         if (supplier is null) return Result<Guid>.Fail("المورد غير موجود.");
+        // A balance held in another currency cannot take this payment, so nothing is recorded.
+        if (!supplier.CurrentBalance.IsZero && !string.Equals(supplier.CurrentBalance.CurrencyCode, req.Amount.CurrencyCode, StringComparison.Ordinal))
+            return Result<Guid>.Fail("عملة الدفعة تختلف عن عملة رصيد المورد.");
 
         var pay = new Payment
         {
@@ -282,26 +286,28 @@ public sealed class SupplierService : ISupplierService
     }
 
     /// <summary>
-    /// The next code is the total supplier count plus one, counting rows hidden by query filters.
-    /// Example: 41 rows gives "SUP-0042". CreateAsync rejects the code if that value is already
-    /// taken.
+    /// The next code is the highest number among "SUP-" codes plus one, counting rows hidden by
+    /// query filters, so a code typed by hand in that form is never handed out again.
+    /// Example: "SUP-0041" the highest gives "SUP-0042". CreateAsync rejects the code if that
+    /// value is already taken.
     /// </summary>
     private async Task<string> NextSupplierCodeAsync(CancellationToken ct)
     {
-        var count = await _db.Suppliers.IgnoreQueryFilters().CountAsync(ct);
-        return $"SUP-{count + 1:D4}";
+        var codes = await _db.Suppliers.IgnoreQueryFilters().Where(s => s.Code.StartsWith("SUP-")).Select(s => s.Code).ToListAsync(ct);
+        var last = codes.Select(c => int.TryParse(c[4..], out var n) ? n : 0).DefaultIfEmpty().Max();
+        return $"SUP-{last + 1:D4}";
     }
 
     /// <summary>
-    /// Numbers restart each UTC year and are built from the count of payments with this year's
-    /// prefix. Example: 9 payments in the current year gives "PAY-&lt;year&gt;-000010".
+    /// Numbers restart each UTC year and follow the highest payment number with this year's
+    /// prefix. Example: "PAY-&lt;year&gt;-000009" the highest gives "PAY-&lt;year&gt;-000010".
     /// </summary>
     private async Task<string> NextPaymentNumberAsync(CancellationToken ct)
     {
         var year = _clock.UtcNow.Year;
         var prefix = $"PAY-{year}-";
-        var count = await _db.Payments.IgnoreQueryFilters()
-            .CountAsync(p => p.PaymentNumber.StartsWith(prefix), ct);
-        return $"{prefix}{count + 1:D6}";
+        var last = await _db.Payments.IgnoreQueryFilters()
+            .Where(p => p.PaymentNumber.StartsWith(prefix)).MaxAsync(p => (string?)p.PaymentNumber, ct);
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D6}";
     }
 }

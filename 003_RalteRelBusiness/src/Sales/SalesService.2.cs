@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
+using RalteRel.Accounting;
 using RalteRel.Accounting.Posting;
 using RalteRel.Business.Authentication;
 using RalteRel.Business.Treasury;
@@ -31,6 +32,7 @@ public sealed class SalesService : ISalesService
     private readonly IPermissionService _permissions;
     private readonly ITreasuryService _treasury;
     private readonly IPostingService _posting;
+    private readonly IJournalingService _journaling;
     private readonly ILogger<SalesService> _logger;
 
     public SalesService(
@@ -40,6 +42,7 @@ public sealed class SalesService : ISalesService
         IPermissionService permissions,
         ITreasuryService treasury,
         IPostingService posting,
+        IJournalingService journaling,
         ILogger<SalesService> logger)
     {
         _db = db;
@@ -48,6 +51,7 @@ public sealed class SalesService : ISalesService
         _permissions = permissions;
         _treasury = treasury;
         _posting = posting;
+        _journaling = journaling;
         _logger = logger;
     }
 
@@ -169,7 +173,8 @@ public sealed class SalesService : ISalesService
         if (req.UnitPriceOverride is { } price)
         {
             if (price.Amount < 0) return Result<InvoiceDto>.Fail("السعر لا يمكن أن يكون سالباً.");
-            line.UnitPrice = price;
+            // As in AddLine, only the amount of an override is used; the line keeps its currency.
+            line.UnitPrice = new Money(price.Amount, line.UnitPrice.CurrencyCode);
         }
 
         var settings = await LoadSettingsAsync(ct);
@@ -279,6 +284,9 @@ public sealed class SalesService : ISalesService
         var hasCredit = payments.Any(p => p.Method == PaymentMethod.Credit);
         if (hasCredit && inv.CustomerId is null)
             return Result<InvoiceConfirmedResult>.Fail("الدفع الآجل يتطلب اختيار عميل.");
+        if (hasCredit && inv.Customer is { CurrentBalance: { IsZero: false } balance }
+            && !string.Equals(balance.CurrencyCode, currency, StringComparison.Ordinal))
+            return Result<InvoiceConfirmedResult>.Fail("عملة رصيد العميل تختلف عن عملة الفاتورة.");
 
         await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         try
@@ -295,7 +303,10 @@ public sealed class SalesService : ISalesService
                         $"المنتج {line.ProductId} غير موجود.");
                 }
 
-                var stock = await _db.InventoryQuantities.FirstOrDefaultAsync(
+                // A row added for an earlier line of the same product is still unsaved, so it is
+                // looked for among the tracked rows first.
+                var stock = _db.InventoryQuantities.Local.FirstOrDefault(x => x.ProductId == line.ProductId && x.WarehouseId == inv.WarehouseId)
+                    ?? await _db.InventoryQuantities.FirstOrDefaultAsync(
                     x => x.ProductId == line.ProductId && x.WarehouseId == inv.WarehouseId, ct);
 
                 if (stock is null)
@@ -390,8 +401,8 @@ public sealed class SalesService : ISalesService
             {
                 var creditAmount = payments.Where(p => p.Method == PaymentMethod.Credit).Sum(p => p.Amount.Amount);
                 // The receivable is added only when the balance is in the sale currency, or when
-                // it is zero and can take that currency. A non-zero balance in another currency is
-                // left unchanged.
+                // it is zero and can take that currency. A non-zero balance in another currency was
+                // refused before the transaction.
                 if (string.Equals(custForBalance.CurrentBalance.CurrencyCode, currency, StringComparison.Ordinal))
                     custForBalance.CurrentBalance += new Money(creditAmount, currency);
                 else if (custForBalance.CurrentBalance.IsZero)
@@ -502,7 +513,8 @@ public sealed class SalesService : ISalesService
 
     /// <summary>
     /// Voiding requires the Sales.Void permission and a non-blank reason. Confirmed sales get their
-    /// stock back in one transaction.
+    /// stock, payments, drawer cash, customer credit, points and journal entry undone in one
+    /// transaction.
     /// </summary>
     public async Task<Result> VoidAsync(Guid invoiceId, string reason, CancellationToken ct = default)
     {
@@ -514,7 +526,7 @@ public sealed class SalesService : ISalesService
         if (string.IsNullOrWhiteSpace(reason))
             return Result.Fail("سبب الإلغاء مطلوب.");
 
-        var inv = await _db.SaleInvoices.FirstOrDefaultAsync(i => i.Id == invoiceId, ct);
+        var inv = await _db.SaleInvoices.Include(i => i.Customer).FirstOrDefaultAsync(i => i.Id == invoiceId, ct);
         if (inv is null) return Result.Fail("الفاتورة غير موجودة.");
 
         // A draft took no stock and no payment, so deleting it is enough. The permission and
@@ -530,6 +542,9 @@ public sealed class SalesService : ISalesService
         // Any other status is treated as confirmed, and its stock is returned below.
         if (inv.Status == InvoiceStatus.Cancelled)
             return Result.Fail("الفاتورة ملغاة بالفعل.");
+        // A returned part was already restocked and refunded; voiding would give it back twice.
+        if (await _db.InventoryMovements.AnyAsync(m => m.ReferenceType == "SaleInvoice" && m.ReferenceId == inv.Id && m.MovementType == MovementType.Return, ct))
+            return Result.Fail("لا يمكن إلغاء فاتورة عليها مرتجع.");
 
         await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         try
@@ -574,6 +589,28 @@ public sealed class SalesService : ISalesService
                     Notes = $"إلغاء الفاتورة: {reason}"
                 });
             }
+
+            // The confirmation's payments go, its cash leaves the drawer, its credit leaves the
+            // customer's account with the points it earned, and its journal entry is reversed.
+            var pays = await _db.Payments.Where(p => p.ReferenceInvoiceId == inv.Id && p.PaymentType == PaymentType.CustomerPayment).ToListAsync(ct);
+            _db.Payments.RemoveRange(pays);
+            var cash = pays.Where(p => p.PaymentMethod == PaymentMethod.Cash).Sum(p => p.Amount.Amount);
+            if (cash > 0)
+                _treasury.StageRecord(CashDirection.Out, CashSource.Refund, new Money(cash, inv.Total.CurrencyCode),
+                    nameof(SaleInvoice), inv.Id, null, $"إلغاء بيع #{inv.InvoiceNumber}");
+            var credit = pays.Where(p => p.PaymentMethod == PaymentMethod.Credit).Sum(p => p.Amount.Amount);
+            if (inv.Customer is { } customer)
+            {
+                if (credit > 0) customer.CurrentBalance -= new Money(credit, inv.Total.CurrencyCode);
+                var earned = await _db.LoyaltyPointsTransactions.Where(t => t.ReferenceInvoiceId == inv.Id).ToListAsync(ct);
+                customer.LoyaltyPoints -= earned.Sum(t => t.Points);
+                _db.LoyaltyPointsTransactions.RemoveRange(earned);
+            }
+            var entry = await _db.JournalEntries.FirstOrDefaultAsync(e => e.SourceModule == JournalSource.Sales && e.SourceDocumentId == inv.Id && !e.Reversed, ct);
+            var reversed = entry is null ? Result.Ok() : await _journaling.ReverseAsync(entry.Id, $"إلغاء الفاتورة: {reason}", ct);
+            // As at confirmation, a failed journal entry is only logged.
+            if (!reversed.Success)
+                _logger.LogWarning("Sale {Invoice} journal reversal failed: {Errors}", inv.InvoiceNumber, string.Join(" · ", reversed.Errors));
 
             inv.Status = InvoiceStatus.Cancelled;
             // The void reason goes in front of the existing notes, with the same trailing trim as
@@ -691,22 +728,22 @@ public sealed class SalesService : ISalesService
     {
         var year = _clock.UtcNow.Year;
         var prefix = $"S-{year}-";
-        // Query filters are ignored so that every row with the prefix is counted. For example, 12
-        // rows give S-{year}-000013.
-        var count = await _db.SaleInvoices
+        // Query filters are ignored so that every row with the prefix is looked at. For example,
+        // S-{year}-000012 the highest gives S-{year}-000013.
+        var last = await _db.SaleInvoices
             .IgnoreQueryFilters()
             .Where(i => i.InvoiceNumber.StartsWith(prefix))
-            .CountAsync(ct);
-        return $"{prefix}{count + 1:D6}";
+            .MaxAsync(i => (string?)i.InvoiceNumber, ct);
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D6}";
     }
 
     /// <summary>
-    /// Payment numbers are counted the same way, across all rows with the year prefix.
+    /// Payment numbers follow the highest one the same way, across all rows with the year prefix.
     /// </summary>
     private async Task<int> NextPaymentSequenceAsync(int year, CancellationToken ct) =>
         await _db.Payments.IgnoreQueryFilters()
             .Where(p => p.PaymentNumber.StartsWith($"PAY-{year}-"))
-            .CountAsync(ct);
+            .MaxAsync(p => (string?)p.PaymentNumber, ct) is { } last ? int.Parse(last[$"PAY-{year}-".Length..]) : 0;
 
     private async Task RecomputeAndSaveAsync(
         SaleInvoice inv,

@@ -1,4 +1,6 @@
+using Microsoft.EntityFrameworkCore;
 using RalteRel.Business.Parties;
+using RalteRel.Business.Sales;
 using RalteRel.Business.Treasury;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Shared.Enums;
@@ -60,5 +62,29 @@ public class PartiesTests
         var statement = await suppliers.GetStatementAsync(samsung, DateRange.Today(DateOnly.FromDateTime(DateTime.UtcNow)));
         Assert.Equal((1000m, -1000m), (statement.Single().Debit.Amount, statement.Single().RunningBalance.Amount));
         Assert.False((await suppliers.DeleteAsync(samsung)).Success);
+    }
+
+    [Fact]
+    public async Task Money_in_another_currency_than_a_balance_is_refused_and_new_codes_follow_the_highest()
+    {
+        await using var host = await SellKit.StartAsync();
+        var customers = host.Get<ICustomerService>();
+        var sara = (await host.Db.Customers.SingleAsync(c => c.Code == "CUS-002")).Id;
+        Assert.False((await customers.CollectPaymentAsync(new(sara, Money.USD(10), PaymentMethod.Cash, null, null))).Success);
+        Assert.Equal(150m, await SellKit.BalanceAsync(host, "CUS-002"));
+        Assert.False(await host.Db.Payments.AnyAsync());
+
+        // A zero balance takes the payment's currency; a credit sale in pounds is then refused.
+        var ahmed = (await host.Db.Customers.SingleAsync(c => c.Code == "CUS-001")).Id;
+        Assert.True((await customers.CollectPaymentAsync(new(ahmed, Money.USD(10), PaymentMethod.Cash, null, null))).Success);
+        var draft = await SellKit.DraftAsync(host, "CUS-001", ("SKU-9017", 1));
+        Assert.False((await host.Get<ISalesService>().ConfirmAsync(draft, [SellKit.Pay(PaymentMethod.Credit, 296.4m)])).Success);
+
+        // A code typed in the generated form is not generated again.
+        Assert.True((await customers.CreateAsync(new("CUS-0012", "يدوي", null, null, null))).Success);
+        Assert.Equal("CUS-0013", (await customers.GetByIdAsync((await customers.CreateAsync(new("", "تلقائي", null, null, null))).Value))!.Code);
+        var suppliers = host.Get<ISupplierService>();
+        Assert.True((await suppliers.CreateAsync(new("SUP-0007", "يدوي", null, null, null, null))).Success);
+        Assert.Equal("SUP-0008", (await suppliers.GetByIdAsync((await suppliers.CreateAsync(new(null, "تلقائي", null, null, null, null))).Value))!.Code);
     }
 }

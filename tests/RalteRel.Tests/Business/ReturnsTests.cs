@@ -1,5 +1,9 @@
 using Microsoft.EntityFrameworkCore;
+using RalteRel.Business.Parties;
+using RalteRel.Business.Sales;
 using RalteRel.Business.Sales.Returns;
+using RalteRel.Core.Entities.Sales;
+using RalteRel.Core.ValueObjects;
 using RalteRel.Shared.Enums;
 
 namespace RalteRel.Tests.Business;
@@ -46,5 +50,39 @@ public class ReturnsTests
         Assert.False((await returns.ProcessAsync(new(sale.Id, [new(line, 1)], ReturnReason.Damaged, null, RefundMethod.CreditToCustomer))).Success);
         Assert.False((await returns.ProcessAsync(new(sale.Id, [new(line, 1)], ReturnReason.Other, " ", RefundMethod.Cash))).Success);
         Assert.Null(await returns.GetOriginalAsync("S-0000-000000"));
+    }
+
+    [Fact]
+    public async Task A_product_on_two_lines_is_returned_line_by_line()
+    {
+        await using var host = await SellKit.StartAsync();
+        var returns = host.Get<IReturnService>();
+        var id = await SellKit.DraftAsync(host, null, ("SKU-9017", 2));
+        var first = await host.Db.SaleInvoiceLines.AsNoTracking().SingleAsync(l => l.SaleInvoiceId == id);
+        host.Db.SaleInvoiceLines.Add(new SaleInvoiceLine
+        {
+            SaleInvoiceId = id, ProductId = first.ProductId, Quantity = 1, UnitPrice = first.UnitPrice,
+            DiscountAmount = first.DiscountAmount, TaxAmount = first.TaxAmount, CostAtSale = first.CostAtSale, LineTotal = first.LineTotal, DisplayOrder = 1,
+        });
+        await host.Db.SaveChangesAsync();
+        Assert.True((await host.Get<ISalesService>().ConfirmAsync(id, [SellKit.Pay(PaymentMethod.Cash, 889.2m)])).Success);
+        var second = (await host.Db.SaleInvoiceLines.AsNoTracking().SingleAsync(l => l.SaleInvoiceId == id && l.Id != first.Id)).Id;
+
+        var two = await returns.ProcessAsync(new(id, [new(first.Id, 2)], ReturnReason.Damaged, null, RefundMethod.Cash));
+        Assert.False(two.Value!.OriginalFullyReturned);
+        Assert.Equal(1, (await returns.GetOriginalAsync(id.ToString()))!.Lines.Single(l => l.LineId == second).MaxReturnable);
+        var last = await returns.ProcessAsync(new(id, [new(second, 1)], ReturnReason.Damaged, null, RefundMethod.Cash));
+        Assert.True(last.Value!.OriginalFullyReturned);
+    }
+
+    [Fact]
+    public async Task Credit_to_an_account_held_in_another_currency_is_refused()
+    {
+        await using var host = await SellKit.StartAsync();
+        var sale = (await SellKit.SellAsync(host, "CUS-001", [("SKU-9017", 1)], SellKit.Pay(PaymentMethod.Cash, 296.4m))).Invoice;
+        Assert.True((await host.Get<ICustomerService>().CollectPaymentAsync(new(sale.CustomerId!.Value, Money.USD(10), PaymentMethod.Cash, null, null))).Success);
+
+        Assert.False((await host.Get<IReturnService>().ProcessAsync(new(sale.Id, [new(sale.Lines.Single().LineId, 1)], ReturnReason.Damaged, null, RefundMethod.CreditToCustomer))).Success);
+        Assert.False(await host.Db.Payments.AnyAsync(p => p.PaymentType == PaymentType.Refund));
     }
 }

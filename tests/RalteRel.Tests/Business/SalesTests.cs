@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RalteRel.Core.Abstractions;
 using RalteRel.Business.Sales;
+using RalteRel.Business.Sales.Returns;
 using RalteRel.Business.Treasury;
 using RalteRel.Business.Users;
 using RalteRel.Core.ValueObjects;
@@ -145,5 +146,24 @@ public class SalesTests
         Assert.Equal(InvoiceStatus.Cancelled, (await host.Db.SaleInvoices.AsNoTracking().SingleAsync(i => i.Id == sold)).Status);
         Assert.False(await host.Db.SaleInvoices.AnyAsync(i => i.Id == draft));
         Assert.False((await sales.VoidAsync(sold, "مرة أخرى")).Success);
+    }
+
+    [Fact]
+    public async Task Void_undoes_the_credit_points_drawer_payments_and_journal_and_is_refused_after_a_return()
+    {
+        await using var host = await SellKit.StartAsync();
+        var sales = host.Get<ISalesService>();
+        var sold = (await SellKit.SellAsync(host, "CUS-002", [("SKU-9010", 1)], SellKit.Pay(PaymentMethod.Cash, 1000), SellKit.Pay(PaymentMethod.Credit, 470.6m))).Invoice.Id;
+
+        Assert.True((await sales.VoidAsync(sold, "خطأ في الصنف")).Success);
+
+        var customer = await host.Db.Customers.AsNoTracking().SingleAsync(c => c.Code == "CUS-002");
+        Assert.Equal((150m, 0, 0m), (customer.CurrentBalance.Amount, customer.LoyaltyPoints, await SellKit.DrawerAsync(host)));
+        Assert.False(await host.Db.Payments.AnyAsync(p => p.ReferenceInvoiceId == sold));
+        Assert.All((await SellKit.JournalAsync(host, sold, JournalSource.Sales)).Values, net => Assert.Equal(0m, net));
+
+        var other = (await SellKit.SellAsync(host, null, [("SKU-9017", 2)], SellKit.Pay(PaymentMethod.Cash, 592.8m))).Invoice;
+        Assert.True((await host.Get<IReturnService>().ProcessAsync(new(other.Id, [new(other.Lines.Single().LineId, 1)], ReturnReason.Damaged, null, RefundMethod.Cash))).Success);
+        Assert.False((await sales.VoidAsync(other.Id, "خطأ")).Success);
     }
 }

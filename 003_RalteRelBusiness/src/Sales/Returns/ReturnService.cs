@@ -38,9 +38,9 @@ public sealed class ReturnService : IReturnService
 
     /// <summary>
     /// Finds a non-draft invoice by <c>InvoiceNumber</c> (or GUID) and computes
-    /// each line's <b>returnable</b> quantity = original − (already-returned quantity
-    /// summed over earlier "SaleInvoice" return movements for this invoice). Drafts are
-    /// rejected.
+    /// each line's <b>returnable</b> quantity = its product's quantity on the invoice − (already-returned
+    /// quantity summed over earlier "SaleInvoice" return movements for this invoice), up to the
+    /// line's own quantity. Drafts are rejected.
     /// </summary>
     public async Task<ReturnableInvoice?> GetOriginalAsync(string invoiceNumberOrId, CancellationToken ct = default)
     {
@@ -72,10 +72,13 @@ public sealed class ReturnService : IReturnService
             .Select(g => new { ProductId = g.Key, Qty = g.Sum(x => (double)x.Quantity) })
             .ToDictionaryAsync(x => x.ProductId, x => (decimal)x.Qty, ct);
 
+        // Returned units are known per product only, so a line can take what its product has left,
+        // up to the line's own quantity.
+        var sold = inv.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
         var lines = inv.Lines.Select(l =>
         {
             var done = returned.TryGetValue(l.ProductId, out var d) ? d : 0m;
-            var left = Math.Max(0m, l.Quantity - done);
+            var left = Math.Max(0m, Math.Min(l.Quantity, sold[l.ProductId] - done));
             return new ReturnableLine(
                 l.Id, l.ProductId, l.Product?.Code ?? "", l.Product?.NameAr ?? "—",
                 l.Quantity, done, left, l.UnitPrice, l.LineTotal);
@@ -123,6 +126,9 @@ public sealed class ReturnService : IReturnService
         // Validate refund target.
         if (req.RefundMethod == RefundMethod.CreditToCustomer && inv.CustomerId is null)
             return Result<RefundReceipt>.Fail("الإرجاع لرصيد العميل يتطلب فاتورة مرتبطة بعميل.");
+        if (req.RefundMethod == RefundMethod.CreditToCustomer && inv.Customer is { CurrentBalance: { IsZero: false } balance }
+            && !string.Equals(balance.CurrencyCode, inv.Total.CurrencyCode, StringComparison.Ordinal))
+            return Result<RefundReceipt>.Fail("عملة رصيد العميل تختلف عن عملة الفاتورة.");
 
         // Build the per-line computation: for each selected line, find the original
         // line, check the cap, compute the proportional refund value and the movement.
@@ -130,6 +136,7 @@ public sealed class ReturnService : IReturnService
         var movements = new List<InventoryMovement>();
         var processed = new List<(SaleInvoiceLine Line, decimal Qty)>();
         var requestedInThisReturn = new Dictionary<Guid, decimal>();
+        var sold = inv.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
         foreach (var rl in req.Lines)
         {
             // Quantities of zero or less are skipped rather than rejected.
@@ -138,12 +145,14 @@ public sealed class ReturnService : IReturnService
             if (l is null) return Result<RefundReceipt>.Fail("سطر فاتورة غير موجود.");
             // Prior returns and units already taken earlier in this same request are keyed by
             // product, not by line. Without the in-request tally, two request lines for one
-            // product could each pass the cap and together exceed it.
+            // product could each pass the cap and together exceed it. So the cap is what the
+            // product has left on the whole invoice, up to this line's own quantity.
             var done = (returnedSoFar.TryGetValue(l.ProductId, out var d) ? d : 0m)
                      + requestedInThisReturn.GetValueOrDefault(l.ProductId);
-            if (rl.Quantity > (l.Quantity - done))
+            var cap = Math.Min(l.Quantity, sold[l.ProductId] - done);
+            if (rl.Quantity > cap)
                 return Result<RefundReceipt>.Fail(
-                    $"كمية الإرجاع لـ \"{l.Product?.NameAr}\" أكبر من المسموح ({l.Quantity - done}).");
+                    $"كمية الإرجاع لـ \"{l.Product?.NameAr}\" أكبر من المسموح ({cap}).");
 
             // Pro rata by unit: what the customer paid for this specific quantity.
             var unitCash = l.Quantity == 0m ? 0m : l.LineTotal.Amount / l.Quantity;
@@ -183,8 +192,10 @@ public sealed class ReturnService : IReturnService
             foreach (var mv in movements)
             {
                 // Quantities are tracked per product and warehouse. A missing row is created
-                // holding just the returned amount.
-                var q = await _db.InventoryQuantities.FirstOrDefaultAsync(x =>
+                // holding just the returned amount; a row created for an earlier line is found
+                // among the unsaved ones.
+                var q = _db.InventoryQuantities.Local.FirstOrDefault(x => x.ProductId == mv.ProductId && x.WarehouseId == mv.WarehouseId)
+                    ?? await _db.InventoryQuantities.FirstOrDefaultAsync(x =>
                     x.ProductId == mv.ProductId && x.WarehouseId == mv.WarehouseId, ct);
                 if (q is null)
                 {
@@ -231,12 +242,12 @@ public sealed class ReturnService : IReturnService
                 .ToDictionary(g => g.Key, g => g.Sum(t => t.Qty));
             // An invoice counts as fully returned only when every line's product reaches its
             // quantity. Returned units are pooled per product, so a product on two lines is
-            // measured against each line's quantity separately.
+            // measured against the quantity of both lines together.
             var fullyReturned = inv.Lines.All(l =>
             {
                 var before = returnedSoFar.GetValueOrDefault(l.ProductId);
                 var after = totalReturnedAfter.GetValueOrDefault(l.ProductId);
-                return before + after >= l.Quantity;
+                return before + after >= sold[l.ProductId];
             });
             if (fullyReturned) inv.Status = InvoiceStatus.Returned;
             // partial → invoice status unchanged; the Notes trail records each return.
@@ -272,12 +283,12 @@ public sealed class ReturnService : IReturnService
     {
         var year = _clock.UtcNow.Year;
         var prefix = $"RFD-{year}-";
-        // The count includes query-filtered rows so that filtered payments still use up their
-        // numbers. The sequence is per UTC year, for example the fourth refund of a year gets the
-        // suffix 00004.
-        var count = await _db.Payments.IgnoreQueryFilters()
-            .Where(p => p.PaymentNumber.StartsWith(prefix)).CountAsync(ct);
-        return $"{prefix}{(count + 1):D5}";
+        // The highest number includes query-filtered rows so that filtered payments still use up
+        // their numbers. The sequence is per UTC year, for example the refund after 00003 gets
+        // the suffix 00004.
+        var last = await _db.Payments.IgnoreQueryFilters()
+            .Where(p => p.PaymentNumber.StartsWith(prefix)).MaxAsync(p => (string?)p.PaymentNumber, ct);
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D5}";
     }
 
     /// <summary>
