@@ -1,6 +1,8 @@
 using Bunit;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using RalteRel.Business.Purchasing;
+using RalteRel.Core.Common;
 using RalteRel.Core.ValueObjects;
 using RalteRel.Shared.Enums;
 using RalteRel.Tests.Business;
@@ -29,6 +31,43 @@ public class PurchasingPagesTests
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
 
         await cut.Find("input[type=search]").InputAsync(new() { Value = "JBL" });
+
+        Assert.Equal("JBL مصر", Assert.Single(cut.FindAll("tbody tr")).Children[2].TextContent);
+    }
+
+    /// <summary>The program's purchase service, whose first search answers only once Release is set.</summary>
+    sealed class FirstSearchLate(IPurchaseService inner) : IPurchaseService
+    {
+        public readonly TaskCompletionSource Release = new();
+        int _searches;
+        public async Task<PagedResult<PurchaseListItem>> SearchAsync(PurchaseSearchQuery q, CancellationToken ct = default)
+        {
+            var result = await inner.SearchAsync(q, ct);
+            if (_searches++ == 0) await Release.Task;
+            return result;
+        }
+        public Task<PurchaseDetail?> GetByIdAsync(Guid id, CancellationToken ct = default) => inner.GetByIdAsync(id, ct);
+        public Task<Result<Guid>> CreateDraftAsync(CreatePurchaseRequest req, CancellationToken ct = default) => inner.CreateDraftAsync(req, ct);
+        public Task<Result> UpdateDraftAsync(UpdatePurchaseRequest req, CancellationToken ct = default) => inner.UpdateDraftAsync(req, ct);
+        public Task<Result> ConfirmAsync(Guid id, CancellationToken ct = default) => inner.ConfirmAsync(id, ct);
+    }
+
+    [Fact]
+    public async Task Purchases_list_keeps_the_newer_search_when_the_older_answers_last()
+    {
+        await using var host = await SellKit.StartAsync();
+        await Draft(host, "SUP-001");
+        await Draft(host, "SUP-005");
+        var late = new FirstSearchLate(host.Get<IPurchaseService>());
+        await using var ctx = new BunitContext();
+        ctx.Services.AddSingleton<IPurchaseService>(late);
+        ctx.Services.AddFallbackServiceProvider(host.Services);
+        var cut = ctx.Render<Index>(); // its opening search (every invoice) is held
+
+        await cut.Find("input[type=search]").InputAsync(new() { Value = "JBL" });
+        var renders = cut.RenderCount;
+        late.Release.SetResult();
+        cut.WaitForState(() => cut.RenderCount > renders);
 
         Assert.Equal("JBL مصر", Assert.Single(cut.FindAll("tbody tr")).Children[2].TextContent);
     }

@@ -73,6 +73,35 @@ public class ReportPagesTests
         Assert.Contains(sheet, r => r[0] == "SUP-003" && r[1] == "أنكر للتجارة" && r[2] == "360");
     }
 
+    /// <summary>Follows an in-app link between a page's two routes the way the program's router does:
+    /// the same RouteView is handed new route data for the same page type.</summary>
+    private static IRenderedComponent<RouteView> FollowLink<T>(BunitContext ctx, string from, string to, string firstKey)
+    {
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo(from);
+        var cut = ctx.Render<RouteView>(p => p.Add(x => x.RouteData, new RouteData(typeof(T), new Dictionary<string, object?>())));
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tbody tr"), r => r.TextContent.Contains(firstKey)));
+        nav.NavigateTo(to);
+        cut.Render(p => p.Add(x => x.RouteData, new RouteData(typeof(T), new Dictionary<string, object?>())));
+        return cut;
+    }
+
+    [Fact]
+    public async Task Aging_and_stock_pages_follow_a_link_to_their_other_route()
+    {
+        await using var host = await SoldAsync("CUS-001", PaymentMethod.Credit);
+        await using var ctx = new BunitContext();
+        ctx.Services.AddFallbackServiceProvider(host.Services);
+        var aging = FollowLink<Aging>(ctx, "/reports/ar-aging", "/reports/ap-aging", "CUS-001");
+        aging.WaitForAssertion(() => Assert.Equal("تقادم ذمم الموردين", aging.Find("h1").TextContent));
+        aging.WaitForAssertion(() => Assert.DoesNotContain("CUS-001", aging.Markup));
+
+        var stock = FollowLink<StockOnHand>(ctx, "/reports/stock-on-hand", "/reports/low-stock", "SKU-9017");
+        stock.WaitForAssertion(() => Assert.Equal("المنتجات تحت الحد الأدنى", stock.Find("h1").TextContent));
+        var all = await host.Db.Products.CountAsync() + 1; // and the total row
+        stock.WaitForAssertion(() => Assert.True(stock.FindAll("tbody tr").Count < all));
+    }
+
     [Fact]
     public async Task Daily_sales_lists_todays_invoice_and_exports_it()
     {

@@ -117,6 +117,26 @@ public class SettingsPagesTests
             cut.Find(filter).Input("");
             cut.Find(filter).Change("");
         }
+        cut.FindAll("button.mx-button-secondary")[^1].Click();
+        cut.WaitForAssertion(() => Assert.StartsWith("2 /", cut.Find("span[style='padding: 8px;']").TextContent));
+        cut.Find("select").Change("Create");
+        cut.WaitForAssertion(() => Assert.StartsWith("1 /", cut.Find("span[style='padding: 8px;']").TextContent));
+    }
+
+    [Fact]
+    public async Task Audit_date_filter_goes_when_the_date_is_cleared()
+    {
+        var (host, ctx) = await Open();
+        await using var _ = host; await using var __ = ctx;
+        var cut = ctx.Render<P.Audit>();
+        foreach (var (input, day) in new[] { (0, 2), (1, -2) })
+        {
+            cut.WaitForElement("tbody tr");
+            cut.FindAll("input[type=date]")[input].Change(DateTime.Today.AddDays(day).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+            cut.WaitForAssertion(() => Assert.Equal("لا توجد عمليات مطابقة.", cut.Find(".mx-empty").TextContent));
+            cut.FindAll("input[type=date]")[input].Change("");
+            cut.WaitForElement("tbody tr");
+        }
     }
 
     [Fact]

@@ -2,6 +2,10 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using RalteRel.Business.Parties;
+using RalteRel.Core.Common;
+using RalteRel.Core.Entities.Parties;
+using RalteRel.Core.ValueObjects;
 using RalteRel.Data;
 using RalteRel.Shared.Enums;
 using RalteRel.Tests.Business;
@@ -41,6 +45,44 @@ public class SupplierAndTreasuryPagesTests
         cut.WaitForAssertion(() => Assert.Equal(["SUP-001", "SUP-002", "SUP-004"], Codes(cut)));
         cut.FindAll("button.mx-quick-filter")[2].Click();
         cut.WaitForAssertion(() => Assert.Equal(["SUP-005"], Codes(cut)));
+    }
+
+    /// <summary>The program's supplier service, whose first search answers only once Release is set.</summary>
+    sealed class FirstSearchLate(ISupplierService inner) : ISupplierService
+    {
+        public readonly TaskCompletionSource Release = new();
+        int _searches;
+        public async Task<PagedResult<SupplierListItem>> SearchAsync(SupplierSearchQuery q, CancellationToken ct = default)
+        {
+            var result = await inner.SearchAsync(q, ct);
+            if (_searches++ == 0) await Release.Task;
+            return result;
+        }
+        public Task<SupplierDetail?> GetByIdAsync(Guid id, CancellationToken ct = default) => inner.GetByIdAsync(id, ct);
+        public Task<Supplier?> GetEntityAsync(Guid id, CancellationToken ct = default) => inner.GetEntityAsync(id, ct);
+        public Task<Result<Guid>> CreateAsync(CreateSupplierRequest req, CancellationToken ct = default) => inner.CreateAsync(req, ct);
+        public Task<Result> UpdateAsync(UpdateSupplierRequest req, CancellationToken ct = default) => inner.UpdateAsync(req, ct);
+        public Task<Result> DeleteAsync(Guid id, CancellationToken ct = default) => inner.DeleteAsync(id, ct);
+        public Task<List<StatementLine>> GetStatementAsync(Guid id, DateRange range, CancellationToken ct = default) => inner.GetStatementAsync(id, range, ct);
+        public Task<Result<Guid>> PaySupplierAsync(PaySupplierRequest req, CancellationToken ct = default) => inner.PaySupplierAsync(req, ct);
+    }
+
+    [Fact]
+    public async Task Supplier_list_keeps_the_newer_search_when_the_older_answers_last()
+    {
+        await using var host = await SellKit.StartAsync();
+        var late = new FirstSearchLate(host.Get<ISupplierService>());
+        await using var ctx = Context(host);
+        ctx.Services.AddSingleton<ISupplierService>(late);
+        var cut = ctx.Render<SuppliersPage>(); // its opening search (every supplier) is held
+
+        cut.Find("input.mx-search").Input("شاومي");
+        cut.WaitForAssertion(() => Assert.Equal(["SUP-002"], Codes(cut)));
+        var renders = cut.RenderCount;
+        late.Release.SetResult();
+        cut.WaitForState(() => cut.RenderCount > renders);
+
+        Assert.Equal(["SUP-002"], Codes(cut));
     }
 
     [Fact]

@@ -178,11 +178,14 @@ public class Index : ComponentBase
 
     protected override Task OnInitializedAsync() => LoadAsync();
 
+    private int _loadVersion;
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         // Only the first page of 100 matches is fetched; later matches are never listed here.
         var result = await Purchases.SearchAsync(new PurchaseSearchQuery(Page: 1, PageSize: 100, Text: _search));
+        if (version != _loadVersion) return;   // a newer load is under way
         _rows = result.Items.ToList();
         _loading = false;
     }

@@ -101,7 +101,7 @@ using RalteRel.UI.Components.Layout;
 #nullable disable
     [Microsoft.AspNetCore.Components.RouteAttribute("/reports/ar-aging")]
     [Microsoft.AspNetCore.Components.RouteAttribute("/reports/ap-aging")]
-    public partial class Aging : global::Microsoft.AspNetCore.Components.ComponentBase
+    public partial class Aging : global::Microsoft.AspNetCore.Components.ComponentBase, global::System.IDisposable
     {
         #pragma warning disable 1998
         protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
@@ -411,6 +411,18 @@ else
             : await PartyReportSvc.GetCustomerAgingAsync();
     }
 
+    protected override void OnInitialized() => Nav.LocationChanged += OnLocationChanged;
+
+    // A link between the two aging routes keeps this instance and sets no parameters, so the
+    // report is loaded again for the route now shown; other locations are left to the router.
+    private async void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        if (Nav.ToBaseRelativePath(e.Location) is not ("reports/ar-aging" or "reports/ap-aging")) return;
+        await InvokeAsync(async () => { await OnInitializedAsync(); StateHasChanged(); });
+    }
+
+    public void Dispose() => Nav.LocationChanged -= OnLocationChanged;
+
     private async System.Threading.Tasks.Task DownloadExcel()
     {
         if (_report is null) return;
@@ -418,16 +430,16 @@ else
         var rows = _report.Rows.Select(r => (object[])
         [
             r.Code, r.NameAr, r.CurrentBalance.Amount,
-            r.LastActivity?.ToString("yyyy-MM-dd"), r.Bucket
+            r.LastActivity?.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), r.Bucket
         ]).ToList();
         var total = new object[] { "الإجمالي", null!, _report.GrandTotal.Amount, null!, null! };
         var bytes = Excel.BuildTable(
             "مدير إكس",
             _isSupplier ? "تقادم الموردين" : "تقادم العملاء",
-            $"كما في {DateTime.Today:yyyy-MM-dd}",
+            $"كما في {DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)}",
             headers, rows, total);
         var key = _isSupplier ? "ap-aging" : "ar-aging";
-        await Download($"{key}-{DateTime.Today:yyyy-MM-dd}.xlsx", bytes);
+        await Download($"{key}-{DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)}.xlsx", bytes);
     }
     private async System.Threading.Tasks.Task Print()
         => await JS.InvokeVoidAsync("window.print");

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using RalteRel.Reports.Excel;
@@ -12,7 +13,7 @@ namespace RalteRel.UI.Components.Pages.Reports;
 /// <summary>تقرير المخزون الحالي + تقرير النواقص.</summary>
 [Route("/reports/stock-on-hand")]
 [Route("/reports/low-stock")]
-public class StockOnHand : ComponentBase
+public class StockOnHand : ComponentBase, IDisposable
 {
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
@@ -206,12 +207,26 @@ public class StockOnHand : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // Both routes map to this component, and the URL alone picks the mode. It is read only
-        // here at initialization, so "/low-stock" must stay a substring of the low-stock route and
-        // of no other route.
+        // Both routes map to this component, and the URL alone picks the mode. It is read here at
+        // initialization and again on a link between the two routes (OnLocationChanged), so
+        // "/low-stock" must stay a substring of the low-stock route and of no other route.
         _lowOnly = Nav.Uri.Contains("/low-stock");
         await ReloadAsync();
     }
+
+    protected override void OnInitialized() => Nav.LocationChanged += OnLocationChanged;
+
+    /// <summary>
+    /// A link between the two routes keeps this instance and sets no parameters, so the mode and
+    /// report are read again for the route now shown; other locations are left to the router.
+    /// </summary>
+    private async void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        if (Nav.ToBaseRelativePath(e.Location) is not ("reports/stock-on-hand" or "reports/low-stock")) return;
+        await InvokeAsync(async () => { await OnInitializedAsync(); StateHasChanged(); });
+    }
+
+    public void Dispose() => Nav.LocationChanged -= OnLocationChanged;
 
     private async Task ReloadAsync()
     {
@@ -260,10 +275,10 @@ public class StockOnHand : ComponentBase
         byte[] bytes = Excel.BuildTable(
             branding:  "مدير إكس",
             title:     _lowOnly ? "تحت الحد الأدنى" : "المخزون الحالي",
-            subtitle:  $"كما في {DateTime.Today:yyyy-MM-dd}",
+            subtitle:  $"كما في {DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}",
             headers:   headers, rows: rows, totals: totalsRow!);
         var name = _lowOnly ? "low-stock" : "stock-on-hand";
-        await Download($"{name}-{DateTime.Today:yyyy-MM-dd}.xlsx", bytes);
+        await Download($"{name}-{DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}.xlsx", bytes);
     }
 
     /// <summary>

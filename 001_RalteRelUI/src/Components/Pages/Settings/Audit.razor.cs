@@ -414,19 +414,23 @@ public class Audit : ComponentBase
 
     /// <summary>
     /// Only a value that parses as yyyy-MM-dd is taken. Clearing the date input sends an empty
-    /// string, which fails the parse, so the earlier date stays set and no reload happens. A valid
-    /// date resets paging to 1 before reloading because the total can shrink.
+    /// string, which removes that bound. Either way paging resets to 1 before reloading because the
+    /// total can change.
     /// </summary>
     private async Task OnFromChanged(ChangeEventArgs e)
     {
         if (e.Value is string s && DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
         { _fromDate = d; _page = 1; await ReloadAsync(); }
+        else if (e.Value is "")
+        { _fromDate = null; _page = 1; await ReloadAsync(); }
     }
 
     private async Task OnToChanged(ChangeEventArgs e)
     {
         if (e.Value is string s && DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
         { _toDate = d; _page = 1; await ReloadAsync(); }
+        else if (e.Value is "")
+        { _toDate = null; _page = 1; await ReloadAsync(); }
     }
 
     /// <summary>

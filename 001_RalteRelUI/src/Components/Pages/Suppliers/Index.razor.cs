@@ -224,20 +224,23 @@ public class Index : ComponentBase
         await LoadAsync();
     }
 
+    private int _loadVersion;
     /// <summary>
     /// Every call reloads page 1 with up to 200 rows; rows past that are never shown and there is
     /// no paging control. Whitespace-only search is sent as null, so typing spaces lists everyone.
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
-        // Each keystroke and filter click starts a new search without cancelling the previous one,
-        // so whichever call finishes last decides _rows, even if it is for older input.
+        // Each keystroke and filter click starts a new search without cancelling the previous one;
+        // only the latest call's answer is kept, whichever finishes last.
         var page = await Suppliers.SearchAsync(new SupplierSearchQuery(
             Text:       string.IsNullOrWhiteSpace(_search) ? null : _search,
             CreditorsOnly: _activeFilter == FilterCreditors,
             InactiveOnly:  _activeFilter == FilterInactive,
             Page: 1, PageSize: 200));
+        if (version != _loadVersion) return;   // a newer load is under way
         _rows = page.Items.ToList();
         _loading = false;
     }
