@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using RalteRel.Core.Abstractions;
@@ -196,11 +197,14 @@ public sealed class BackupService : IBackupService
             var safetyTmp = Path.Combine(
                 Path.GetTempPath(),
                 $"RalteRel-pre-restore-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
-            await CreateBackupAsync(new BackupOptions(Path.GetDirectoryName(safetyTmp)!, true), ct);
+            // Without its safety copy the current database is not overwritten.
+            var safety = await CreateBackupAsync(new BackupOptions(Path.GetDirectoryName(safetyTmp)!, true), ct);
+            if (!safety.Success) return Result.Fail(safety.Errors);
 
-            // Close EF connection so we can swap files.
+            // Close EF connection, and the pooled ones that still hold the files, so we can swap files.
             await _db.Database.CloseConnectionAsync();
             await _db.DisposeAsync();
+            SqliteConnection.ClearAllPools();
 
             var dbPath = AppPaths.DatabasePath;
             // Leftover WAL and SHM files belong to the current database, and SQLite would replay
@@ -213,9 +217,11 @@ public sealed class BackupService : IBackupService
                 var entry = zip.GetEntry("data.db")!;
                 await using var src = entry.Open();
                 // File.Create truncates the existing database, so the restored file holds only the
-                // bytes of the zipped data.db.
+                // bytes of the zipped data.db; pages written after its checkpoint come back from the
+                // zipped WAL.
                 await using var dst = File.Create(dbPath);
                 await src.CopyToAsync(dst, ct);
+                zip.GetEntry("data.db-wal")?.ExtractToFile(dbPath + "-wal", true);
             }
 
             _logger.LogInformation("Restored database from {Path}.", backupPath);
@@ -239,7 +245,7 @@ public sealed class BackupService : IBackupService
     private static async Task CopyToZip(ZipArchive zip, string sourcePath, string entryName, CancellationToken ct)
     {
         var entry = zip.CreateEntry(entryName, CompressionLevel.Optimal);
-        await using var src = File.OpenRead(sourcePath);
+        await using var src = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         await using var dst = entry.Open();
         await src.CopyToAsync(dst, ct);
     }

@@ -173,6 +173,7 @@ namespace RalteRel.Business.Expenses
             var existing = await _db.Expenses.FirstOrDefaultAsync(e => e.Id == req.Id, ct);
             if (existing is null) return Result.Fail("المصروف غير موجود.");
             if (req.Amount.Amount <= 0) return Result.Fail("المبلغ يجب أن يكون أكبر من صفر.");
+            if (string.IsNullOrWhiteSpace(req.CategoryName)) return Result.Fail("اختر تصنيف المصروف.");
             // القيد/السند مرتبطان بالمبلغ وطريقة الدفع — لذا التعديل مقصور على الوصف والتاريخ والتصنيف.
             // لتغيير مبلغ/طريقة الدفع: احذف المصروف وأنشئه من جديد.
             if (existing.PaymentMethod != req.PaymentMethod || existing.Amount.Amount != req.Amount.Amount ||
@@ -181,8 +182,8 @@ namespace RalteRel.Business.Expenses
 
             existing.ExpenseDate = req.ExpenseDate.ToUniversalTime();
             existing.CategoryId = req.CategoryId;
-            // CategoryName is trimmed without a null or blank check, unlike CreateAsync, and the
-            // category id is not looked up to replace the name.
+            // CategoryName is checked as in CreateAsync, but the category id is not looked up to
+            // replace the name.
             existing.CategoryName = req.CategoryName.Trim();
             existing.AttachmentPath = req.AttachmentPath;
             existing.Notes = req.Notes;
@@ -211,9 +212,8 @@ namespace RalteRel.Business.Expenses
         }
 
         /// <summary>
-        /// Totals mix every row in the month whatever its stored currency, and label the sum with
-        /// the given currency; the grouping key includes the name, so one category saved under two
-        /// names yields two rows.
+        /// Totals count only the month's rows stored in the given currency; the grouping key
+        /// includes the name, so one category saved under two names yields two rows.
         /// </summary>
         public async Task<MonthlySummary> GetMonthlySummaryAsync(int year, int month, string currency, CancellationToken ct = default)
         {
@@ -222,7 +222,7 @@ namespace RalteRel.Business.Expenses
             var monthStart = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
             var monthEnd = monthStart.AddMonths(1);
             var rows = await _db.Expenses.AsNoTracking()
-                .Where(e => e.ExpenseDate >= monthStart && e.ExpenseDate < monthEnd)
+                .Where(e => e.ExpenseDate >= monthStart && e.ExpenseDate < monthEnd && e.Amount.CurrencyCode == currency)
                 .Select(e => new { e.CategoryId, e.CategoryName, e.Amount.Amount })
                 .ToListAsync(ct);
 

@@ -143,15 +143,16 @@ public sealed class StockCountService : IStockCountService
             var variances = 0;
             foreach (var line in count.Lines)
             {
-                // the counted quantity vs the expected quantity snapshotted when the count started
-                var delta = line.CountedQuantity!.Value - line.ExpectedQuantity;
-                // Lines that match their snapshot change neither stock nor movements and are not
+                var iq = await _db.InventoryQuantities
+                    .FirstOrDefaultAsync(x => x.ProductId == line.ProductId && x.WarehouseId == count.WarehouseId, ct);
+                // the counted quantity vs the stock on hand now, which sales or receipts since the
+                // start may have moved away from the snapshot
+                var delta = line.CountedQuantity!.Value - (iq?.Quantity ?? 0m);
+                // Lines that match the stock on hand change neither stock nor movements and are not
                 // counted as variances.
                 if (delta == 0m) continue;
 
                 variances++;
-                var iq = await _db.InventoryQuantities
-                    .FirstOrDefaultAsync(x => x.ProductId == line.ProductId && x.WarehouseId == count.WarehouseId, ct);
                 // Stock is set to the counted figure rather than shifted by the delta, so the
                 // stored quantity ends up equal to what staff counted. A product with no stock row
                 // for this warehouse gets one created here.
@@ -215,9 +216,9 @@ public sealed class StockCountService : IStockCountService
         // The prefix uses the UTC year, so numbering restarts at 0001 when the UTC year changes.
         var year = _clock.UtcNow.Year;
         var prefix = $"SC-{year}-";
-        // ignore query filters so the numbering takes every count of the year into account.
-        var next = await _db.StockCounts.IgnoreQueryFilters()
-            .CountAsync(c => c.CountNumber.StartsWith(prefix), ct) + 1;
-        return $"{prefix}{next:D4}";
+        // ignore query filters so the numbering follows the highest count number of the year.
+        var last = await _db.StockCounts.IgnoreQueryFilters()
+            .Where(c => c.CountNumber.StartsWith(prefix)).MaxAsync(c => c.CountNumber, ct);
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D4}";
     }
 }

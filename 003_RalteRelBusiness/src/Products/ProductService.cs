@@ -329,18 +329,21 @@ public sealed class ProductService : IProductService
     public async Task<string?> GenerateBarcodeAsync(CancellationToken ct = default)
     {
         // EAN-13 with the in-store "200" prefix; the sequence continues from
-        // the number of products that already carry a barcode.
-        var existingCount = await _db.Products.IgnoreQueryFilters()
+        // the highest in-store number already given, so removed barcodes never bring it back.
+        var lastSeq = (await _db.Products.IgnoreQueryFilters().AsNoTracking()
             .Where(p => p.Barcode != null)
-            .CountAsync(ct);
+            .Select(p => p.Barcode!.Value)
+            .ToListAsync(ct))
+            .Where(b => b.Kind == BarcodeKind.Ean13 && b.Value.StartsWith("200"))
+            .Select(b => int.Parse(b.Value[3..12])).DefaultIfEmpty().Max();
 
-        // Ten sequence numbers in a row are tried, starting right after the current barcode count.
+        // Ten sequence numbers in a row are tried, starting right after the highest one in use.
         // If all ten are taken, the method throws rather than returning null.
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            // Example: with 41 barcoded products, the first attempt is 42, so the body is "200"
-            // followed by "000000042", which gives 12 digits before the check digit.
-            var seq = existingCount + attempt + 1;
+            // Example: with 2000000000411 the highest in-store barcode, the first attempt is 42, so
+            // the body is "200" followed by "000000042", which gives 12 digits before the check digit.
+            var seq = lastSeq + attempt + 1;
             var body = "200" + seq.ToString().PadLeft(9, '0');
             var check = Barcode.ComputeCheckDigit(body);
             var candidate = body + check.ToString();

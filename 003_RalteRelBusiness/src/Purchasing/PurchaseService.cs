@@ -226,6 +226,9 @@ public sealed class PurchaseService : IPurchaseService
             .FirstOrDefaultAsync(s => s.Id == inv.SupplierId, ct);
         if (supplier is null)
             return Result.Fail("المورد غير موجود.");
+        // A nonzero balance in another currency cannot take the payable, so the invoice is left unconfirmed.
+        if (supplier.CurrentBalance.CurrencyCode != inv.Total.CurrencyCode && !supplier.CurrentBalance.IsZero)
+            return Result.Fail("رصيد المورد بعملة أخرى، فلا يمكن تأكيد الفاتورة بعملتها.");
 
         // Cost, stock, movement, balance and status are saved by the single SaveChanges below and
         // committed together. An exception rolls all of them back and returns a generic failure.
@@ -247,9 +250,11 @@ public sealed class PurchaseService : IPurchaseService
                     .SumAsync(iq => (double?)iq.Quantity, ct);
 
                 // The stock sum spans every warehouse, so the average weighs the product's whole
-                // on-hand quantity, and it is read before this line's quantity is added below. The
-                // double cast lets an empty set give null, which counts as zero.
-                var oldQty = (decimal)(currentStock ?? 0);
+                // on-hand quantity, and it is read before this line's quantity is added below; the
+                // earlier lines of this invoice for the same product are not saved yet, so they are
+                // added here. The double cast lets an empty set give null, which counts as zero.
+                var oldQty = (decimal)(currentStock ?? 0) +
+                             inv.Lines.TakeWhile(l => l != line).Where(l => l.ProductId == product.Id).Sum(l => l.Quantity);
                 var newQty = line.Quantity;
 
                 // Weighted-average cost (only when the currencies match).
@@ -269,11 +274,13 @@ public sealed class PurchaseService : IPurchaseService
                     product.CostPrice = line.UnitCost;
                 }
 
-                // Upsert inventory quantity.
+                // Upsert inventory quantity; a row added for an earlier line is only in the tracker.
                 var iq = await _db.InventoryQuantities
                     .FirstOrDefaultAsync(x =>
                         x.ProductId == product.Id &&
-                        x.WarehouseId == inv.WarehouseId, ct);
+                        x.WarehouseId == inv.WarehouseId, ct)
+                    ?? _db.InventoryQuantities.Local.FirstOrDefault(x =>
+                        x.ProductId == product.Id && x.WarehouseId == inv.WarehouseId);
 
                 if (iq is null)
                 {
@@ -403,15 +410,15 @@ public sealed class PurchaseService : IPurchaseService
         var year = _clock.UtcNow.Year;
         var prefix = $"P-{year}-";
 
-        // This counts the numbers that already carry this year's prefix, filters included, and
-        // adds one. Example: 41 existing "P-2024-" numbers give "P-2024-00042". Two drafts created
-        // at the same time can read the same count. The year comes from the clock, not from the
-        // invoice date.
-        var maxCount = await _db.PurchaseInvoices
+        // This takes the highest number that already carries this year's prefix, filters
+        // included, and adds one. Example: "P-2024-00041" as the highest gives "P-2024-00042". Two
+        // drafts created at the same time can read the same number. The year comes from the
+        // clock, not from the invoice date.
+        var last = await _db.PurchaseInvoices
             .IgnoreQueryFilters()
             .Where(p => p.InvoiceNumber.StartsWith(prefix))
-            .CountAsync(ct);
+            .MaxAsync(p => p.InvoiceNumber, ct);
 
-        return $"{prefix}{(maxCount + 1):D5}";
+        return $"{prefix}{(last is null ? 0 : int.Parse(last[prefix.Length..])) + 1:D5}";
     }
 }

@@ -163,12 +163,21 @@ public class CatalogTests
         var products = host.Get<IProductService>();
 
         var barcode = await products.GenerateBarcodeAsync();
-        Assert.Equal("2000000000282", barcode);
+        Assert.Equal("2000000000015", barcode);
         Assert.Equal(BarcodeKind.Ean13, Barcode.Parse(barcode).Kind);
 
-        // The 28th barcode is taken by hand, so the sequence has to step past it.
-        await products.CreateAsync(NewProduct(await Refs(host), barcode: "2000000000299"));
+        // The 29th in-store barcode is taken by hand, so the sequence goes on past it.
+        var refs = await Refs(host);
+        await products.CreateAsync(NewProduct(refs, barcode: "2000000000299"));
         Assert.Equal("2000000000305", await products.GenerateBarcodeAsync());
+
+        // Ten products get generated barcodes and ten others lose theirs: the next one still follows the highest.
+        for (var i = 0; i < 10; i++)
+            Assert.True((await products.CreateAsync(NewProduct(refs, $"GEN-{i}", (await products.GenerateBarcodeAsync())!))).Success);
+        foreach (var p in await host.Db.Products.Where(p => p.Barcode != null && p.Code.StartsWith("SKU-")).Take(10).ToListAsync())
+            p.Barcode = null;
+        await host.Db.SaveChangesAsync();
+        Assert.Equal("2000000000404", await products.GenerateBarcodeAsync());
     }
 
     [Fact]

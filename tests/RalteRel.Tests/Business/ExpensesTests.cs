@@ -46,13 +46,17 @@ public class ExpensesTests
         Assert.False((await expenses.UpdateAsync(new(id, now, power.Id, "كهرباء", Money.EGP(300), PaymentMethod.Cash, "فاتورة مايو"))).Success);
         Assert.Equal("فاتورة مايو", (await host.Db.Expenses.AsNoTracking().SingleAsync(e => e.Id == id)).Notes);
 
+        // A month summary counts only the expenses in its own currency.
+        await expenses.CreateAsync(new(now, null, "مستهلكات", new Money(40, "USD"), PaymentMethod.Card, null));
         var month = await expenses.GetMonthlySummaryAsync(now.Year, now.Month, "EGP");
         Assert.Equal((350m, 2), (month.Total.Amount, month.Count));
         Assert.Equal([("كهرباء", 250m), ("مستهلكات", 100m)], month.ByCategory.Select(c => (c.CategoryName, c.Total.Amount)));
+        var usd = await expenses.GetMonthlySummaryAsync(now.Year, now.Month, "USD");
+        Assert.Equal((40m, 1), (usd.Total.Amount, usd.Count));
 
         Assert.True((await expenses.DeleteAsync(id)).Success);
         Assert.Equal(1000m, await SellKit.DrawerAsync(host));
         Assert.All((await SellKit.JournalAsync(host, id, JournalSource.Expenses)).Values, v => Assert.Equal(0m, v));
-        Assert.Equal(1, (await expenses.SearchAsync(new())).TotalCount);
+        Assert.Equal(2, (await expenses.SearchAsync(new())).TotalCount);
     }
 }

@@ -61,6 +61,22 @@ public class PurchasingTests
     }
 
     [Fact]
+    public async Task A_product_on_two_lines_without_a_stock_row_gets_one_row_averaged_over_both_lines()
+    {
+        await using var host = await TestHost.CreateAsync(seedSamples: true);
+        var purchases = host.Get<IPurchaseService>();
+        var s = await Arrange(host);
+        host.Db.InventoryQuantities.Remove(await host.Db.InventoryQuantities.SingleAsync(q => q.ProductId == s.B.Id));
+        await host.Db.SaveChangesAsync();
+
+        var id = (await purchases.CreateDraftAsync(new CreatePurchaseRequest(s.Supplier, s.Warehouse, default, null,
+            [new PurchaseLineRequest(s.B.Id, 2, Money.EGP(2000)), new PurchaseLineRequest(s.B.Id, 3, Money.EGP(3000))]))).Value;
+        Assert.True((await purchases.ConfirmAsync(id)).Success);
+        Assert.Equal(5m, (await host.Db.InventoryQuantities.AsNoTracking().SingleAsync(q => q.ProductId == s.B.Id)).Quantity);
+        Assert.Equal(Money.EGP(2600), (await host.Db.Products.AsNoTracking().SingleAsync(p => p.Id == s.B.Id)).CostPrice);
+    }
+
+    [Fact]
     public async Task Purchases_are_searched_by_number_supplier_invoice_or_supplier_name()
     {
         await using var host = await TestHost.CreateAsync(seedSamples: true);
@@ -98,6 +114,13 @@ public class PurchasingTests
         Assert.False((await purchases.ConfirmAsync(id)).Success);
         Assert.Equal(["لا يمكن تعديل فاتورة مؤكَّدة."], (await purchases.UpdateDraftAsync(new UpdatePurchaseRequest(id, s.Supplier, s.Warehouse, default, null,
             [new PurchaseLineRequest(s.A.Id, 1, Money.EGP(1))]))).Errors);
+
+        // A supplier owed in another currency cannot take this payable, so the purchase stays a draft.
+        (await host.Db.Suppliers.SingleAsync(x => x.Id == s.Supplier)).CurrentBalance = new Money(100, "USD");
+        await host.Db.SaveChangesAsync();
+        var owed = await Draft(purchases, s);
+        Assert.False((await purchases.ConfirmAsync(owed)).Success);
+        Assert.Equal(InvoiceStatus.Draft, (await purchases.GetByIdAsync(owed))!.Status);
         Assert.Equal(15m, (await host.Db.InventoryQuantities.AsNoTracking().SingleAsync(q => q.ProductId == s.A.Id)).Quantity);
         Assert.False((await purchases.ConfirmAsync(Guid.NewGuid())).Success);
     }

@@ -35,25 +35,27 @@ public class StockCountTests
         Assert.Equal(10m, count.Lines.Single(l => l.ProductId == a).ExpectedQuantity);
         Assert.Equal(host.Get<CurrentUserService>().UserId, (await host.Db.StockCounts.AsNoTracking().SingleAsync()).CountedBy);
 
-        // A sale after the start does not move the snapshot.
+        // A sale and a receipt after the start do not move the snapshot; completing counts from
+        // the stock on hand then, even for a line equal to its snapshot.
         (await host.Db.InventoryQuantities.SingleAsync(q => q.ProductId == a)).Quantity = 9;
+        (await host.Db.InventoryQuantities.SingleAsync(q => q.ProductId == b)).Quantity = 9;
         await host.Db.SaveChangesAsync();
         foreach (var line in count.Lines)
         {
-            var counted = line.ProductId == a ? 8 : line.ProductId == b ? 9 : line.ExpectedQuantity;
+            var counted = line.ProductId == a ? 8 : line.ProductId == b ? 7 : line.ExpectedQuantity;
             Assert.True((await counts.SaveLineAsync(count.Id, line.LineId, counted, line.ProductId == a ? " مكسور " : " ")).Success);
         }
         var saved = (await counts.GetByIdAsync(count.Id))!.Lines;
-        Assert.Equal([(8m, "مكسور"), (9m, null)], saved.Where(l => l.ProductId == a || l.ProductId == b).OrderBy(l => l.CountedQuantity).Select(l => (l.CountedQuantity, l.Notes)));
+        Assert.Equal([(7m, null), (8m, "مكسور")], saved.Where(l => l.ProductId == a || l.ProductId == b).OrderBy(l => l.CountedQuantity).Select(l => (l.CountedQuantity, l.Notes)));
 
         Assert.True((await counts.CompleteAsync(count.Id)).Success);
-        Assert.Equal((8m, 9m), (await Stock(host, a), await Stock(host, b)));
+        Assert.Equal((8m, 7m), (await Stock(host, a), await Stock(host, b)));
         var moves = await host.Db.InventoryMovements.AsNoTracking().Where(m => m.ReferenceId == count.Id).OrderBy(m => m.Quantity).ToListAsync();
-        Assert.Equal([(a, -2m, "مكسور"), (b, 2m, null)], moves.Select(m => (m.ProductId, m.Quantity, m.Notes)));
+        Assert.Equal([(b, -2m, null), (a, -1m, "مكسور")], moves.Select(m => (m.ProductId, m.Quantity, m.Notes)));
         Assert.All(moves, m => Assert.Equal((MovementType.Adjustment, "StockCount"), (m.MovementType, m.ReferenceType)));
 
         var row = (await counts.GetAllAsync()).Single();
-        Assert.Equal((StockCountStatus.Completed, 2, 30), (row.Status, row.Variances, row.LineCount));
+        Assert.Equal((StockCountStatus.Completed, 1, 30), (row.Status, row.Variances, row.LineCount));
         Assert.NotNull(row.CompletedAt);
         Assert.False((await counts.SaveLineAsync(count.Id, count.Lines[0].LineId, 1, null)).Success);
         Assert.False((await counts.CompleteAsync(count.Id)).Success);
