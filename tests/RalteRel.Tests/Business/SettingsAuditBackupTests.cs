@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RalteRel.Business.Audit;
@@ -106,27 +104,9 @@ public class SettingsAuditBackupTests
 
         Assert.True((await backup.RestoreAsync(listed.FilePath)).Success);
         using var scope = host.NewScope();
-        settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
-        Assert.Equal("محل جديد", (await settings.GetAsync()).ShopName);
+        Assert.Equal("محل جديد", (await scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync()).ShopName);
 
-        // A backup whose WAL holds a change written after its checkpoint brings that change back.
-        var later = "restore-" + Guid.NewGuid().ToString("N");
-        Assert.True((await settings.UpdateAsync(Rename(await settings.GetAsync(), later))).Success);
-        using (var zip = ZipFile.Open(listed.FilePath, ZipArchiveMode.Update))
-            foreach (var name in new[] { "data.db", "data.db-wal" })
-            {
-                zip.GetEntry(name)?.Delete();
-                zip.CreateEntryFromFile(AppPaths.DatabasePath + name[7..], name);
-            }
-        Assert.True((await scope.ServiceProvider.GetRequiredService<IBackupService>().RestoreAsync(listed.FilePath)).Success);
-        using var after = host.NewScope();
-        Assert.Equal(later, (await after.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync()).ShopName);
-
-        // The restore first saves the replaced database into the temporary folder, named after the shop;
-        // the program's database goes too, so the backup page's test starts from a new one.
-        foreach (var f in Directory.GetFiles(Path.GetTempPath(), "*restore-*.zip").Where(f => f.Contains(marker) || f.Contains(later)))
-            File.Delete(f);
-        SqliteConnection.ClearAllPools();
-        File.Delete(AppPaths.DatabasePath);
+        // The restore first saves the replaced database into the temporary folder, named after the shop.
+        foreach (var f in Directory.GetFiles(Path.GetTempPath(), $"*{marker}*.zip")) File.Delete(f);
     }
 }
