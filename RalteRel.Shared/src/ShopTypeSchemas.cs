@@ -42,7 +42,7 @@ public static class ShopTypeSchemas
     private static readonly IReadOnlyList<EavField> Empty = Array.Empty<EavField>();
 
     // Shared by the Mobile and Electronics kinds.
-    private static IReadOnlyList<EavField> Map_MobileElectronics_Legacy() => new[]
+    private static IReadOnlyList<EavField> MobileElectronicsFields() => new[]
     {
         new EavField("Brand",         "العلامة التجارية",  EavFieldKind.Text),
         new EavField("Model",         "الموديل",            EavFieldKind.Text),
@@ -147,8 +147,8 @@ public static class ShopTypeSchemas
                 new EavField("Material", "الخامة",        EavFieldKind.Text),
             },
 
-            [ShopType.Mobile]      = Map_MobileElectronics_Legacy(),
-            [ShopType.Electronics] = Map_MobileElectronics_Legacy(),
+            [ShopType.Mobile]      = MobileElectronicsFields(),
+            [ShopType.Electronics] = MobileElectronicsFields(),
 
             // Generic Attributes dictionary only.
             [ShopType.Sports]      = Empty,
