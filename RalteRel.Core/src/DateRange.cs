@@ -61,9 +61,9 @@ public readonly record struct DateRange
         // DayOfWeek runs Sunday=0 to Saturday=6, and adding 1 mod 7 moves Saturday to 0. A
         // Wednesday (3) gives 4, so stepping back 4 days reaches the Saturday that opens the week.
         int dow = ((int)today.DayOfWeek + 1) % 7; // Saturday=0, Friday=6
-        var sunday = today.AddDays(-dow);
+        var saturday = today.AddDays(-dow);
         // Six days after that Saturday is the Friday, which makes a 7-day inclusive range.
-        return new DateRange(sunday, sunday.AddDays(6));
+        return new DateRange(saturday, saturday.AddDays(6));
     }
 
     /// <summary>Calendar month containing today.</summary>
