@@ -62,7 +62,7 @@ public sealed class SystemSeeder
         ("Backup.Run",         "تشغيل النسخ الاحتياطي",   "إنشاء واسترجاع نسخ احتياطية."),
         ("License.Activate",   "تفعيل الترخيص",           "تفعيل أو نقل ترخيص الجهاز."),
 
-        // Accounting module — Phase 1.
+        // Accounting module.
         ("Accounting.View",    "عرض الحسابات والقيود", "تصفح دفتر اليومية والأستاذ والتقارير المحاسبية."),
         ("Accounting.Edit",    "إدارة الحسابات",        "إقفال الفترات وإجراء قيود يدوية."),
     };
