@@ -239,10 +239,10 @@ public sealed class SystemSeeder
     {
         // Load the lookup tables in short queries to avoid LINQ→SQL fun with
         // multi-table joins on entities that don't have nav properties.
-        var permissionsByCode = await _db.Permissions.ToListAsync(ct);
+        var permissions = await _db.Permissions.ToListAsync(ct);
         // ToDictionary throws on duplicate keys, so this relies on Permission.Code being unique in
         // the table. SeedPermissionsAsync only ever inserts codes not already present.
-        var byCode = permissionsByCode.ToDictionary(p => p.Code);
+        var byCode = permissions.ToDictionary(p => p.Code);
 
         // Only roles with IsSystem are wired. Roles created in the UI with IsSystem false are
         // never given permissions here.
