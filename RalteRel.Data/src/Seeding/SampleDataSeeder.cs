@@ -153,12 +153,12 @@ public sealed class SampleDataSeeder
         foreach (var p in products)
         {
             // Samsung Galaxy phones and the Realme 12 Pro get low stock; everything else higher.
-            var seed = p.NameAr.StartsWith("سامسونج") || p.NameAr.StartsWith("ريلمي 12") ? rng.Next(0, 3) : rng.Next(4, 25);
+            var quantity = p.NameAr.StartsWith("سامسونج") || p.NameAr.StartsWith("ريلمي 12") ? rng.Next(0, 3) : rng.Next(4, 25);
             _db.InventoryQuantities.Add(new InventoryQuantity
             {
                 ProductId = p.Id,
                 WarehouseId = warehouseId,
-                Quantity = seed,
+                Quantity = quantity,
             });
         }
     }
