@@ -10,7 +10,6 @@ using RalteRel.Core.Entities.Identity;
 using RalteRel.Core.Entities.Inventory;
 using RalteRel.Core.Entities.Treasury;
 using RalteRel.Core.ValueObjects;
-using RalteRel.Data.Seeding;
 using RalteRel.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
