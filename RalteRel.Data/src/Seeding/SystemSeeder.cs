@@ -10,7 +10,6 @@ using RalteRel.Core.Entities.Identity;
 using RalteRel.Core.Entities.Inventory;
 using RalteRel.Core.Entities.Treasury;
 using RalteRel.Core.ValueObjects;
-using RalteRel.Data.Seeding;
 using RalteRel.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -62,7 +61,7 @@ public sealed class SystemSeeder
         ("Backup.Run",         "تشغيل النسخ الاحتياطي",   "إنشاء واسترجاع نسخ احتياطية."),
         ("License.Activate",   "تفعيل الترخيص",           "تفعيل أو نقل ترخيص الجهاز."),
 
-        // Accounting module — Phase 1.
+        // Accounting module.
         ("Accounting.View",    "عرض الحسابات والقيود", "تصفح دفتر اليومية والأستاذ والتقارير المحاسبية."),
         ("Accounting.Edit",    "إدارة الحسابات",        "إقفال الفترات وإجراء قيود يدوية."),
     };
@@ -239,10 +238,10 @@ public sealed class SystemSeeder
     {
         // Load the lookup tables in short queries to avoid LINQ→SQL fun with
         // multi-table joins on entities that don't have nav properties.
-        var permissionsByCode = await _db.Permissions.ToListAsync(ct);
+        var permissions = await _db.Permissions.ToListAsync(ct);
         // ToDictionary throws on duplicate keys, so this relies on Permission.Code being unique in
         // the table. SeedPermissionsAsync only ever inserts codes not already present.
-        var byCode = permissionsByCode.ToDictionary(p => p.Code);
+        var byCode = permissions.ToDictionary(p => p.Code);
 
         // Only roles with IsSystem are wired. Roles created in the UI with IsSystem false are
         // never given permissions here.
