@@ -193,8 +193,8 @@ public class Reports : ComponentBase
         b.OpenElement(76, "div");
         b.AddAttribute(77, "class", "mx-card-title");
         b.AddMarkupContent(78, "قائمة الدخل — ");
-        // Cast to object so AddContent renders the range through its ToString.
-        b.AddContent(79, (object)inc.Range);
+        // AddContent renders the range through its ToString.
+        b.AddContent(79, inc.Range);
         b.CloseElement();
         b.AddMarkupContent(80, "\n\n            ");
 

@@ -297,11 +297,11 @@ public class Returns : ComponentBase
                 builder.OpenElement(29, "input");
                 builder.AddAttribute(30, "type", "number");
                 builder.AddAttribute(31, "min", "0");
-                builder.AddAttribute(32, "max", (object)max);
+                builder.AddAttribute(32, "max", max);
                 // A step of 0.001 matches the three-decimal "0.###" display of quantities.
                 builder.AddAttribute(33, "step", "0.001");
                 builder.AddAttribute(34, "class", "mx-pos-qty-input");
-                builder.AddAttribute(35, "value", (object)current);
+                builder.AddAttribute(35, "value", current);
                 builder.AddAttribute(36, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this,
                     (ChangeEventArgs e) => SetReturnQty(lineId, e.Value?.ToString(), max)));
                 builder.CloseElement();
@@ -372,7 +372,7 @@ public class Returns : ComponentBase
         AddOption(builder, 36, RefundMethod.Cash, "نقدي", false);
         builder.AddMarkupContent(37, "\n                            ");
         builder.OpenElement(38, "option");
-        builder.AddAttribute(39, "value", (object)RefundMethod.CreditToCustomer);
+        builder.AddAttribute(39, "value", RefundMethod.CreditToCustomer);
         // The account option stays visible for walk-ins but cannot be chosen, because there is no
         // customer balance to credit.
         builder.AddAttribute(40, "disabled", isWalkIn);
@@ -398,7 +398,7 @@ public class Returns : ComponentBase
         builder.OpenElement(1, "option");
         // The enum is boxed so the value attribute is the member name, which the enum binder on
         // the select parses back.
-        builder.AddAttribute(2, "value", (object)value);
+        builder.AddAttribute(2, "value", value);
         builder.AddMarkupContent(3, text);
         builder.CloseElement();
         builder.CloseRegion();
