@@ -54,7 +54,7 @@ public class Dashboard : ComponentBase
         __b.AddAttribute(19, "class", "mx-button-secondary");
         // Refresh reloads the snapshot and alerts in place without navigating away. While the
         // calls are in flight, the previous data stays on screen.
-        __b.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(ReloadAsync)));
+        __b.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ReloadAsync));
         __b.AddMarkupContent(21, "↻ تحديث");
         __b.CloseElement();
         __b.CloseElement();

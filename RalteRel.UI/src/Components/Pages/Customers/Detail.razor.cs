@@ -236,22 +236,22 @@ public class Detail : ComponentBase
         b.AddAttribute(97, "class", "mx-quick-filter " + (_rangeKey == "month" ? "active" : ""));
         // Each filter button sets the range key and then reloads, so the active highlight and the
         // rows change together on the re-render after the awaited load.
-        b.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(async () =>
+        b.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
         {
             _rangeKey = "month";
             await ReloadStatementAsync();
-        })));
+        }));
         b.AddMarkupContent(99, "هذا الشهر");
         b.CloseElement();
         b.AddMarkupContent(100, "\n                    ");
         b.OpenElement(101, "button");
         b.AddAttribute(102, "type", "button");
         b.AddAttribute(103, "class", "mx-quick-filter " + (_rangeKey == "year" ? "active" : ""));
-        b.AddAttribute(104, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(async () =>
+        b.AddAttribute(104, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
         {
             _rangeKey = "year";
             await ReloadStatementAsync();
-        })));
+        }));
         b.AddMarkupContent(105, "هذه السنة");
         b.CloseElement();
         b.CloseElement();

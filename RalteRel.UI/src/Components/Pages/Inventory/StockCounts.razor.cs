@@ -221,7 +221,7 @@ public class StockCounts : ComponentBase
         builder.OpenElement(85, "button");
         builder.AddAttribute(86, "type", "button");
         builder.AddAttribute(87, "class", "mx-button-primary");
-        builder.AddAttribute(88, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(StartAsync)));
+        builder.AddAttribute(88, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartAsync));
         builder.AddAttribute(89, "disabled", _starting);
         builder.AddContent(90, _starting ? "جاري الإنشاء…" : "بدء الجرد");
         builder.CloseElement();
