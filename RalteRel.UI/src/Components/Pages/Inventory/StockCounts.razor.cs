@@ -248,8 +248,7 @@ public class StockCounts : ComponentBase
         // Shows the loading placeholder until GetAllAsync returns. No exception handling exists
         // here, so a failure propagates out of OnInitializedAsync.
         _loading = true;
-        var rows = await Counts.GetAllAsync();
-        _rows = rows;
+        _rows = await Counts.GetAllAsync();
         _loading = false;
     }
 
