@@ -397,7 +397,7 @@ public class StockCountDetail : ComponentBase
         {
             // Persist every line first so adjustments are based on what the
             // user sees.
-            foreach (var (l, _) in _lines.Select((l, i) => (l, i)))
+            foreach (var l in _lines)
                 await Counts.SaveLineAsync(Id, l.LineId, l.Counted, l.Notes);
 
             // A failed result is not an exception: its errors are joined with " · " into the
