@@ -476,7 +476,7 @@ public class Returns : ComponentBase
 
         // Confirm is blocked while a request is in flight, to prevent double submission. It is
         // also blocked when nothing positive is selected or everything rounds to 0.00, and for
-        // invoices that are not Posted.
+        // invoices that are not Confirmed.
         var cannotConfirm = _processing
                             || EstimatedRefund <= 0m
                             || invoice.Status != InvoiceStatus.Confirmed;
@@ -527,7 +527,7 @@ public class Returns : ComponentBase
             else if (!_invoice.CustomerId.HasValue && _refundMethod == RefundMethod.CreditToCustomer)
             {
                 // A walk-in invoice has no customer account, and its account option is rendered
-                // disabled. A RefundToAccount choice carried over from an earlier invoice would be
+                // disabled. A CreditToCustomer choice carried over from an earlier invoice would be
                 // submitted invisibly, so it falls back to Cash here.
                 _refundMethod = RefundMethod.Cash;
             }
