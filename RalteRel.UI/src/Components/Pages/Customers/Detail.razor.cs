@@ -236,22 +236,22 @@ public class Detail : ComponentBase
         b.AddAttribute(97, "class", "mx-quick-filter " + (_rangeKey == "month" ? "active" : ""));
         // Each filter button sets the range key and then reloads, so the active highlight and the
         // rows change together on the re-render after the awaited load.
-        b.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(async () =>
+        b.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
         {
             _rangeKey = "month";
             await ReloadStatementAsync();
-        })));
+        }));
         b.AddMarkupContent(99, "هذا الشهر");
         b.CloseElement();
         b.AddMarkupContent(100, "\n                    ");
         b.OpenElement(101, "button");
         b.AddAttribute(102, "type", "button");
         b.AddAttribute(103, "class", "mx-quick-filter " + (_rangeKey == "year" ? "active" : ""));
-        b.AddAttribute(104, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(async () =>
+        b.AddAttribute(104, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
         {
             _rangeKey = "year";
             await ReloadStatementAsync();
-        })));
+        }));
         b.AddMarkupContent(105, "هذه السنة");
         b.CloseElement();
         b.CloseElement();
@@ -389,17 +389,17 @@ public class Detail : ComponentBase
             value => _collectMethod = value, _collectMethod, null));
         b.SetUpdatesAttributeName("value");
         b.OpenElement(175, "option");
-        b.AddAttribute(176, "value", (object)PaymentMethod.Cash);
+        b.AddAttribute(176, "value", PaymentMethod.Cash);
         b.AddMarkupContent(177, "نقدي");
         b.CloseElement();
         b.AddMarkupContent(178, "\n                        ");
         b.OpenElement(179, "option");
-        b.AddAttribute(180, "value", (object)PaymentMethod.Card);
+        b.AddAttribute(180, "value", PaymentMethod.Card);
         b.AddMarkupContent(181, "بطاقة");
         b.CloseElement();
         b.AddMarkupContent(182, "\n                        ");
         b.OpenElement(183, "option");
-        b.AddAttribute(184, "value", (object)PaymentMethod.BankTransfer);
+        b.AddAttribute(184, "value", PaymentMethod.BankTransfer);
         b.AddMarkupContent(185, "تحويل");
         b.CloseElement();
         b.CloseElement();
