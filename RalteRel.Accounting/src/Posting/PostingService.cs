@@ -308,8 +308,7 @@ public sealed class PostingService : IPostingService
         };
 
         var funding = await GetAccountAsync(fundingCode, ct);
-        // This is the same code as Codes.AP, written as a literal.
-        var ap      = await GetAccountAsync("21", ct); // accounts payable
+        var ap      = await GetAccountAsync(Codes.AP, ct); // accounts payable
 
         if (funding is null || ap is null)
             return Result.Fail("حسابات الصندوق/البنك/الموردين غير موجودة.");
