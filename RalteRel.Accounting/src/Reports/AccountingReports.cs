@@ -173,7 +173,7 @@ public sealed class AccountingReports : IAccountingReports
 
         // Posted balances as-of date
         var sums = await _db.JournalLines.AsNoTracking()
-            .Where(l => (int)l.JournalEntry.Status == 1
+            .Where(l => l.JournalEntry.Status == JournalStatus.Posted
                      && l.JournalEntry.EntryDate <= asOfDt)
             .GroupBy(l => l.AccountId)
             .Select(g => new
@@ -223,7 +223,7 @@ public sealed class AccountingReports : IAccountingReports
             .ToListAsync(ct);
 
         var sums = await _db.JournalLines.AsNoTracking()
-            .Where(l => (int)l.JournalEntry.Status == 1
+            .Where(l => l.JournalEntry.Status == JournalStatus.Posted
                      && l.JournalEntry.EntryDate >= startDt
                      && l.JournalEntry.EntryDate <= endDt)
             .GroupBy(l => l.AccountId)
