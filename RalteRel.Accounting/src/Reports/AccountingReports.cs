@@ -72,7 +72,7 @@ public sealed class AccountingReports : IAccountingReports
             .ToList();
 
         // Contra revenues: sales returns 42x and discounts 43x, debit-side, shown as positive amounts
-        var cogs = accounts
+        var contraRevenues = accounts
             .Where(a => !a.IsHeader && a.AccountType == AccountType.Revenue &&
                         (a.Code.StartsWith("42") || a.Code.StartsWith("43")))
             .Select(a => new IncomeLine(a.Code, a.NameAr, new Money(-a.Balance, currency)))
@@ -86,23 +86,21 @@ public sealed class AccountingReports : IAccountingReports
             .ToList();
 
         // Cost of goods sold: 51x
-        var financialExpenses = accounts
+        var cogs = accounts
             .Where(a => !a.IsHeader && a.AccountType == AccountType.Expense && a.Code.StartsWith("51"))
             .Sum(a => a.Balance);
 
         var totalRev = revenue.Sum(r => r.Amount.Amount);
-        var totalCogs = cogs.Sum(r => r.Amount.Amount);
-        var grossProfit = totalRev - totalCogs;
+        var totalContraRevenues = contraRevenues.Sum(r => r.Amount.Amount);
+        var netSales = totalRev - totalContraRevenues;
         var totalExpenses = expenses.Sum(e => e.Amount.Amount);
-        var operatingProfit = grossProfit - financialExpenses;
-        var netIncome = operatingProfit - totalExpenses;
+        var grossProfit = netSales - cogs;
+        var netIncome = grossProfit - totalExpenses;
 
-        // In the statement's terms: grossProfit is net sales, financialExpenses the cost of goods
-        // sold and operatingProfit the gross profit.
         return new IncomeStatement(range, currency,
-            revenue, cogs, new Money(grossProfit, currency),
-            expenses, new Money(financialExpenses, currency),
-            new Money(operatingProfit, currency), new Money(totalExpenses, currency),
+            revenue, contraRevenues, new Money(netSales, currency),
+            expenses, new Money(cogs, currency),
+            new Money(grossProfit, currency), new Money(totalExpenses, currency),
             new Money(netIncome, currency));
     }
 
