@@ -9,19 +9,19 @@ namespace RalteRel.Reports.Treasury;
 /// </summary>
 public sealed class TreasuryReports : ITreasuryReports
 {
-    private readonly RalteRelDbContext dm;
+    private readonly RalteRelDbContext _db;
 
-    public TreasuryReports(RalteRelDbContext db) { dm = db; }
+    public TreasuryReports(RalteRelDbContext db) { _db = db; }
 
     public async Task<ExpensesByCategoryReport> GetExpensesByCategoryAsync(DateRange range, CancellationToken ct = default)
     {
         // Falls back to "EGP" when no settings row exists.
-        var currency = (await dm.Settings.AsNoTracking().FirstOrDefaultAsync(ct))?.CurrencyCode ?? "EGP";
+        var currency = (await _db.Settings.AsNoTracking().FirstOrDefaultAsync(ct))?.CurrencyCode ?? "EGP";
         var startDt = range.Start.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
         // TimeOnly.MaxValue makes the end date inclusive through its last tick.
         var endDt = range.End.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
 
-        var rows = await dm.Expenses.AsNoTracking()
+        var rows = await _db.Expenses.AsNoTracking()
             .Where(e => e.ExpenseDate >= startDt && e.ExpenseDate <= endDt)
             .GroupBy(e => e.CategoryName)
             .Select(g => new { Category = g.Key, Count = g.Count(), Total = g.Sum(x => (double?)x.Amount.Amount) ?? 0d })
