@@ -30,7 +30,7 @@ public sealed class SalesReports : ISalesReports
 
         // Confirmed invoices for the day
         var invoices = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == (int)InvoiceStatus.Confirmed
+            .Where(i => i.Status == InvoiceStatus.Confirmed
                         && i.InvoiceDate >= dayStart && i.InvoiceDate <= dayEnd)
             .Include(i => i.Customer)
             .OrderBy(i => i.InvoiceDate)
@@ -55,7 +55,7 @@ public sealed class SalesReports : ISalesReports
 
         // Payment method per referenced invoice (sale receipts only).
         var payments = await _db.Payments.AsNoTracking()
-            .Where(p => (int)p.PaymentType == (int)PaymentType.CustomerPayment
+            .Where(p => p.PaymentType == PaymentType.CustomerPayment
                         && p.ReferenceInvoiceId != null
                         && invoiceIds.Contains(p.ReferenceInvoiceId!.Value))
             .Select(p => new { p.ReferenceInvoiceId, p.PaymentMethod, Amount = p.Amount.Amount })
@@ -180,7 +180,7 @@ public sealed class SalesReports : ISalesReports
 
         // Confirmed invoices only, each with its cashier's name
         var invoices = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == (int)InvoiceStatus.Confirmed
+            .Where(i => i.Status == InvoiceStatus.Confirmed
                         && i.InvoiceDate >= startDt
                         && i.InvoiceDate <= endDt)
             .Select(i => new
@@ -198,7 +198,7 @@ public sealed class SalesReports : ISalesReports
         // One payments query to attribute cash amounts per cashier
         var invoiceIds = invoices.Select(i => i.Id).ToList();
         var payments = await _db.Payments.AsNoTracking()
-            .Where(p => (int)p.PaymentType == (int)PaymentType.CustomerPayment
+            .Where(p => p.PaymentType == PaymentType.CustomerPayment
                         && p.ReferenceInvoiceId != null
                         && invoiceIds.Contains(p.ReferenceInvoiceId!.Value))
             .Select(p => new { p.ReferenceInvoiceId, p.PaymentMethod, Amount = p.Amount.Amount })
