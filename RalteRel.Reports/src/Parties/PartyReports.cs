@@ -54,7 +54,7 @@ public sealed class PartyReports(RalteRelDbContext db) : IPartyReports
                 c.Code,
                 c.NameAr,
                 Balance = c.CurrentBalance.Amount,
-                LastInvoice = (DateTime?)db.SaleInvoices
+                LastInvoice = db.SaleInvoices
                     .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed)
                     .Max(i => (DateTime?)i.InvoiceDate)
             })
@@ -94,7 +94,7 @@ public sealed class PartyReports(RalteRelDbContext db) : IPartyReports
                 s.Code,
                 s.NameAr,
                 Balance = s.CurrentBalance.Amount,
-                LastInvoice = (DateTime?)db.PurchaseInvoices
+                LastInvoice = db.PurchaseInvoices
                     .Where(i => i.SupplierId == s.Id)
                     .Max(i => (DateTime?)i.InvoiceDate)
             })
