@@ -61,7 +61,7 @@ public sealed class DashboardService : IDashboardService
         // Per-hour
         var hourlyRevenue = new decimal[24];
         var hourly = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == 1 && i.InvoiceDate >= todayStart && i.InvoiceDate <= todayEnd)
+            .Where(i => i.Status == InvoiceStatus.Confirmed && i.InvoiceDate >= todayStart && i.InvoiceDate <= todayEnd)
             .Select(i => new { i.InvoiceDate, i.Total.Amount })
             .ToListAsync(ct);
         foreach (var h in hourly)
@@ -77,7 +77,7 @@ public sealed class DashboardService : IDashboardService
         var weekEnd = weekRange.End.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         var weeklyRevenue = new decimal[7];
         var weekly = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == 1 && i.InvoiceDate >= weekStart && i.InvoiceDate <= weekEnd)
+            .Where(i => i.Status == InvoiceStatus.Confirmed && i.InvoiceDate >= weekStart && i.InvoiceDate <= weekEnd)
             .Select(i => new { i.InvoiceDate, i.Total.Amount })
             .ToListAsync(ct);
         foreach (var w in weekly)
@@ -93,7 +93,7 @@ public sealed class DashboardService : IDashboardService
         // Payment methods today
         var paymentMethodTotals = new Dictionary<PaymentMethod, decimal>();
         var todayInvoiceIds = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == 1 && i.InvoiceDate >= todayStart && i.InvoiceDate <= todayEnd)
+            .Where(i => i.Status == InvoiceStatus.Confirmed && i.InvoiceDate >= todayStart && i.InvoiceDate <= todayEnd)
             .Select(i => i.Id)
             .ToListAsync(ct);
         // Skipping the payment query when there are no invoices avoids sending an empty id list to
@@ -103,7 +103,7 @@ public sealed class DashboardService : IDashboardService
             // Payments are matched to today's invoices by id, not by payment date, so a later
             // instalment on one of today's invoices also counts in today's split.
             var payResult = await _db.Payments.AsNoTracking()
-                .Where(p => (int)p.PaymentType == 0 && p.ReferenceInvoiceId != null && todayInvoiceIds.Contains(p.ReferenceInvoiceId.Value))
+                .Where(p => p.PaymentType == PaymentType.CustomerPayment && p.ReferenceInvoiceId != null && todayInvoiceIds.Contains(p.ReferenceInvoiceId.Value))
                 .Select(p => new { p.PaymentMethod, p.Amount.Amount })
                 .ToListAsync(ct);
             paymentMethodTotals = payResult
@@ -135,7 +135,7 @@ public sealed class DashboardService : IDashboardService
 
         // Top 5 products (this week)
         var topQuery = await _db.SaleInvoiceLines.AsNoTracking()
-            .Where(l => (int)l.SaleInvoice.Status == 1 && l.SaleInvoice.InvoiceDate >= weekStart && l.SaleInvoice.InvoiceDate <= weekEnd)
+            .Where(l => l.SaleInvoice.Status == InvoiceStatus.Confirmed && l.SaleInvoice.InvoiceDate >= weekStart && l.SaleInvoice.InvoiceDate <= weekEnd)
             .GroupBy(l => new { l.ProductId, l.Product.Code, l.Product.NameAr })
             .Select(g => new
             {
@@ -160,7 +160,7 @@ public sealed class DashboardService : IDashboardService
                 c.NameAr,
                 c.CurrentBalance.Amount,
                 LastInvoice = _db.SaleInvoices.AsNoTracking()
-                    .Where(i => i.CustomerId == c.Id && (int)i.Status == 1)
+                    .Where(i => i.CustomerId == c.Id && i.Status == InvoiceStatus.Confirmed)
                     .Max(i => (DateTime?)i.InvoiceDate),
             })
             .ToListAsync(ct);
@@ -275,7 +275,7 @@ public sealed class DashboardService : IDashboardService
         // why the filters use <= rather than <.
         var endDt = end.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         var rows = await _db.SaleInvoices.AsNoTracking()
-            .Where(i => (int)i.Status == 1 && i.InvoiceDate >= startDt && i.InvoiceDate <= endDt)
+            .Where(i => i.Status == InvoiceStatus.Confirmed && i.InvoiceDate >= startDt && i.InvoiceDate <= endDt)
             .Select(i => new { i.CustomerId, i.Total.Amount })
             .ToListAsync(ct);
         // Walk-in sales with no customer add to the count and total but not to the
