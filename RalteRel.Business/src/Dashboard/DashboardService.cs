@@ -141,8 +141,8 @@ public sealed class DashboardService : IDashboardService
             {
                 g.Key.Code,
                 g.Key.NameAr,
-                Qty = (double)(g.Sum(x => (double?)x.Quantity) ?? 0),
-                Revenue = (double)(g.Sum(x => (double?)x.LineTotal.Amount) ?? 0),
+                Qty = g.Sum(x => (double?)x.Quantity) ?? 0,
+                Revenue = g.Sum(x => (double?)x.LineTotal.Amount) ?? 0,
             })
             .OrderByDescending(x => x.Revenue)
             .Take(5)
