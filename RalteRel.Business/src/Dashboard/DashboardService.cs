@@ -40,14 +40,14 @@ public sealed class DashboardService : IDashboardService
         var yesterday = today.AddDays(-1);
         var (ydCount, ydCustomers, ydTotal) = await ComputeSalesAsync(yesterday, yesterday, currency, ct);
 
-        var weekRange = RalteRel.Core.ValueObjects.DateRange.ThisWeek(today);
+        var weekRange = DateRange.ThisWeek(today);
         var (weekCount, weekCustomers, weekTotal) = await ComputeSalesAsync(weekRange.Start, weekRange.End, currency, ct);
         // The previous week is this week's range shifted back 7 days, so both spans cover the same
         // weekdays.
-        var prevWeekRange = new RalteRel.Core.ValueObjects.DateRange(weekRange.Start.AddDays(-7), weekRange.End.AddDays(-7));
+        var prevWeekRange = new DateRange(weekRange.Start.AddDays(-7), weekRange.End.AddDays(-7));
         var (lwCount, lwCustomers, lwTotal) = await ComputeSalesAsync(prevWeekRange.Start, prevWeekRange.End, currency, ct);
 
-        var monthRange = RalteRel.Core.ValueObjects.DateRange.ThisMonth(today);
+        var monthRange = DateRange.ThisMonth(today);
         var (monthCount, monthCustomers, monthTotal) = await ComputeSalesAsync(monthRange.Start, monthRange.End, currency, ct);
         // The previous month is derived from the day before this month's start, so January falls
         // back to December of the prior year, e.g. 2024-01-01 gives 2023-12-01..2023-12-31.
@@ -120,7 +120,7 @@ public sealed class DashboardService : IDashboardService
             .ToListAsync(ct);
         // Valuation is quantity times current cost price, not historic cost; negative quantities
         // reduce the total.
-        var inventoryValuation = new RalteRel.Core.ValueObjects.Money(
+        var inventoryValuation = new Money(
             inventoryRows.Sum(r => r.Quantity * r.Amount), currency);
 
         // Products at exactly their minimum level count as low, so a MinStockLevel of 0 with zero
