@@ -10,15 +10,15 @@ namespace RalteRel.Business.Products;
 
 public sealed class ProductService : IProductService
 {
-    private readonly RalteRel.Data.RalteRelDbContext _db;
+    private readonly RalteRelDbContext _db;
     private readonly CurrentUserService _session;
-    private readonly Microsoft.Extensions.Logging.ILogger<RalteRel.Business.Products.ProductService> _logger;
+    private readonly ILogger<ProductService> _logger;
 
     private const int MaxNameLength = 200;
     private const int MaxCodeLength = 30;
     private const int MinCodeLength = 3;
 
-    public ProductService(RalteRelDbContext db, CurrentUserService session, Microsoft.Extensions.Logging.ILogger<RalteRel.Business.Products.ProductService> logger)
+    public ProductService(RalteRelDbContext db, CurrentUserService session, ILogger<ProductService> logger)
     {
         _db = db;
         _session = session;
@@ -373,7 +373,7 @@ public sealed class ProductService : IProductService
 
     private async Task<List<string>> ValidateAsync(
         string code, string nameAr, string? barcode, decimal minStock,
-        RalteRel.Core.ValueObjects.Money cost, RalteRel.Core.ValueObjects.Money sale,
+        Money cost, Money sale,
         Guid categoryId, Guid baseUnitId, Guid? excludingId, CancellationToken ct)
     {
         var errors = new List<string>();
@@ -402,7 +402,7 @@ public sealed class ProductService : IProductService
         else if (nameAr.Length is < 2 or > MaxNameLength) errors.Add($"اسم المنتج يجب أن يكون بين 2 و {MaxNameLength} حرفاً.");
 
         // An empty or blank barcode is allowed, and the product is then stored without one.
-        if (!string.IsNullOrWhiteSpace(barcode) && !RalteRel.Core.ValueObjects.Barcode.IsValid(barcode))
+        if (!string.IsNullOrWhiteSpace(barcode) && !Barcode.IsValid(barcode))
             errors.Add("صيغة الباركود غير صحيحة.");
 
         if (minStock < 0) errors.Add("الحد الأدنى للتنبيه يجب أن يكون صفراً أو أكثر.");
