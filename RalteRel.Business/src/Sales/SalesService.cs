@@ -786,11 +786,11 @@ public sealed class SalesService : ISalesService
         return new Money(sum, currency);
     }
 
-    private static string AppendNote(string? existing, string? new_, string label)
+    private static string AppendNote(string? existing, string? note, string label)
     {
         // A blank new note leaves the existing text unchanged, with null turned into empty.
-        if (string.IsNullOrWhiteSpace(new_)) return existing ?? string.Empty;
-        var formatted = $"[{label}] {new_.Trim()}";
+        if (string.IsNullOrWhiteSpace(note)) return existing ?? string.Empty;
+        var formatted = $"[{label}] {note.Trim()}";
         // Notes are joined with " | ", and the labelled note is added after the existing text.
         return string.IsNullOrEmpty(existing) ? formatted : $"{existing} | {formatted}";
     }
