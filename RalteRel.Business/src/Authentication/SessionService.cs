@@ -103,7 +103,7 @@ public sealed class SessionService : ISessionService, IDisposable
     public Task EndSessionAsync(CancellationToken ct = default)
     {
         // Read before clearing so the log line can still name the user.
-        var wasAuthenticated = _currentUser.Username;
+        var username = _currentUser.Username;
 
         _currentUser.ClearSession();
 
@@ -115,9 +115,9 @@ public sealed class SessionService : ISessionService, IDisposable
             _timer = null;
         }
 
-        if (!string.IsNullOrEmpty(wasAuthenticated))
+        if (!string.IsNullOrEmpty(username))
         {
-            _logger.LogInformation("Session ended for {Username}.", wasAuthenticated);
+            _logger.LogInformation("Session ended for {Username}.", username);
         }
 
         return Task.CompletedTask;
