@@ -159,8 +159,8 @@ public sealed class ReturnService : IReturnService
             // Each line rounds to 2 places on its own before summing. Example: a 10.00 line total
             // over 3 units gives 3.333… per unit, so returning 1 unit refunds 3.33 and returning
             // all 3 refunds 10.00.
-            var rl_value = Math.Round(unitCash * rl.Quantity, 2, MidpointRounding.AwayFromZero);
-            var value = new Money(rl_value, inv.Total.CurrencyCode);
+            var refundAmount = Math.Round(unitCash * rl.Quantity, 2, MidpointRounding.AwayFromZero);
+            var value = new Money(refundAmount, inv.Total.CurrencyCode);
             refundTotal += value;
 
             // Reverse movement: comes back at its original recorded cost (COGS).
