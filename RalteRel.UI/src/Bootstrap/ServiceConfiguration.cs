@@ -45,7 +45,7 @@ public static class ServiceConfiguration
     {
         services.AddSingleton<IClock, SystemClock>();
         services.AddSingleton<IPasswordHasher, Business.Identity.PasswordHasher>();
-        services.AddSingleton<IAppContext, Stubs.DefaultAppContext>();
+        services.AddSingleton<IAppContext, DefaultAppContext>();
         return services;
     }
 

@@ -1,7 +1,7 @@
 using RalteRel.Core.Abstractions;
 using Microsoft.Extensions.Configuration;
 
-namespace RalteRel.UI.Bootstrap.Stubs;
+namespace RalteRel.UI.Bootstrap;
 
 internal sealed class DefaultAppContext : IAppContext
 {
