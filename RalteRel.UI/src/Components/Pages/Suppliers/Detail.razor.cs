@@ -323,15 +323,15 @@ public class Detail : ComponentBase
             value => _payMethod = value, _payMethod, null));
         b.SetUpdatesAttributeName("value");
         b.OpenElement(175, "option");
-        b.AddAttribute(176, "value", (object)PaymentMethod.Cash);
+        b.AddAttribute(176, "value", PaymentMethod.Cash);
         b.AddMarkupContent(177, "نقدي");
         b.CloseElement();
         b.OpenElement(179, "option");
-        b.AddAttribute(180, "value", (object)PaymentMethod.Card);
+        b.AddAttribute(180, "value", PaymentMethod.Card);
         b.AddMarkupContent(181, "بطاقة");
         b.CloseElement();
         b.OpenElement(183, "option");
-        b.AddAttribute(184, "value", (object)PaymentMethod.BankTransfer);
+        b.AddAttribute(184, "value", PaymentMethod.BankTransfer);
         b.AddMarkupContent(185, "تحويل");
         b.CloseElement();
         b.CloseElement();
