@@ -21,33 +21,33 @@ public class RequirePermission : ComponentBase
 
     [Inject] private RalteRel.Business.Authentication.CurrentUserService Session { get; set; } = default!;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The permission is checked on every render. If it changes while the page is open, the
         // page swaps only when something triggers a re-render.
         if (Session.HasPermission(Code))
         {
-            __builder.AddContent(0, ChildContent);
+            builder.AddContent(0, ChildContent);
             return;
         }
 
         // Sequence numbers must stay fixed per source position so Blazor's diff can match frames
         // across renders. The granted branch uses 0, so the denied markup starts at 1 and the two
         // branches never share a number.
-        __builder.OpenElement(1, "div");
-        __builder.AddAttribute(2, "class", "mx-card");
-        __builder.AddAttribute(3, "style", "max-width:520px; margin: 60px auto; text-align:center;");
-        __builder.OpenElement(4, "h2");
-        __builder.AddAttribute(5, "class", "mx-card-title");
-        __builder.AddContent(6, Title);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(7, "\n        ");
-        __builder.OpenElement(8, "p");
-        __builder.AddAttribute(9, "style", "color: var(--mx-steel-300); margin: 0;");
+        builder.OpenElement(1, "div");
+        builder.AddAttribute(2, "class", "mx-card");
+        builder.AddAttribute(3, "style", "max-width:520px; margin: 60px auto; text-align:center;");
+        builder.OpenElement(4, "h2");
+        builder.AddAttribute(5, "class", "mx-card-title");
+        builder.AddContent(6, Title);
+        builder.CloseElement();
+        builder.AddMarkupContent(7, "\n        ");
+        builder.OpenElement(8, "p");
+        builder.AddAttribute(9, "style", "color: var(--mx-steel-300); margin: 0;");
         // A null FallbackMessage falls back to the built-in Arabic text. An empty string is shown
         // as given.
-        __builder.AddContent(10, FallbackMessage ?? "ليس لديك صلاحية للوصول إلى هذه الصفحة. تواصل مع مدير النظام.");
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddContent(10, FallbackMessage ?? "ليس لديك صلاحية للوصول إلى هذه الصفحة. تواصل مع مدير النظام.");
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }
