@@ -109,7 +109,7 @@ public static class ServiceConfiguration
         services.AddScoped<ITreasuryReports, TreasuryReports>();
         services.AddSingleton<IExcelExporter, ExcelExporter>();
 
-        // Dashboard & Advanced
+        // Dashboard, backup, audit, settings, domain seeding and updates
         services.AddScoped<IDashboardService, DashboardService>();
         services.AddScoped<IBackupService, BackupService>();
         services.AddScoped<IAuditLogService, AuditLogService>();
