@@ -45,7 +45,7 @@ public static class ServiceConfiguration
     {
         services.AddSingleton<IClock, SystemClock>();
         services.AddSingleton<IPasswordHasher, Business.Identity.PasswordHasher>();
-        services.AddSingleton<IAppContext, Stubs.DefaultAppContext>();
+        services.AddSingleton<IAppContext, DefaultAppContext>();
         return services;
     }
 
@@ -109,7 +109,7 @@ public static class ServiceConfiguration
         services.AddScoped<ITreasuryReports, TreasuryReports>();
         services.AddSingleton<IExcelExporter, ExcelExporter>();
 
-        // Dashboard & Advanced
+        // Dashboard, backup, audit, settings, domain seeding and updates
         services.AddScoped<IDashboardService, DashboardService>();
         services.AddScoped<IBackupService, BackupService>();
         services.AddScoped<IAuditLogService, AuditLogService>();
