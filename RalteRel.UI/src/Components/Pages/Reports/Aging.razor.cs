@@ -2,103 +2,37 @@
 
 namespace RalteRel.UI.Components.Pages.Reports
 {
-    #line default
     using global::System;
     using global::System.Collections.Generic;
     using global::System.Linq;
     using global::System.Threading.Tasks;
     using global::Microsoft.AspNetCore.Components;
-#nullable restore
-#line 1 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using System.Net.Http;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 2 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Authorization;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 3 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Components.Authorization;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 4 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Components.Forms;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 5 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Components.Routing;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 6 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Components.Web;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 7 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 8 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using Microsoft.JSInterop;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 9 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using global::MudBlazor;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 10 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using RalteRel.UI;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 11 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using RalteRel.UI.Components;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 12 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using RalteRel.UI.Components.Authorization;
 
-#line default
-#line hidden
-#nullable disable
-#nullable restore
-#line 13 "/root/ralterel/RalteRel/src/RalteRel.UI/_Imports.razor"
 using RalteRel.UI.Components.Layout;
 
-#line default
-#line hidden
-#nullable disable
     [Microsoft.AspNetCore.Components.RouteAttribute("/reports/ar-aging")]
     [Microsoft.AspNetCore.Components.RouteAttribute("/reports/ap-aging")]
     public partial class Aging : global::Microsoft.AspNetCore.Components.ComponentBase, global::System.IDisposable
@@ -106,19 +40,11 @@ using RalteRel.UI.Components.Layout;
         #pragma warning disable 1998
         protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-#nullable restore
-#line 38 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
-#nullable restore
             __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Web.PageTitle>(0);
             __builder.AddAttribute(1, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.AddContent(2, 
-#nullable restore
-#line 38 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
  _isSupplier ? "تقادم الموردين" : "تقادم العملاء"
 
-#line default
-#line hidden
-#nullable disable
                 );
                 __builder2.AddMarkupContent(3, " — مدير إكس");
             }
@@ -134,13 +60,8 @@ using RalteRel.UI.Components.Layout;
                 __builder2.OpenElement(11, "h1");
                 __builder2.AddAttribute(12, "class", "mx-page-title");
                 __builder2.AddContent(13, 
-#nullable restore
-#line 45 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
  _isSupplier ? "تقادم ذمم الموردين" : "تقادم ذمم العملاء"
 
-#line default
-#line hidden
-#nullable disable
                 );
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(14, "\n            ");
@@ -156,13 +77,8 @@ using RalteRel.UI.Components.Layout;
                     __builder3.AddAttribute(23, "type", "button");
                     __builder3.AddAttribute(24, "class", "mx-button-secondary");
                     __builder3.AddAttribute(25, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
-#nullable restore
-#line 49 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                 DownloadExcel
 
-#line default
-#line hidden
-#nullable disable
                     ));
                     __builder3.AddMarkupContent(26, "⬇ Excel");
                     __builder3.CloseElement();
@@ -174,95 +90,55 @@ using RalteRel.UI.Components.Layout;
                 __builder2.AddAttribute(29, "type", "button");
                 __builder2.AddAttribute(30, "class", "mx-button-secondary");
                 __builder2.AddAttribute(31, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
-#nullable restore
-#line 50 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                             Print
 
-#line default
-#line hidden
-#nullable disable
                 ));
                 __builder2.AddMarkupContent(32, "🖨");
                 __builder2.CloseElement();
                 __builder2.CloseElement();
                 __builder2.CloseElement();
-#nullable restore
-#line 53 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
  if (_report is null)
 {
 
-#line default
-#line hidden
-#nullable disable
                 __builder2.AddMarkupContent(33, "<div class=\"mx-empty\">جاري التحميل…</div>");
-#nullable restore
-#line 55 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
 }
 else
 {
 
-#line default
-#line hidden
-#nullable disable
                 __builder2.OpenElement(34, "div");
                 __builder2.AddAttribute(35, "style", "display:grid; grid-template-columns: repeat(auto-fit, minmax(180px, 1fr)); gap: 12px; margin-bottom: 16px;");
-#nullable restore
-#line 58 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
          foreach (var b in _report.Buckets)
         {
 
-#line default
-#line hidden
-#nullable disable
                     __builder2.OpenElement(36, "div");
                     __builder2.AddAttribute(37, "class", "mx-card");
                     __builder2.OpenElement(38, "div");
                     __builder2.AddAttribute(39, "style", "color: var(--mx-steel-400); font-size: 12px;");
                     __builder2.AddContent(40, 
-#nullable restore
-#line 60 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                 b.Label
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(41, "\n                    ");
                     __builder2.OpenElement(42, "div");
                     __builder2.AddAttribute(43, "style", "font-family: var(--mx-font-num); font-size: 18px; font-weight: 600;");
                     __builder2.AddContent(44, 
-#nullable restore
-#line 61 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                                                                                  b.Total.Amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(45, "\n                    ");
                     __builder2.OpenElement(46, "div");
                     __builder2.AddAttribute(47, "style", "font-size: 11px; color: var(--mx-steel-500);");
                     __builder2.AddContent(48, 
-#nullable restore
-#line 62 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                                               b.Count
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.AddMarkupContent(49, " حساب");
                     __builder2.CloseElement();
                     __builder2.CloseElement();
-#nullable restore
-#line 64 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
         }
 
-#line default
-#line hidden
-#nullable disable
                 __builder2.OpenElement(50, "div");
                 __builder2.AddAttribute(51, "class", "mx-card");
                 __builder2.AddAttribute(52, "style", "background: linear-gradient(135deg, rgba(212,175,55,0.12), rgba(212,175,55,0.02)); border: 1px solid rgba(212,175,55,0.3);");
@@ -270,72 +146,42 @@ else
                 __builder2.OpenElement(54, "div");
                 __builder2.AddAttribute(55, "style", "font-family: var(--mx-font-num); font-size: 22px; font-weight: 700; color: var(--mx-gold-500);");
                 __builder2.AddContent(56, 
-#nullable restore
-#line 67 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                                                                                     _report.GrandTotal.Amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)
 
-#line default
-#line hidden
-#nullable disable
                 );
                 __builder2.CloseElement();
                 __builder2.CloseElement();
                 __builder2.CloseElement();
-#nullable restore
-#line 70 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
         if (_report.Rows.Count == 0)
         {
 
-#line default
-#line hidden
-#nullable disable
                 __builder2.AddMarkupContent(57, "<div class=\"mx-empty\">لا توجد ذمم مستحقة.</div>");
-#nullable restore
-#line 72 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
         }
         else
         {
 
-#line default
-#line hidden
-#nullable disable
                 __builder2.OpenElement(58, "div");
                 __builder2.AddAttribute(59, "class", "mx-card");
                 __builder2.OpenElement(60, "table");
                 __builder2.AddAttribute(61, "class", "mx-table");
                 __builder2.AddMarkupContent(62, "<thead><tr><th>الرمز</th>\n                            <th>الاسم</th>\n                            <th class=\"mx-num\">الرصيد</th>\n                            <th>آخر معاملة</th>\n                            <th>الفئة العمرية</th></tr></thead>\n                    ");
                 __builder2.OpenElement(63, "tbody");
-#nullable restore
-#line 81 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                          foreach (var p in _report.Rows.OrderByDescending(x => x.CurrentBalance.Amount))
                         {
 
-#line default
-#line hidden
-#nullable disable
                     __builder2.OpenElement(64, "tr");
                     __builder2.OpenElement(65, "td");
                     __builder2.AddAttribute(66, "style", "font-family: var(--mx-font-mono); font-size: 12px;");
                     __builder2.AddContent(67, 
-#nullable restore
-#line 83 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                                                           p.Code
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(68, "\n                                ");
                     __builder2.OpenElement(69, "td");
                     __builder2.AddContent(70, 
-#nullable restore
-#line 84 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                      p.NameAr
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(71, "\n                                ");
@@ -343,65 +189,38 @@ else
                     __builder2.AddAttribute(73, "class", "mx-num");
                     __builder2.AddAttribute(74, "style", "font-weight: 600;");
                     __builder2.AddContent(75, 
-#nullable restore
-#line 85 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                                               p.CurrentBalance.Amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture)
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(76, "\n                                ");
                     __builder2.OpenElement(77, "td");
                     __builder2.AddContent(78, 
-#nullable restore
-#line 86 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                      p.LastActivity?.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "—"
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(79, "\n                                ");
                     __builder2.OpenElement(80, "td");
                     __builder2.AddContent(81, 
-#nullable restore
-#line 87 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                                      p.Bucket
 
-#line default
-#line hidden
-#nullable disable
                     );
                     __builder2.CloseElement();
                     __builder2.CloseElement();
-#nullable restore
-#line 89 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
                         }
 
-#line default
-#line hidden
-#nullable disable
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.CloseElement();
-#nullable restore
-#line 92 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
         }
     }
 
-#line default
-#line hidden
-#nullable disable
             }
             ));
             __builder.CloseComponent();
         }
         #pragma warning restore 1998
-#nullable restore
-#line 95 "/root/ralterel/RalteRel/src/RalteRel.UI/Components/Pages/Reports/Aging.razor"
        
     protected override async System.Threading.Tasks.Task OnInitializedAsync()
     {
@@ -450,9 +269,6 @@ else
         await JS.InvokeVoidAsync("eval",
             $"(function(){{var l=document.createElement('a');l.href='data:application/vnd.openxmlformats-officedocument.spreadsheetml.sheet;base64,{b64}';l.download='{fileName}';document.body.appendChild(l);l.click();document.body.removeChild(l);}})()");
     }
-#line default
-#line hidden
-#nullable disable
         [global::Microsoft.AspNetCore.Components.InjectAttribute] private global::Microsoft.AspNetCore.Components.NavigationManager Nav { get; set; } = default!;
         [global::Microsoft.AspNetCore.Components.InjectAttribute] private global::Microsoft.JSInterop.IJSRuntime JS { get; set; } = default!;
         [global::Microsoft.AspNetCore.Components.InjectAttribute] private global::RalteRel.Reports.Excel.IExcelExporter Excel { get; set; } = default!;
